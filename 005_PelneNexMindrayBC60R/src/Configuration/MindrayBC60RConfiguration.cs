@@ -1,0 +1,86 @@
+using PelneNex.MindrayBC60R.Core.Adapters;
+
+namespace PelneNex.MindrayBC60R.Configuration
+{
+    /// <summary>
+    /// Configuration settings for the MindrayBC60R analyzer
+    /// Inherits from AdapterConfiguration with analyzer-specific settings
+    /// </summary>
+    public class MindrayBC60RConfiguration : AdapterConfiguration
+    {
+        /// <summary>
+        /// Analyzer connection mode: "listen" (server) or "client" (TCP/IP)
+        /// Default: "listen"
+        /// </summary>
+        public string AnalyzerConnectionMode { get; set; } = "listen";
+
+        /// <summary>
+        /// Analyzer IP address (required for client mode)
+        /// Only applies when AnalyzerConnectionMode = "client"
+        /// Default: "" (empty)
+        /// </summary>
+        public string AnalyzerHost { get; set; } = "";
+
+        /// <summary>
+        /// Analyzer TCP/IP port (required for client mode)
+        /// Only applies when AnalyzerConnectionMode = "client"
+        /// Default: 5100
+        /// </summary>
+        public int AnalyzerPort { get; set; } = 5100;
+
+        /// <summary>
+        /// Reconnection retry interval in seconds
+        /// Only applies when AnalyzerConnectionMode = "client"
+        /// If 0, no reconnection attempts
+        /// Default: 5
+        /// </summary>
+        public int AnalyzerConnectRetrySeconds { get; set; } = 5;
+
+        /// <summary>
+        /// Local listen port for receiving analyzer connections when in server mode.
+        /// Only applies when AnalyzerConnectionMode = "listen"
+        /// Default: 1080
+        /// </summary>
+        public int MindrayBC60RListenPort { get; set; } = 1080;
+
+        /// <summary>
+        /// Polling interval in seconds for automatic result checking
+        /// 0 = polling disabled (use manual request only)
+        /// Default: 0
+        /// </summary>
+        public int PollingIntervalSeconds { get; set; } = 0;
+
+        /// <summary>
+        /// Base URL of the LIS server (without trailing /api)
+        /// 
+        /// Default: "http://203.0.113.10:8081"
+        /// </summary>
+        public string ServerBaseUrl { get; set; } = "http://203.0.113.10:8081";
+
+        /// <summary>
+        /// Port of the local HTTP server that receives result pushes from the LIS server.
+        /// The LIS server will POST to: http://&lt;client_ip&gt;:&lt;ResultServerPort&gt;/api/results
+        /// Must match the port registered on the LIS server for this machine.
+        /// Default: 5067
+        /// </summary>
+        public int ResultServerPort { get; set; } = 5067;
+
+        /// <summary>
+        /// Analyzer read timeout in milliseconds for client mode
+        /// If no data is received within this timeout, log warning but continue attempting to read
+        /// Default: 5000 (5 seconds)
+        /// </summary>
+        public int AnalyzerReadTimeoutMs { get; set; } = 5000;
+
+        /// <summary>
+        /// The constructor replaces the base default database path, so this analyzer writes to its
+        /// own file unless the path is set afterwards.
+        /// </summary>
+        public MindrayBC60RConfiguration()
+        {
+            // A relative path, so the database file lands under the working directory, and
+            // DatabaseManager creates the "data" folder when it is missing.
+            DatabasePath = "data/mindraybc60r_client.db";
+        }
+    }
+}
