@@ -30,7 +30,7 @@ namespace PelneNex.Core.Communication
         /// <summary>
         /// Start serial port communication
         /// </summary>
-        public void Start(string portName, int baudRate, int dataBits, StopBits stopBits, Parity parity,
+        public void Start(string portName, int baudRate, int dataBits = 8, StopBits stopBits = StopBits.One, Parity parity = Parity.None,
                           bool enableLogging = false, string logDirectory = null)
         {
             // Guards on _isRunning, not on IsOpen, so a second Start is rejected even if the port

@@ -1,4 +1,4 @@
-using PelneNex.MindrayBC60R.Core.Adapters;
+using PelneNex.Core.Adapters;
 
 namespace PelneNex.MindrayBC60R.Configuration
 {

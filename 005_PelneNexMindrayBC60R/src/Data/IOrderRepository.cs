@@ -1,5 +1,6 @@
 using PelneNex.MindrayBC60R.Constants;
-using PelneNex.MindrayBC60R.Models;
+using PelneNex.MindrayBS240.Data;
+using PelneNex.MindrayBS240.Models;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 

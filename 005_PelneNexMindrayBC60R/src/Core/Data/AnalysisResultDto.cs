@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace PelneNex.MindrayBC60R.Core.Data
+namespace PelneNex.Core.Data
 {
     /// <summary>
     /// Analysis Result Header 테이블에 저장할 데이터

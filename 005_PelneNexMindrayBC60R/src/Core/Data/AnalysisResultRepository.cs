@@ -2,9 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
 using System.Threading.Tasks;
-using PelneNex.MindrayBC60R.Core.Models;
+using PelneNex.Core.Models;
 
-namespace PelneNex.MindrayBC60R.Core.Data
+namespace PelneNex.Core.Data
 {
     /// <summary>
     /// Repository implementation for analysis result data access
@@ -244,7 +244,7 @@ namespace PelneNex.MindrayBC60R.Core.Data
 
         /// <summary>
         /// Cleans old records if total count is 100 or more
-        /// Deletes the oldest records in order: metadata, items, then result
+        /// Deletes the oldest records in order: items, then result
         /// </summary>
         private async Task CleanOldRecordsIfNeededAsync(SQLiteConnection connection, SQLiteTransaction transaction)
         {
@@ -276,17 +276,9 @@ namespace PelneNex.MindrayBC60R.Core.Data
                     oldestId = Convert.ToInt32(result);
                 }
 
-                // Delete in correct order: metadata → items → result
+                // Delete in correct order: items → result
 
-                // 1. Delete metadata
-                string deleteMetadataSql = "DELETE FROM mindraybc60r_result_metadata WHERE analysis_result_id = @id;";
-                using (var deleteMetadataCommand = new SQLiteCommand(deleteMetadataSql, connection, transaction))
-                {
-                    deleteMetadataCommand.Parameters.AddWithValue("@id", oldestId);
-                    await Task.Run(() => deleteMetadataCommand.ExecuteNonQuery());
-                }
-
-                // 2. Delete items
+                // 1. Delete items
                 string deleteItemsSql = "DELETE FROM analysis_result_items WHERE analysis_result_id = @id;";
                 using (var deleteItemsCommand = new SQLiteCommand(deleteItemsSql, connection, transaction))
                 {
@@ -294,7 +286,7 @@ namespace PelneNex.MindrayBC60R.Core.Data
                     await Task.Run(() => deleteItemsCommand.ExecuteNonQuery());
                 }
 
-                // 3. Delete result
+                // 2. Delete result
                 string deleteResultSql = "DELETE FROM analysis_results WHERE id = @id;";
                 using (var deleteResultCommand = new SQLiteCommand(deleteResultSql, connection, transaction))
                 {

@@ -1,6 +1,6 @@
 using System;
 
-namespace PelneNex.MindrayBC60R.Core.Data
+namespace PelneNex.Core.Data
 {
     /// <summary>
     /// Custom exception for database operation errors

@@ -2,7 +2,7 @@ using System;
 using System.Data.SQLite;
 using System.IO;
 
-namespace PelneNex.MindrayBC60R.Core.Data
+namespace PelneNex.Core.Data
 {
     /// <summary>
     /// Manages SQLite database connections and operations
@@ -38,9 +38,9 @@ namespace PelneNex.MindrayBC60R.Core.Data
                 Directory.CreateDirectory(directory);
             }
 
-            // Busy Timeout=30000 makes a locked database wait up to 30 seconds before an operation
+            // BusyTimeout=30000 makes a locked database wait up to 30 seconds before an operation
             // fails.
-            _connectionString = $"Data Source={dbPath};Version=3;Journal Mode=WAL;Busy Timeout=30000;";
+            _connectionString = $"Data Source={dbPath};Version=3;Journal Mode=WAL;BusyTimeout=30000;";
         }
 
         /// <summary>

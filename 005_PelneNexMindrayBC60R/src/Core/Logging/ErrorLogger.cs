@@ -2,10 +2,10 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
-using PelneNex.MindrayBC60R.Core.Models;
-using PelneNex.MindrayBC60R.Core.Data;
+using PelneNex.Core.Models;
+using PelneNex.Core.Data;
 
-namespace PelneNex.MindrayBC60R.Core.Logging
+namespace PelneNex.Core.Logging
 {
     /// <summary>
     /// Internal error logger for HL7 connection issues
@@ -16,6 +16,10 @@ namespace PelneNex.MindrayBC60R.Core.Logging
         private readonly int _retentionDays;
         private readonly string _equipmentId;
         /// <summary>
+        /// Name of the program whose log this is; every log file name starts with it.
+        /// </summary>
+        private readonly string _programName;
+        /// <summary>
         /// Guards only the file append; cleanup and the timestamp and file name are built outside
         /// it, so two threads can both run cleanup on the same day.
         /// </summary>
@@ -25,10 +29,11 @@ namespace PelneNex.MindrayBC60R.Core.Logging
         /// </summary>
         private DateTime _lastCleanupDate = DateTime.MinValue;
 
-        public ErrorLogger(string equipmentId, string logDirectory = "logs", int retentionDays = 90)
+        public ErrorLogger(string equipmentId, string logDirectory = "logs", int retentionDays = 90, string programName = "pelnenex")
         {
-            // A null id still yields a valid file name such as mindraybc60r_UNKNOWN_20240101.log.
+            // A null id still yields a valid file name such as pointcare_UNKNOWN_20240101.log.
             _equipmentId = equipmentId ?? "UNKNOWN";
+            _programName = programName;
             _logDirectory = logDirectory;
             // Zero turns purging off; a negative value puts the cutoff in the future, so every
             // matching log file would be deleted.
@@ -239,9 +244,9 @@ namespace PelneNex.MindrayBC60R.Core.Logging
                 // With 90 retention days, a file last written 91 days ago is deleted; age comes
                 // from the last write time, not the date in the name.
                 var cutoffDate = DateTime.Now.AddDays(-_retentionDays);
-                // The pattern covers every equipment id, so one logger also purges files written
-                // by loggers for other analyzers in the same folder.
-                var files = Directory.GetFiles(_logDirectory, "mindraybc60r_*.log");
+                // The pattern covers every equipment id of this program, so one logger also purges
+                // files written by its loggers for other equipment ids in the same folder.
+                var files = Directory.GetFiles(_logDirectory, $"{_programName}_*.log");
                 int deletedCount = 0;
                 
                 foreach (var file in files)
@@ -324,8 +329,8 @@ namespace PelneNex.MindrayBC60R.Core.Logging
                     CleanOldLogsIfNeeded();
                 }
                 
-                // Generate log file name: mindraybc60r_{equipmentId}_{yyyyMMdd}.log
-                var logFileName = $"mindraybc60r_{_equipmentId}_{DateTime.Now:yyyyMMdd}.log";
+                // Generate log file name: {programName}_{equipmentId}_{yyyyMMdd}.log
+                var logFileName = $"{_programName}_{_equipmentId}_{DateTime.Now:yyyyMMdd}.log";
                 var logFilePath = Path.Combine(_logDirectory, logFileName);
 
                 // Multi-line messages keep the timestamp and level only on their first line.
