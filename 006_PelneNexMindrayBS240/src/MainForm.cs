@@ -16,7 +16,6 @@ using System.Threading.Tasks;
 using System.IO;
 using NotificationsData = PelneNex.ClientNotifications.Data;
 using NotificationsServices = PelneNex.ClientNotifications.Services;
-using NotificationsClient = PelneNex.ClientNotifications.Clients;
 using NotificationsLogging = PelneNex.ClientNotifications.Logging;
 using NotificationsTray = PelneNex.ClientNotifications.Tray;
 
