@@ -6,10 +6,12 @@ using PelneNex.MindrayBS240.Configuration;
 using PelneNex.MindrayBS240.Clients;
 using PelneNex.MindrayBS240.Communication;
 using PelneNex.MindrayBS240.Hl7;
-using PelneNex.MindrayBS240.Core.Configuration;
-using PelneNex.MindrayBS240.Core.Data;
+using PelneNex.Core.Configuration;
+using PelneNex.Core.Data;
 using PelneNex.MindrayBS240.Core.Logging;
+using PelneNex.Core.Logging;
 using PelneNex.MindrayBS240.Data;
+using PelneNex.PointcareV3.Data;
 using PelneNex.MindrayBS240.Services;
 using System.Text;
 using System.Threading.Tasks;
@@ -399,7 +401,7 @@ namespace PelneNex.MindrayBS240
         private bool ShowInitialSettings()
         {
             var config = new MindrayBS240Configuration();
-            using (var settingsForm = new SettingsForm(config, isInitialSetup: true))
+            using (var settingsForm = new SettingsForm(config, isFirstRun: true))
             {
                 if (settingsForm.ShowDialog() == DialogResult.OK)
                 {
@@ -418,7 +420,7 @@ namespace PelneNex.MindrayBS240
             {
                 // No configuration means there is no equipment id or retention period yet. A
                 // fallback logger with fixed values records the failure.
-                var logger = new ErrorLogger("UNKNOWN", "logs", 90);
+                var logger = new ErrorLogger("UNKNOWN", "logs", 90, "mindraybs240");
                 logger.LogError("Ошибка загрузки конфигурации", new Exception("Конфигурация не найдена или повреждена"));
                 MessageBox.Show(this, "Ошибка загрузки конфигурации", $"{APPLICATION_NAME} - Ошибка", 
                     MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -426,7 +428,7 @@ namespace PelneNex.MindrayBS240
                 return;
             }
             
-            _errorLogger = new ErrorLogger(_config.EquipmentId ?? "UNKNOWN", "logs", _config.LogRetentionDays);
+            _errorLogger = new ErrorLogger(_config.EquipmentId ?? "UNKNOWN", "logs", _config.LogRetentionDays, "mindraybs240");
             // Any traffic logger from an earlier call is disposed before a new one is created,
             // because this method runs again after every settings change.
             _analyzerTrafficLogger?.Dispose();
@@ -602,7 +604,7 @@ namespace PelneNex.MindrayBS240
 
         private void BtnSettings_Click(object? sender, EventArgs e)
         {
-            using (var settingsForm = new SettingsForm(_config!, isInitialSetup: false))
+            using (var settingsForm = new SettingsForm(_config!, isFirstRun: false))
             {
                 if (settingsForm.ShowDialog() == DialogResult.OK)
                 {
@@ -1238,7 +1240,7 @@ namespace PelneNex.MindrayBS240
                 serverPort: logServerPort,
                 analyzerHost: logAnalyzerHost,
                 analyzerPort: logAnalyzerPort,
-                hl7MessageBytes: context?.Hl7Message
+                hl7Message: context?.Hl7Message
             );
             
             // Записываем в лог приложения

@@ -1,13 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Data.SQLite;
-using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Reflection;
-using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using PelneNex.ClientNotifications.Api;
@@ -15,6 +10,7 @@ using PelneNex.ClientNotifications.Configuration;
 using PelneNex.ClientNotifications.Data;
 using PelneNex.ClientNotifications.Logging;
 using PelneNex.ClientNotifications.Services;
+using PelneNex.MindrayBS240.Data;
 using Xunit;
 
 namespace PelneNex.Tests
@@ -95,7 +91,8 @@ namespace PelneNex.Tests
         [Fact]
         public void The_schema_can_be_ensured_twice()
         {
-            var database = new Database(CoreTests.TempPath("notifications.db"));
+            var database = new MindrayBS240DatabaseManager(CoreTests.TempPath("notifications.db"));
+            database.InitializeDatabase();
             using (var connection = database.GetConnection())
             {
                 ClientNotificationSchema.EnsureTables(connection, "mindraybs240");
@@ -107,42 +104,32 @@ namespace PelneNex.Tests
 
         /// <summary>
         /// The service on this thread as on a UI thread (a Windows Forms context and a pumped message
-        /// queue), with a loopback HTTP server that answers each "METHOD path body" request.
+        /// queue), with a loopback HTTP server that answers each "METHOD path body" request, and the
+        /// BS-240 program's database.
         /// </summary>
         private sealed class Ui : IDisposable
         {
             public readonly Control Owner = new Control();
             public readonly NotifyIcon Icon = new NotifyIcon();
-            public readonly List<string> Requests = new List<string>();
             public readonly List<string> Log = new List<string>();
             public readonly List<string> UiLog = new List<string>();
             public readonly ClientNotificationRepository Repository;
             public readonly ClientNotificationPollingService Service;
-            private readonly HttpListener _listener = new HttpListener();
-            private readonly Func<string, (int Status, string Body)> _reply;
+            private readonly HttpPeer _server;
             private readonly SynchronizationContext _previousContext = SynchronizationContext.Current;
 
             public Ui(bool enabled, Func<string, (int Status, string Body)> reply)
             {
-                _reply = reply;
+                _server = new HttpPeer((request, equipment, body) => reply($"{request} {body}".TrimEnd()));
                 SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
                 Owner.CreateControl();
 
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                string url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
-                probe.Stop();
-                _listener.Prefixes.Add(url);
-                _listener.Start();
-                new Thread(Serve) { IsBackground = true }.Start();
-
-                var database = new Database(CoreTests.TempPath("notifications.db"));
-                using (var connection = database.GetConnection())
-                    ClientNotificationSchema.EnsureTables(connection, "pointcare");
-                Repository = new ClientNotificationRepository(database, "pointcare");
+                var database = new MindrayBS240DatabaseManager(CoreTests.TempPath("notifications.db"));
+                database.InitializeDatabase();
+                Repository = new ClientNotificationRepository(database, "mindraybs240");
                 Service = new ClientNotificationPollingService(
                     new Settings { NotificationsEnabled = enabled, NotificationsPollingIntervalSeconds = 15 },
-                    new ClientNotificationTransport(new HttpClient(), url),
+                    new ClientNotificationTransport(new HttpClient(), _server.BaseUrl),
                     Repository,
                     new DelegateClientNotificationLog(Log.Add, (m, ex, code) => Log.Add(code + " " + m)),
                     Owner,
@@ -152,26 +139,7 @@ namespace PelneNex.Tests
                     () => { });
             }
 
-            private void Serve()
-            {
-                try
-                {
-                    while (true)
-                    {
-                        var context = _listener.GetContext();
-                        string body = new StreamReader(context.Request.InputStream).ReadToEnd();
-                        string request = $"{context.Request.HttpMethod} {context.Request.Url.AbsolutePath} {body}".TrimEnd();
-                        var (status, reply) = _reply(request);
-                        context.Response.StatusCode = status;
-                        byte[] bytes = Encoding.UTF8.GetBytes(reply);
-                        context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                        context.Response.Close();
-                        lock (Requests)
-                            Requests.Add(request);
-                    }
-                }
-                catch (Exception) { }
-            }
+            public List<string> Requests => _server.Requests;
 
             /// <summary>Start polls at once; stopping first lets the same test poll again.</summary>
             public void StartAndWaitFor(int requests)
@@ -210,7 +178,7 @@ namespace PelneNex.Tests
                 Service.Dispose();
                 Icon.Dispose();
                 Owner.Dispose();
-                _listener.Close();
+                _server.Dispose();
                 SynchronizationContext.SetSynchronizationContext(_previousContext);
             }
         }
@@ -219,19 +187,6 @@ namespace PelneNex.Tests
         {
             public bool NotificationsEnabled { get; set; }
             public int NotificationsPollingIntervalSeconds { get; set; }
-        }
-
-        private sealed class Database : IClientNotificationsDatabase
-        {
-            private readonly string _path;
-
-            public Database(string path)
-            {
-                _path = path;
-                Directory.CreateDirectory(Path.GetDirectoryName(path));
-            }
-
-            public SQLiteConnection GetConnection() => new SQLiteConnection($"Data Source={_path}").OpenAndReturn();
         }
     }
 }

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using PelneNex.PointcareV3.Models;
+using PelneNex.MindrayBS240.Data;
+using PelneNex.MindrayBS240.Models;
 
 namespace PelneNex.PointcareV3.Data
 {

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using PelneNex.MindrayBS240.Core.Configuration;
+using PelneNex.Core.Configuration;
 
 namespace PelneNex.MindrayBS240.Configuration
 {

@@ -1,6 +1,6 @@
 using System.Data.SQLite;
 using PelneNex.ClientNotifications.Data;
-using PelneNex.MindrayBS240.Core.Data;
+using PelneNex.Core.Data;
 
 namespace PelneNex.MindrayBS240.Data
 {

@@ -5,8 +5,8 @@ using System.Data.SQLite;
 using System.Globalization;
 using System.Text;
 using System.Threading.Tasks;
-using PelneNex.MindrayBS240.Core.Data;
-using PelneNex.MindrayBS240.Core.Models;
+using PelneNex.Core.Data;
+using PelneNex.Core.Models;
 using PelneNex.MindrayBS240.Hl7;
 
 namespace PelneNex.MindrayBS240.Data

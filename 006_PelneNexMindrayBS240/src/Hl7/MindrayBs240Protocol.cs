@@ -13,6 +13,9 @@ namespace PelneNex.MindrayBS240.Hl7
     /// </summary>
     public static class MindrayBs240Protocol
     {
+        /// <summary>Разделитель сегментов HL7.</summary>
+        public const char CrChar = '\r';
+
         /// <summary>
         /// Wraps one HL7 message in an MLLP frame: a 0x0B start byte, the UTF-8 body, then 0x1C
         /// 0x0D. An empty or null body gives an empty array, not an empty frame.

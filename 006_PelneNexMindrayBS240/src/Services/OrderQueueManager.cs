@@ -3,7 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using PelneNex.MindrayBS240.Data;
-using PelneNex.MindrayBS240.Core.Logging;
+using PelneNex.PointcareV3.Data;
+using PelneNex.Core.Logging;
 using PelneNex.MindrayBS240.Models;
 
 namespace PelneNex.MindrayBS240.Services

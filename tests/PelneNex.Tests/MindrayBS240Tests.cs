@@ -1,0 +1,202 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+using PelneNex.Core.Data;
+using PelneNex.MindrayBS240.Clients;
+using PelneNex.MindrayBS240.Communication;
+using PelneNex.MindrayBS240.Configuration;
+using PelneNex.MindrayBS240.Data;
+using PelneNex.MindrayBS240.Models;
+using PelneNex.MindrayBS240.Services;
+using Xunit;
+
+namespace PelneNex.Tests
+{
+    public class MindrayBS240Tests
+    {
+        private const string Query = "MSH|^~\\&|Mindray|BS-240|||20261214101500||QRY^Q02|Q1|P|2.3.1\rQRD|20261214101500|R|D|1\rQRF|BS-240|||||RCT|COR|ALL||\r";
+        private const string Result = "MSH|^~\\&|Mindray|BS-240|||20261214103000||ORU^R01|R7|P|2.3.1\rOBR|1|1001|1001\rOBX|1|NM|1|ALT|45.2|U/L\r";
+
+        internal static RequestPost Order(long uritId) => new RequestPost
+        {
+            UritId = uritId,
+            Uuid = "uuid-" + uritId,
+            Hl7Message = $"MSH|^~\\&|||||LIS-{uritId}||DSR^Q03|LIS-{uritId}|P|2.3.1\rDSP|1||{uritId}|||\rDSP|3||Rex|||\rDSP|29||11^^^|||\rDSC||\r"
+        };
+
+        [Fact]
+        public async Task Analyzer_server_answers_a_query_with_qck_and_a_dsr_per_order_and_a_result_with_ack()
+        {
+            var config = new MindrayBS240Configuration { MindrayBS240ListenPort = HttpPeer.FreePort() };
+            var accepted = new BlockingQueue<long>();
+            var rejected = new BlockingQueue<long>();
+            var results = new BlockingQueue<long>();
+            using (var server = new MindrayBS240AnalyzerServer(config,
+                () => Task.FromResult(new List<RequestPost> { Order(1001), Order(1002) }), null,
+                id => { accepted.Add(id); return Task.CompletedTask; },
+                id => { rejected.Add(id); return Task.CompletedTask; }))
+            {
+                server.ResultReceived += (s, e) => results.Add(e.Result.UritId);
+                server.Start();
+                using (var analyzer = await Connect(config.MindrayBS240ListenPort))
+                {
+                    var stream = analyzer.GetStream();
+                    Mllp.Write(stream, Query);
+                    string qck = Mllp.Read(stream);
+                    Assert.Contains("QCK^Q02", qck);
+                    Assert.EndsWith("QAK|SR|OK", qck);
+
+                    string dsr = Mllp.Read(stream);
+                    Assert.Contains("|20261214101500||DSR^Q03|20261214101500|", dsr);
+                    Assert.Contains("DSP|1||1001|||", dsr);
+                    Mllp.Write(stream, "MSH|^~\\&|A||||1||ACK^Q03|1|P|2.3.1\rMSA|AA|20261214101500|Message accepted\r");
+                    Assert.Equal(1001, accepted.Take());
+
+                    Assert.Contains("DSP|1||1002|||", Mllp.Read(stream));
+                    Mllp.Write(stream, "MSH|^~\\&|A||||1||ACK^Q03|2|P|2.3.1\rMSA|AR|20261214101500|Unknown test\r");
+                    Assert.Equal(1002, rejected.Take());
+
+                    Mllp.Write(stream, Result);
+                    string ack = Mllp.Read(stream);
+                    Assert.Contains("ACK^R01", ack);
+                    Assert.Contains("MSA|AA|R7", ack);
+                    Assert.Equal(1001, results.Take());
+                }
+            }
+        }
+
+        [Fact]
+        public async Task Workflow_stores_polled_orders_saves_a_result_and_uploads_it()
+        {
+            var db = new MindrayBS240DatabaseManager(CoreTests.TempPath("bs240.db"));
+            db.InitializeDatabase();
+            var orders = new OrderRepository(db);
+            var results = new AnalysisResultRepository(db);
+            var order = Order(1001);
+            using (var lab = new HttpPeer((request, equipment, body) => request == "GET /api/orders/pending/"
+                ? (200, "{\"status\":\"ok\",\"result\":[" + new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(order) + "]}")
+                : (200, "{\"status\":\"done\"}")))
+            {
+                var config = new MindrayBS240Configuration { ServerBaseUrl = lab.BaseUrl, EquipmentId = "BS240-LAB-01", MindrayBS240ListenPort = HttpPeer.FreePort() };
+                var queue = new OrderQueueManager(orders);
+                var server = new MindrayBS240AnalyzerServer(config, () => Task.FromResult(queue.GetNewOrders()), queue.GetNewOrders);
+                using (var workflow = new MindrayBS240WorkflowService(config, new ServerApiClient(config), server, queue,
+                    new MindrayBS240ResultRepository(results, db)))
+                {
+                    workflow.Start();
+                    Wait.Until(() => orders.GetNewOrdersAsync().Result.Count == 1, "polled order stored");
+
+                    using (var analyzer = await Connect(config.MindrayBS240ListenPort))
+                    {
+                        Mllp.Write(analyzer.GetStream(), Result);
+                        Assert.Contains("ACK^R01", Mllp.Read(analyzer.GetStream()));
+                    }
+
+                    Wait.Until(() => orders.GetOrderByUritIdAsync(1001).Result.Status == "sent to server", "order sent to server");
+                    Assert.Contains(lab.Requests, r => r.StartsWith("POST /api/results/ MSH|") && r.Contains("OBR|1|1001|1001"));
+                    var saved = (await results.GetAnalysisResultsAsync(1, 10)).Single();
+                    Assert.Equal("45.2", (await results.GetAnalysisResultItemsAsync(saved.Id)).Single().AnalyteValue);
+                }
+            }
+        }
+
+        [Fact]
+        public async Task Server_api_client_maps_success_server_refusal_and_no_connection()
+        {
+            using (var lab = new HttpPeer((request, equipment, body) => equipment == "BS240-LAB-01"
+                ? (200, "{\"status\":\"ok\",\"result\":[{\"uritId\":1001,\"uuid\":\"u-1\",\"nameOfAnimal\":\"Rex\"}]}")
+                : (404, "{\"message\":\"Unknown equipment\"}")))
+            {
+                var known = await new ServerApiClient(new MindrayBS240Configuration { ServerBaseUrl = lab.BaseUrl, EquipmentId = "BS240-LAB-01" }).GetPendingOrdersAsync();
+                Assert.True(known.IsSuccess);
+                Assert.Equal("Rex", known.Data.Single().NameOfAnimal);
+                Assert.Equal(1001, known.Data.Single().UritId);
+
+                var unknown = await new ServerApiClient(new MindrayBS240Configuration { ServerBaseUrl = lab.BaseUrl, EquipmentId = "OTHER-01" }).TestConnectionAsync();
+                Assert.False(unknown.IsSuccess);
+                Assert.Equal(404, unknown.StatusCode);
+                Assert.Equal("Unknown equipment", unknown.Message);
+            }
+
+            var offline = await new ServerApiClient(new MindrayBS240Configuration { ServerBaseUrl = $"http://127.0.0.1:{HttpPeer.FreePort()}" }).SendHl7MessageAsync(new byte[] { 1 });
+            Assert.False(offline.IsSuccess);
+            Assert.Equal(0, offline.StatusCode);
+        }
+
+        [Fact]
+        public void Configuration_is_saved_loaded_and_refused_when_a_field_is_wrong()
+        {
+            try
+            {
+                var config = new MindrayBS240Configuration { ServerBaseUrl = "http://127.0.0.1:8081", EquipmentId = "BS240-LAB-01", NormalizeNegativeResults = true };
+                MindrayBS240ConfigurationManager.SaveConfiguration(config);
+                var loaded = MindrayBS240ConfigurationManager.LoadConfiguration();
+                Assert.True(loaded.NormalizeNegativeResults);
+                Assert.Equal("data/mindraybs240_client.db", loaded.DatabasePath);
+                Assert.True(new MindrayBS240ConfigValidator(loaded).Validate().IsValid);
+
+                loaded.EquipmentId = "BS240 LAB";
+                loaded.AnalyzerConnectionMode = "connect";
+                var errors = new MindrayBS240ConfigValidator(loaded).Validate().Errors;
+                Assert.Equal(2, errors.Count);
+                Assert.Contains(errors, e => e.Contains("недопустимые символы"));
+                Assert.Contains(errors, e => e.Contains("IP-адрес"));
+            }
+            finally
+            {
+                MindrayBS240ConfigurationManager.DeleteConfiguration();
+            }
+        }
+
+        [Fact]
+        public async Task Order_repository_saves_lists_new_orders_updates_status_and_counts()
+        {
+            var db = new MindrayBS240DatabaseManager(CoreTests.TempPath("orders.db"));
+            db.InitializeDatabase();
+            var repository = new OrderRepository(db);
+            var first = Order(1001);
+            first.ResearchRequest = new List<string> { "ALT", "GLU" };
+            await repository.SaveOrderAsync(first);
+            await repository.SaveOrderAsync(Order(1002));
+            await repository.SaveOrderAsync(Order(1003));
+
+            var fresh = await repository.GetNewOrdersAsync();
+            Assert.Equal(new long[] { 1001, 1002, 1003 }, fresh.Select(o => o.UritId));
+            Assert.Equal(new[] { "ALT", "GLU" }, fresh[0].ResearchRequest);
+            Assert.Equal("Rex", fresh[1].NameOfAnimal);
+            Assert.Equal(new[] { "GLU" }, fresh[1].ResearchRequest);
+
+            await repository.UpdateOrderStatusAsync(1001, "analyzing");
+            await repository.UpdateOrderStatusAsync(1002, "sent to server");
+            await repository.UpdateOrderStatusAsync(1003, "error", "rejected");
+            await repository.SaveOrderAsync(Order(1003));
+            Assert.Empty(await repository.GetNewOrdersAsync());
+            Assert.Equal(new long[] { 1001 }, (await repository.GetActiveQueueOrdersAsync()).Select(o => o.UritId));
+
+            var stats = await repository.GetStatisticsAsync();
+            Assert.Equal((3, 0, 1, 1, 1), (stats.Total, stats.New, stats.Sent, stats.Acked, stats.Error));
+            await repository.DeleteOrderAsync(1003);
+            Assert.Equal(2, await repository.GetTotalOrdersCountAsync());
+        }
+
+        internal static async Task<TcpClient> Connect(int port)
+        {
+            for (int attempt = 0; ; attempt++)
+            {
+                try
+                {
+                    var client = new TcpClient();
+                    await client.ConnectAsync("127.0.0.1", port);
+                    return client;
+                }
+                catch (SocketException) when (attempt < 50)
+                {
+                    await Task.Delay(100);
+                }
+            }
+        }
+    }
+}
