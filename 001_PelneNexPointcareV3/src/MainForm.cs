@@ -8,15 +8,17 @@ using PelneNex.ClientNotifications.Data;
 using PelneNex.ClientNotifications.Logging;
 using PelneNex.ClientNotifications.Services;
 using PelneNex.ClientNotifications.Tray;
-using PelneNex.PointcareV3.Clients;
+using PelneNex.MindrayBS240.Clients;
 using PelneNex.PointcareV3.Communication;
 using PelneNex.PointcareV3.Configuration;
 using PelneNex.PointcareV3.Core.Configuration;
-using PelneNex.PointcareV3.Core.Data;
-using PelneNex.PointcareV3.Core.Logging;
+using PelneNex.Core.Data;
+using PelneNex.Core.Logging;
+using PelneNex.MindrayBS240.Data;
 using PelneNex.PointcareV3.Data;
+using PelneNex.MindrayBS240.Hl7;
 using PelneNex.PointcareV3.Hl7;
-using PelneNex.PointcareV3.Models;
+using PelneNex.MindrayBS240.Models;
 using PelneNex.PointcareV3.Services;
 
 namespace PelneNex.PointcareV3
@@ -441,7 +443,7 @@ namespace PelneNex.PointcareV3
             // The wizard starts from a default configuration. It is saved only when the dialog
             // returns OK. Returning false tells the constructor to exit.
             var defaultConfig = new PointcareConfiguration();
-            using (var settingsForm = new SettingsForm(defaultConfig, isInitialSetup: true))
+            using (var settingsForm = new SettingsForm(defaultConfig, isFirstRun: true))
             {
                 var result = settingsForm.ShowDialog();
 
@@ -470,7 +472,7 @@ namespace PelneNex.PointcareV3
             {
                 // A null config leaves no retention setting, so this uses a fixed 90 days. The
                 // equipment id is also unknown at this point.
-                var errorLogger = new ErrorLogger("UNKNOWN", "logs", 90);
+                var errorLogger = new ErrorLogger("UNKNOWN", "logs", 90, "pointcare");
                 errorLogger.LogError("Ошибка загрузки конфигурации", new Exception("Конфигурация не найдена или повреждена"));
                 MessageBox.Show(this, "Ошибка загрузки конфигурации",
                     "MNCHIP Pointcare - Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -479,7 +481,7 @@ namespace PelneNex.PointcareV3
             }
 
             // Создаем ErrorLogger
-            _errorLogger = new ErrorLogger(_config.EquipmentId ?? "UNKNOWN", "logs", _config.LogRetentionDays);
+            _errorLogger = new ErrorLogger(_config.EquipmentId ?? "UNKNOWN", "logs", _config.LogRetentionDays, "pointcare");
 
             // Создаем DatabaseManager
             try

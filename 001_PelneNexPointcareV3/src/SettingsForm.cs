@@ -432,7 +432,7 @@ namespace PelneNex.PointcareV3
                     TimeoutMs = 5000 // 5 секунд таймаут для быстрой проверки
                 };
 
-                using (var client = new Clients.ServerApiClient(testConfig))
+                using (var client = new MindrayBS240.Clients.ServerApiClient(testConfig))
                 {
                     // After the await, execution resumes on the UI thread through the WinForms
                     // synchronization context, so the label updates below are allowed.

@@ -1,6 +1,7 @@
 using PelneNex.PointcareV3.Configuration;
+using PelneNex.MindrayBS240.Hl7;
 using PelneNex.PointcareV3.Hl7;
-using PelneNex.PointcareV3.Models;
+using PelneNex.MindrayBS240.Models;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -300,7 +301,7 @@ namespace PelneNex.PointcareV3.Communication
         {
             try
             {
-                string messageId = PointcareHl7Parser.ExtractMessageId(hl7Message) ?? "1";
+                string messageId = MindrayBS240Hl7Parser.ExtractMessageId(hl7Message) ?? "1";
                 byte[] ack = PointcareHl7MessageBuilder.BuildAckR01(messageId, "AA");
 
                 try
@@ -329,7 +330,7 @@ namespace PelneNex.PointcareV3.Communication
                 ObxResult obxResult = null;
                 try
                 {
-                    obxResult = PointcareHl7Parser.ParseObxMessage(segments);
+                    obxResult = MindrayBS240Hl7Parser.ParseObxMessage(segments);
                 }
                 catch (Exception parseEx)
                 {

@@ -1,4 +1,4 @@
-using PelneNex.PointcareV3.Core.Configuration;
+using PelneNex.Core.Configuration;
 using System;
 using System.Collections.Generic;
 

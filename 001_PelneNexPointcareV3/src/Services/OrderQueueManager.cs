@@ -2,9 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using PelneNex.PointcareV3.Models;
+using PelneNex.MindrayBS240.Models;
 using PelneNex.PointcareV3.Data;
-using PelneNex.PointcareV3.Core.Logging;
+using PelneNex.Core.Logging;
 
 namespace PelneNex.PointcareV3.Services
 {

@@ -3,11 +3,12 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using PelneNex.PointcareV3.Clients;
+using PelneNex.MindrayBS240.Clients;
 using PelneNex.PointcareV3.Communication;
 using PelneNex.PointcareV3.Configuration;
+using PelneNex.MindrayBS240.Hl7;
 using PelneNex.PointcareV3.Hl7;
-using PelneNex.PointcareV3.Models;
+using PelneNex.MindrayBS240.Models;
 using PelneNex.PointcareV3.Data;
 
 namespace PelneNex.PointcareV3.Services
@@ -606,7 +607,7 @@ namespace PelneNex.PointcareV3.Services
 
                 // The server receives the copy with OBX-4 copied into OBX-3. The raw bytes are
                 // what gets stored and attached to error contexts.
-                var hl7ToSend = PointcareHl7Parser.CopyObx4ToObx3(e.RawHl7Message);
+                var hl7ToSend = MindrayBS240Hl7Parser.CopyObx4ToObx3(e.RawHl7Message);
                 var response = await _serverClient.SendHl7MessageAsync(hl7ToSend);
                 UpdateServerStatus(response);
 

@@ -1,3 +1,4 @@
+using PelneNex.ClientNotifications.Configuration;
 using PelneNex.Core.Adapters;
 
 namespace PelneNex.MindrayBC60R.Configuration
@@ -6,7 +7,7 @@ namespace PelneNex.MindrayBC60R.Configuration
     /// Configuration settings for the MindrayBC60R analyzer
     /// Inherits from AdapterConfiguration with analyzer-specific settings
     /// </summary>
-    public class MindrayBC60RConfiguration : AdapterConfiguration
+    public class MindrayBC60RConfiguration : AdapterConfiguration, IClientNotificationAppConfiguration
     {
         /// <summary>
         /// Analyzer connection mode: "listen" (server) or "client" (TCP/IP)
@@ -71,6 +72,18 @@ namespace PelneNex.MindrayBC60R.Configuration
         /// Default: 5000 (5 seconds)
         /// </summary>
         public int AnalyzerReadTimeoutMs { get; set; } = 5000;
+
+        /// <summary>
+        /// Poll the server for client notifications.
+        /// Default: true
+        /// </summary>
+        public bool NotificationsEnabled { get; set; } = true;
+
+        /// <summary>
+        /// Notification polling interval in seconds (15-3600).
+        /// Default: 60
+        /// </summary>
+        public int NotificationsPollingIntervalSeconds { get; set; } = 60;
 
         /// <summary>
         /// The constructor replaces the base default database path, so this analyzer writes to its

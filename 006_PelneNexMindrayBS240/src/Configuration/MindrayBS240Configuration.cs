@@ -1,31 +1,18 @@
-using PelneNex.ClientNotifications.Configuration;
 using PelneNex.MindrayBC60R.Configuration;
 
 namespace PelneNex.MindrayBS240.Configuration
 {
     /// <summary>
     /// Configuration settings for the Mindray BS-240 analyzer.
-    /// Inherits the analyzer and server settings of MindrayBC60RConfiguration and adds the BS-240 ones.
+    /// Inherits the analyzer, server and notification settings of MindrayBC60RConfiguration and adds the BS-240 ones.
     /// </summary>
-    public class MindrayBS240Configuration : MindrayBC60RConfiguration, IClientNotificationAppConfiguration
+    public class MindrayBS240Configuration : MindrayBC60RConfiguration
     {
         /// <summary>
         /// Local listen port for receiving analyzer connections when in "listen" mode.
         /// Default: 1080
         /// </summary>
         public int MindrayBS240ListenPort { get; set; } = 1080;
-
-        /// <summary>
-        /// Poll the server for client notifications.
-        /// Default: true
-        /// </summary>
-        public bool NotificationsEnabled { get; set; } = true;
-
-        /// <summary>
-        /// Notification polling interval in seconds (15-3600).
-        /// Default: 60
-        /// </summary>
-        public int NotificationsPollingIntervalSeconds { get; set; } = 60;
 
         /// <summary>
         /// Turn negative OBX result values into positive ones before sending to the server.

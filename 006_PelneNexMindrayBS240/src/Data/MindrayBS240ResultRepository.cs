@@ -19,10 +19,20 @@ namespace PelneNex.MindrayBS240.Data
     {
         private readonly IAnalysisResultRepository _baseRepository;
         private readonly DatabaseManager _databaseManager;
+        /// <summary>
+        /// The program's metadata table, {prefix}_result_metadata.
+        /// </summary>
+        private readonly string _metadataTable;
 
         public MindrayBS240ResultRepository(
             IAnalysisResultRepository baseRepository,
             DatabaseManager databaseManager)
+            : this(baseRepository, databaseManager, "mindraybs240") { }
+
+        protected MindrayBS240ResultRepository(
+            IAnalysisResultRepository baseRepository,
+            DatabaseManager databaseManager,
+            string tablePrefix)
         {
             if (baseRepository == null)
                 throw new ArgumentNullException(nameof(baseRepository));
@@ -31,6 +41,7 @@ namespace PelneNex.MindrayBS240.Data
 
             _baseRepository = baseRepository;
             _databaseManager = databaseManager;
+            _metadataTable = tablePrefix + "_result_metadata";
         }
 
         /// <summary>
@@ -275,7 +286,7 @@ namespace PelneNex.MindrayBS240.Data
 
                     // Delete the oldest record and its related data
                     // First delete metadata
-                    string deleteMetadataSql = "DELETE FROM mindraybs240_result_metadata WHERE analysis_result_id = @id;";
+                    string deleteMetadataSql = $"DELETE FROM {_metadataTable} WHERE analysis_result_id = @id;";
                     using (var deleteMetadataCommand = new SQLiteCommand(deleteMetadataSql, connection, transaction))
                     {
                         deleteMetadataCommand.Parameters.AddWithValue("@id", oldestId);
@@ -321,8 +332,8 @@ namespace PelneNex.MindrayBS240.Data
         {
             // INSERT OR REPLACE overwrites any existing metadata row for the same
             // analysis_result_id, so saving again for one result keeps a single row.
-            string sql = @"
-                        INSERT OR REPLACE INTO mindraybs240_result_metadata 
+            string sql = $@"
+                        INSERT OR REPLACE INTO {_metadataTable} 
                             (analysis_result_id, uuid, urit_id, message_control_id)
                         VALUES 
                             (@analysis_result_id, @uuid, @urit_id, @message_control_id);";

@@ -22,6 +22,8 @@ namespace PelneNex.MindrayBS240.Data
 
         public OrderRepository(MindrayBS240DatabaseManager databaseManager) : this(databaseManager, "mindraybs240") { }
 
+        public OrderRepository(PointcareDatabaseManager databaseManager) : this(databaseManager, "pointcare") { }
+
         private OrderRepository(DatabaseManager databaseManager, string tablePrefix)
         {
             _databaseManager = databaseManager ?? throw new ArgumentNullException(nameof(databaseManager));

@@ -1,4 +1,4 @@
-using PelneNex.PointcareV3.Interfaces;
+using PelneNex.Core.Configuration;
 
 namespace PelneNex.PointcareV3.Core.Configuration
 {
