@@ -169,7 +169,7 @@ namespace PelneNex.EasyLyte
             _adapterClient = new RemoteAdapterClient(_adapterConfig);
             
             // Initialize error logger - use EquipmentId as equipment ID
-            _errorLogger = new ErrorLogger(_adapterConfig.EquipmentId ?? "UNKNOWN", "logs", _adapterConfig.LogRetentionDays);
+            _errorLogger = new ErrorLogger(_adapterConfig.EquipmentId ?? "UNKNOWN", "logs", _adapterConfig.LogRetentionDays, "easylyte");
             
             // Initialize adapter monitor
             _adapterMonitor = new AdapterMonitor(_adapterConfig, _errorLogger); 

@@ -16,6 +16,7 @@ using Xunit;
 
 namespace PelneNex.Tests
 {
+    [Collection("adapter_config.json")]
     public class CoreTests
     {
         internal static string TempPath(string name) =>

@@ -1,0 +1,145 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using PelneNex.Core.Adapters;
+using PelneNex.Core.Communication;
+using PelneNex.Core.Configuration;
+using PelneNex.Core.Data;
+using PelneNex.Core.Parsers;
+using PelneNex.EasyLyte;
+using PelneNex.EasyLyte.Configuration;
+using Xunit;
+
+namespace PelneNex.Tests
+{
+    [Collection("adapter_config.json")]
+    public class EasyLyteTests
+    {
+        private static readonly string Printout = string.Concat(File.ReadAllLines(
+            Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "easylyte-printout.txt")).Where(l => !l.StartsWith("#")).Select(l => l + "\r\n"));
+
+        [Fact]
+        public void Parser_reads_the_sample_printout()
+        {
+            var result = new EasyLyteParser().Parse(Printout);
+
+            Assert.Equal("17", result.SpecimenId);
+            Assert.Equal(new DateTime(2026, 3, 5, 10, 42, 0), result.AnalysisDateTime);
+            Assert.Equal("SERUM", result.SampleType);
+            Assert.Equal(new[] { "Na=143.2", "K=4.35", "Cl=118.1" }, result.Results.Select(r => $"{r.Key}={r.Value}"));
+            Assert.Null(result.Uuid);
+        }
+
+        [Fact]
+        public void Parser_gives_null_for_a_printout_without_results()
+        {
+            Assert.Null(new EasyLyteParser().Parse("SEE RESULTS\r\nSAMPLE #   18\r\nMAR-5-26; 10:50\r\n"));
+        }
+
+        [Fact]
+        public void Validator_requires_adapter_host_port_and_equipment_id()
+        {
+            ValidationResult Validate(string host, int port, string equipmentId) =>
+                new EasyLyteConfigValidator(new AdapterConfiguration { AdapterHost = host, AdapterPort = port, EquipmentId = equipmentId }).Validate();
+
+            Assert.True(Validate("127.0.0.1", 2575, "EASYLYTE-1").IsValid);
+            Assert.Equal(3, Validate(" ", 0, null).Errors.Count);
+            Assert.Single(Validate("127.0.0.1", 65536, "EASYLYTE-1").Errors);
+            Assert.Single(Validate("127.0.0.1", 2575, "EQ-1").Errors);
+            Assert.Single(Validate("127.0.0.1", 2575, "EASY LYTE").Errors);
+        }
+
+        [Fact]
+        public void Printout_from_the_serial_port_is_sent_to_the_adapter_and_saved_with_its_ack()
+        {
+            using (var adapter = new MllpPeer(received => $"MSH|^~\\&|Adapter|||||20260101||ACK^R01|1|P|2.5.1\rMSA|AA|{CoreTests.Hl7Field(received, "MSH", 9)}\r"))
+            {
+                var saved = ReceivePrintout(adapter.Port, online: true);
+
+                Assert.Contains("OBX|1|NM|Na||143.2", adapter.Received.Single());
+                Assert.Equal("17", saved.SpecimenId);
+                Assert.Contains("MSA|AA|17", saved.AckResponse);
+            }
+        }
+
+        [Fact]
+        public void Printout_is_saved_as_not_sent_while_the_adapter_is_offline()
+        {
+            var closed = new TcpListener(IPAddress.Loopback, 0);
+            closed.Start();
+            int port = ((IPEndPoint)closed.LocalEndpoint).Port;
+            closed.Stop();
+
+            var saved = ReceivePrintout(port, online: false);
+
+            Assert.Equal("17", saved.SpecimenId);
+            Assert.Null(saved.AckResponse);
+            Assert.Contains("OBX|3|NM|Cl||118.1", saved.Hl7Message);
+        }
+
+        /// <summary>
+        /// The real MainForm with the adapter at 127.0.0.1:port and its port manager started as
+        /// StartSerialPortAutomatically leaves it (no serial hardware here: the manager is wired to
+        /// the form's handler and its DataReceived raised with the printout from another thread, as
+        /// a serial port does). This thread pumps the form's messages, as the program's loop does.
+        /// Returns the result the form saved.
+        /// </summary>
+        private static AnalysisResultDto ReceivePrintout(int adapterPort, bool online)
+        {
+            const BindingFlags instance = BindingFlags.Instance | BindingFlags.NonPublic;
+            string dbPath = CoreTests.TempPath("easylyte.db");
+            Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory); // its "logs" folder
+            ConfigurationManager.SaveConfiguration(new AdapterConfiguration
+            {
+                AdapterHost = "127.0.0.1", AdapterPort = adapterPort, EquipmentId = "EASYLYTE-1", TimeoutMs = 5000, DatabasePath = dbPath
+            });
+            try
+            {
+                using (var form = new MainForm())
+                using (var monitor = (AdapterMonitor)typeof(MainForm).GetField("_adapterMonitor", instance).GetValue(form))
+                using (var port = new SerialPortManager())
+                {
+                    port.DataReceived += (EventHandler<byte[]>)Delegate.CreateDelegate(typeof(EventHandler<byte[]>), form,
+                        typeof(MainForm).GetMethod("PortManager_DataReceived", instance));
+                    bool checkedOnce = false;
+                    monitor.StatusChanged += (s, isOnline) => checkedOnce = true;
+                    monitor.Start();
+                    Assert.True(Pump(() => checkedOnce));
+                    Assert.Equal(online, monitor.IsOnline);
+
+                    var dataReceived = (EventHandler<byte[]>)typeof(SerialPortManager).GetField("DataReceived", instance).GetValue(port);
+                    var raised = Task.Run(() => dataReceived(port, Encoding.ASCII.GetBytes(Printout)));
+                    var repository = new AnalysisResultRepository(new DatabaseManager(dbPath));
+                    Assert.True(Pump(() => raised.IsCompleted && Task.Run(() => repository.GetTotalCountAsync()).Result == 1));
+                    return Task.Run(() => repository.GetAnalysisResultsAsync(1, 10)).Result.Single();
+                }
+            }
+            finally
+            {
+                ConfigurationManager.DeleteConfiguration();
+            }
+        }
+
+        /// <summary>Processes the form's messages until done, ten seconds at most.</summary>
+        private static bool Pump(Func<bool> done)
+        {
+            var timer = Stopwatch.StartNew();
+            while (!done())
+            {
+                if (timer.Elapsed > TimeSpan.FromSeconds(10))
+                    return false;
+                Application.DoEvents();
+                Thread.Sleep(10);
+            }
+            return true;
+        }
+    }
+}
