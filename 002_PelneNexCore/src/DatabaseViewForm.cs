@@ -235,9 +235,11 @@ namespace PelneNex
         {
             try
             {
-                // Rows are cleared after the read, so overlapping loads do not add their rows twice
-                var row = gridResults.CurrentRow;
-                var items = row == null ? new List<AnalysisResultItemDto>() : await _resultRepository.GetAnalysisResultItemsAsync((int)row.Cells[0].Value);
+                // Rows are cleared after the read, so overlapping loads do not add their rows twice.
+                // While a row is being added its cells can still be empty (selection moves first).
+                var items = gridResults.CurrentRow?.Cells[0].Value is int id
+                    ? await _resultRepository.GetAnalysisResultItemsAsync(id)
+                    : new List<AnalysisResultItemDto>();
                 gridItems.Rows.Clear();
                 foreach (var item in items)
                 {
