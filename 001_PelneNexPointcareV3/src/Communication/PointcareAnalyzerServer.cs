@@ -145,13 +145,14 @@ namespace PelneNex.PointcareV3.Communication
                 LogMsg($"[PointcareServer] Отправка DSR uritId={order.UritId}, {dsr.Length} байт");
                 MessageReceived?.Invoke(this, dsr);
 
-                await stream.WriteAsync(dsr, 0, dsr.Length, ct).ConfigureAwait(false);
-                await stream.FlushAsync(ct).ConfigureAwait(false);
-
+                // Queued before the write: the analyzer's MSA can arrive before WriteAsync returns.
                 lock (_sessionLock)
                 {
                     _awaitingAckUritIds.Enqueue(order.UritId);
                 }
+
+                await stream.WriteAsync(dsr, 0, dsr.Length, ct).ConfigureAwait(false);
+                await stream.FlushAsync(ct).ConfigureAwait(false);
 
                 return true;
             }
