@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using PelneNex.Core.Adapters;
@@ -102,8 +103,8 @@ namespace PelneNex
                 gridResults.Rows.Clear();
                 foreach (var r in results)
                 {
-                    // Управляющие символы MLLP и CR в ACK заменяются для показа в одну строку
-                    string ack = r.AckResponse?.Replace("\x0B", "").Replace("\x1C", "").Replace('\r', ' ').Trim();
+                    // Из ACK показывается сегмент MSA (код подтверждения и номер сообщения)
+                    string ack = r.AckResponse?.Split('\r').FirstOrDefault(segment => segment.StartsWith("MSA")) ?? r.AckResponse;
                     gridResults.Rows.Add(r.Id, r.SpecimenId, r.SampleType, r.ReceivedDateTime.ToString("yyyy-MM-dd HH:mm:ss"),
                         r.SentDateTime?.ToString("yyyy-MM-dd HH:mm:ss") ?? "не отправлен", ack);
                 }
@@ -122,9 +123,11 @@ namespace PelneNex
         {
             try
             {
-                // Rows are cleared after the read, so overlapping loads do not add their rows twice
-                var row = gridResults.CurrentRow;
-                var items = row == null ? new List<AnalysisResultItemDto>() : await _resultRepository.GetAnalysisResultItemsAsync((int)row.Cells[0].Value);
+                // Rows are cleared after the read, so overlapping loads do not add their rows twice.
+                // A row being added has no id yet.
+                var items = gridResults.CurrentRow?.Cells[0].Value is int id
+                    ? await _resultRepository.GetAnalysisResultItemsAsync(id)
+                    : new List<AnalysisResultItemDto>();
                 gridItems.Rows.Clear();
                 foreach (var item in items)
                 {
