@@ -215,8 +215,8 @@ namespace PelneNex
                 gridResults.Rows.Clear();
                 foreach (var r in results)
                 {
-                    // Управляющие символы MLLP и CR в ACK заменяются для показа в одну строку
-                    string ack = r.AckResponse?.Replace("\x0B", "").Replace("\x1C", "").Replace('\r', ' ').Trim();
+                    // Из ACK показывается сегмент MSA (код подтверждения и номер сообщения)
+                    string ack = r.AckResponse?.Split('\r').FirstOrDefault(segment => segment.StartsWith("MSA")) ?? r.AckResponse;
                     gridResults.Rows.Add(r.Id, r.SpecimenId, r.SampleType, r.ReceivedDateTime.ToString("yyyy-MM-dd HH:mm:ss"),
                         r.SentDateTime?.ToString("yyyy-MM-dd HH:mm:ss") ?? "не отправлен", ack);
                 }
