@@ -166,7 +166,7 @@ namespace PelneNex
             }
             catch (Exception ex)
             {
-                MessageBox.Show($"Ошибка чтения базы данных: {ex.Message}", "Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                ShowReadError(ex);
             }
         }
 
@@ -186,6 +186,11 @@ namespace PelneNex
                 MessageBox.Show($"{action} {uritId}: {ex.Message}", "Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             await LoadOrdersAsync();
+        }
+
+        private static void ShowReadError(Exception ex)
+        {
+            MessageBox.Show($"Ошибка чтения базы данных: {ex.Message}", "Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
 
         private static DataGridView CreateGrid(DockStyle dock)
@@ -227,7 +232,7 @@ namespace PelneNex
             }
             catch (Exception ex)
             {
-                MessageBox.Show($"Ошибка чтения базы данных: {ex.Message}", "Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                ShowReadError(ex);
             }
         }
 
@@ -248,7 +253,7 @@ namespace PelneNex
             }
             catch (Exception ex)
             {
-                MessageBox.Show($"Ошибка чтения базы данных: {ex.Message}", "Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                ShowReadError(ex);
             }
         }
     }
