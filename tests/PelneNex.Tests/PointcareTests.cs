@@ -33,12 +33,11 @@ namespace PelneNex.Tests
                 string first = Mllp.Read(stream);
                 Assert.Contains("DSR^Q03", first);
                 Assert.Contains("DSP|1||1001|||", first);
-                Mllp.Write(stream, $"MSH|^~\\&|PC||||1||ACK^Q03|1|P|2.3.1\rMSA|AA|{CoreTests.Hl7Field(first, "MSH", 9)}\r");
-                // One answer per read: the server takes a single frame from each read.
-                Wait.Until(() => rig.Orders.GetOrderByUritIdAsync(1001).Result.Status == "analyzing", "1001 analyzing");
-
                 Assert.Contains("DSP|1||1002|||", Mllp.Read(stream));
-                Mllp.Write(stream, "MSH|^~\\&|PC||||1||ACK^Q03|2|P|2.3.1\rMSA|AE|0\r");
+                // Both answers in one write: each frame of a read is handled.
+                Mllp.Write(stream, $"MSH|^~\\&|PC||||1||ACK^Q03|1|P|2.3.1\rMSA|AA|{CoreTests.Hl7Field(first, "MSH", 9)}\r\x1C\r\x0B"
+                    + "MSH|^~\\&|PC||||1||ACK^Q03|2|P|2.3.1\rMSA|AE|0\r");
+                Wait.Until(() => rig.Orders.GetOrderByUritIdAsync(1001).Result.Status == "analyzing", "1001 analyzing");
                 Wait.Until(() => rig.Orders.GetOrderByUritIdAsync(1002).Result.Status == "error", "1002 error");
             }
         }

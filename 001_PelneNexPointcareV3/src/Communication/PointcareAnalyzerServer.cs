@@ -132,6 +132,7 @@ namespace PelneNex.PointcareV3.Communication
             if (dsr == null) return false;
 
             await _writeLock.WaitAsync(ct).ConfigureAwait(false);
+            bool queued = false;
             try
             {
                 NetworkStream stream;
@@ -149,6 +150,7 @@ namespace PelneNex.PointcareV3.Communication
                 lock (_sessionLock)
                 {
                     _awaitingAckUritIds.Enqueue(order.UritId);
+                    queued = true;
                 }
 
                 await stream.WriteAsync(dsr, 0, dsr.Length, ct).ConfigureAwait(false);
@@ -158,6 +160,9 @@ namespace PelneNex.PointcareV3.Communication
             }
             catch (Exception ex)
             {
+                // The DSR did not go out: a later MSA must not be matched to this order.
+                if (queued)
+                    lock (_sessionLock) { RemoveAwaitingAck(order.UritId); }
                 LogMsg($"[PointcareServer] Ошибка записи DSR uritId={order.UritId}: {ex.Message}");
                 ErrorOccurred?.Invoke(this, ex);
                 return false;
@@ -213,6 +218,9 @@ namespace PelneNex.PointcareV3.Communication
 
                 ConnectionAccepted?.Invoke(this, EventArgs.Empty);
 
+                // Bytes after a frame wait here for the next message of the same session.
+                var received = new List<byte>();
+
                 // 2. Read-loop: читаем входящие сообщения
                 while (!ct.IsCancellationRequested)
                 {
@@ -225,7 +233,7 @@ namespace PelneNex.PointcareV3.Communication
                         }
                     }
 
-                    string hl7Message = await ReadHl7MessageAsync(stream, -1, chunk =>
+                    string hl7Message = await ReadHl7MessageAsync(stream, received, -1, chunk =>
                     {
                         MessageReceived?.Invoke(this, chunk);
                     }).ConfigureAwait(false);
@@ -389,9 +397,7 @@ namespace PelneNex.PointcareV3.Communication
             {
                 if (msaUritId > 0 && _awaitingAckUritIds.Contains(msaUritId))
                 {
-                    var rest = _awaitingAckUritIds.Where(id => id != msaUritId).ToList();
-                    _awaitingAckUritIds.Clear();
-                    foreach (var id in rest) _awaitingAckUritIds.Enqueue(id);
+                    RemoveAwaitingAck(msaUritId);
                     effectiveUritId = msaUritId;
                 }
                 else if (_awaitingAckUritIds.Count > 0)
@@ -423,6 +429,14 @@ namespace PelneNex.PointcareV3.Communication
             }
         }
 
+        /// <summary>Takes the order out of the MSA queue; the caller holds _sessionLock.</summary>
+        private void RemoveAwaitingAck(long uritId)
+        {
+            var rest = _awaitingAckUritIds.Where(id => id != uritId).ToList();
+            _awaitingAckUritIds.Clear();
+            foreach (var id in rest) _awaitingAckUritIds.Enqueue(id);
+        }
+
         private static void TryParseMsa(string hl7Message, out string ackCode, out long uritId)
         {
             ackCode = "";
@@ -447,9 +461,12 @@ namespace PelneNex.PointcareV3.Communication
 
         // ── Чтение HL7-сообщения из потока с учётом MLLP ─────────
 
-        private static async Task<string> ReadHl7MessageAsync(Stream stream, int timeoutMs, Action<byte[]> onDataReceived = null)
+        /// <summary>
+        /// Returns the first MLLP frame of the session's buffer, reading only when it holds none;
+        /// the bytes after the frame stay in the buffer for the next call.
+        /// </summary>
+        private static async Task<string> ReadHl7MessageAsync(Stream stream, List<byte> buffer, int timeoutMs, Action<byte[]> onDataReceived = null)
         {
-            var buffer = new List<byte>();
             var readBuf = new byte[4096];
             int originalTimeout = stream.ReadTimeout;
 
@@ -462,19 +479,6 @@ namespace PelneNex.PointcareV3.Communication
 
                 while (true)
                 {
-                    int n;
-                    try { n = await stream.ReadAsync(readBuf, 0, readBuf.Length).ConfigureAwait(false); }
-                    catch (IOException) { break; }
-
-                    if (n <= 0) break;
-
-                    byte[] chunk = new byte[n];
-                    Array.Copy(readBuf, 0, chunk, 0, n);
-                    onDataReceived?.Invoke(chunk);
-
-                    for (int i = 0; i < n; i++)
-                        buffer.Add(readBuf[i]);
-
                     // Ищем конец MLLP (0x1C 0x0D)
                     var arr = buffer.ToArray();
                     int mllpEnd = -1;
@@ -489,8 +493,22 @@ namespace PelneNex.PointcareV3.Communication
                         int start = (arr.Length > 0 && arr[0] == 0x0B) ? 1 : 0;
                         byte[] msgBytes = new byte[mllpEnd - start];
                         Array.Copy(arr, start, msgBytes, 0, msgBytes.Length);
+                        buffer.RemoveRange(0, mllpEnd + 2);
                         return Encoding.UTF8.GetString(msgBytes);
                     }
+
+                    int n;
+                    try { n = await stream.ReadAsync(readBuf, 0, readBuf.Length).ConfigureAwait(false); }
+                    catch (IOException) { break; }
+
+                    if (n <= 0) break;
+
+                    byte[] chunk = new byte[n];
+                    Array.Copy(readBuf, 0, chunk, 0, n);
+                    onDataReceived?.Invoke(chunk);
+
+                    for (int i = 0; i < n; i++)
+                        buffer.Add(readBuf[i]);
                 }
             }
             finally
@@ -499,7 +517,9 @@ namespace PelneNex.PointcareV3.Communication
             }
 
             // Если соединение закрыто до конца MLLP-кадра — возвращаем накопленное как есть
-            return buffer.Count > 0 ? Encoding.UTF8.GetString(buffer.ToArray()) : null;
+            string rest = buffer.Count > 0 ? Encoding.UTF8.GetString(buffer.ToArray()) : null;
+            buffer.Clear();
+            return rest;
         }
 
         // ── Вспомогательные методы ──────────────────────────────
