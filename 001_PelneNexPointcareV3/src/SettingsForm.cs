@@ -295,7 +295,6 @@ namespace PelneNex.PointcareV3
                 Text = "OK",
                 Location = new Point(450, this.ClientSize.Height - buttonY - buttonHeight),
                 Size = new Size(80, buttonHeight),
-                DialogResult = DialogResult.OK,
                 Anchor = AnchorStyles.Bottom | AnchorStyles.Right
             };
             btnOK.Click += BtnOK_Click;
@@ -381,7 +380,6 @@ namespace PelneNex.PointcareV3
                 MessageBox.Show("Необходимо исправить следующие поля:\n- " + string.Join("\n- ", errors), 
                     "Ошибка валидации", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 // Форма остаётся открытой для исправления
-                this.DialogResult = DialogResult.None;
                 // Восстановить предыдущие значения из конфигурации
                 LoadSettings();
                 return;
@@ -401,6 +399,7 @@ namespace PelneNex.PointcareV3
             // Database logging is forced on regardless of any prior value. No control on the form
             // exposes this setting.
             _config.EnableDatabaseLogging = true; // БД всегда включена
+            this.DialogResult = DialogResult.OK;
         }
 
         /// <summary>

@@ -1,5 +1,6 @@
 using System;
 using System.Windows.Forms;
+using PelneNex.Core.Configuration;
 
 namespace PelneNex.EasyLyte
 {
@@ -11,7 +12,9 @@ namespace PelneNex.EasyLyte
         /// <summary>
         /// The message loop runs without a main form: Application.Run(form) would make the form
         /// visible and undo the hiding to the tray that MainForm does when the configuration is
-        /// valid. The loop ends with Application.Exit (tray menu "Выход").
+        /// valid. The loop ends with Application.Exit (tray menu "Выход"). When the first-run
+        /// settings were cancelled, no config file exists and no loop starts: an Application.Exit
+        /// made before any loop would not end it.
         /// </summary>
         [STAThread]
         static void Main()
@@ -20,7 +23,8 @@ namespace PelneNex.EasyLyte
             Application.SetCompatibleTextRenderingDefault(false);
             using (new MainForm())
             {
-                Application.Run();
+                if (ConfigurationManager.ConfigFileExists())
+                    Application.Run();
             }
         }
     }

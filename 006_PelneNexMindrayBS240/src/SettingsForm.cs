@@ -391,7 +391,6 @@ namespace PelneNex.MindrayBS240
             Text = "OK",
                 Location = new Point(450, btnTop),
             Size = new Size(80, btnH),
-            DialogResult = DialogResult.OK,
                 Anchor = AnchorStyles.Bottom | AnchorStyles.Right
             };
             btnOK.Click += BtnOK_Click;
@@ -538,9 +537,6 @@ namespace PelneNex.MindrayBS240
             {
                 MessageBox.Show($"Необходимо исправить следующие поля:\n- {string.Join("\n- ", errors)}",
                     "Ошибка валидации", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                // btnOK carries DialogResult.OK, so without this reset the dialog would close even
-                // when validation failed.
-                DialogResult = DialogResult.None;
                 LoadSettings();
             }
             else
@@ -565,6 +561,8 @@ namespace PelneNex.MindrayBS240
                 _config.DatabasePath = txtDatabasePath.Text.Trim();
                 // Every confirmed save turns database logging on, whatever the config held before.
                 _config.EnableDatabaseLogging = true;
+                // Only a valid form closes the dialog; after a failed validation it stays open.
+                DialogResult = DialogResult.OK;
             }
         }
 
