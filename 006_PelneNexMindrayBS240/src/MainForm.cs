@@ -127,7 +127,9 @@ namespace PelneNex.MindrayBS240
             MaximizeBox = false;
             StartPosition = FormStartPosition.CenterScreen;
             FormClosing += MainForm_FormClosing;
-            Load += MainForm_Load;
+            // Under Mono, Load comes while the handle is still being made, and until then InvokeRequired
+            // is false on every thread: the autostart is posted, so the threads it starts find the handle.
+            Load += (s, e) => BeginInvoke(new EventHandler(MainForm_Load), s, e);
         }
         
         /// <summary>
