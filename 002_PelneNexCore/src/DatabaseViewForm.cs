@@ -157,6 +157,9 @@ namespace PelneNex
             {
                 int total = await _orderRepository.GetTotalOrdersCountAsync();
                 var orders = await _orderRepository.GetAllOrdersAsync(1, Math.Max(1, total));
+                // Closed while reading: a disposed form does nothing more.
+                if (IsDisposed)
+                    return;
                 gridOrders.Rows.Clear();
                 foreach (var o in orders)
                 {
@@ -216,6 +219,8 @@ namespace PelneNex
                 _pageCount = Math.Max(1, (total + _pageSize - 1) / _pageSize);
                 _page = Math.Max(1, Math.Min(_page, _pageCount));
                 var results = await _resultRepository.GetAnalysisResultsAsync(_page, _pageSize);
+                if (IsDisposed)
+                    return;
 
                 gridResults.Rows.Clear();
                 foreach (var r in results)
@@ -245,6 +250,8 @@ namespace PelneNex
                 var items = gridResults.CurrentRow?.Cells[0].Value is int id
                     ? await _resultRepository.GetAnalysisResultItemsAsync(id)
                     : new List<AnalysisResultItemDto>();
+                if (IsDisposed)
+                    return;
                 gridItems.Rows.Clear();
                 foreach (var item in items)
                 {

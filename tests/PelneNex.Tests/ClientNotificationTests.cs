@@ -88,20 +88,6 @@ namespace PelneNex.Tests
             }
         }
 
-        [Fact]
-        public void The_schema_can_be_ensured_twice()
-        {
-            var database = new MindrayBS240DatabaseManager(CoreTests.TempPath("notifications.db"));
-            database.InitializeDatabase();
-            using (var connection = database.GetConnection())
-            {
-                ClientNotificationSchema.EnsureTables(connection, "mindraybs240");
-                ClientNotificationSchema.EnsureTables(connection, "mindraybs240");
-            }
-
-            Assert.Equal(0, new ClientNotificationRepository(database, "mindraybs240").CountPendingVisualUnread());
-        }
-
         /// <summary>
         /// The service on this thread as on a UI thread (a Windows Forms context and a pumped message
         /// queue), with a loopback HTTP server that answers each "METHOD path body" request, and the

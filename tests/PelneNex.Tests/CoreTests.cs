@@ -132,7 +132,8 @@ namespace PelneNex.Tests
             listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             var statuses = new BlockingQueue<bool>();
-            using (var monitor = new AdapterMonitor(new AdapterConfiguration { AdapterHost = "127.0.0.1", AdapterPort = port }))
+            string logs = TempPath("logs");
+            using (var monitor = new AdapterMonitor(new AdapterConfiguration { AdapterHost = "127.0.0.1", AdapterPort = port }, new ErrorLogger("EQ-1", logs, 5, "easylyte")))
             {
                 monitor.StatusChanged += (s, online) => statuses.Add(online);
                 monitor.Start();
@@ -142,6 +143,7 @@ namespace PelneNex.Tests
                 monitor.CheckAvailability();
                 Assert.False(statuses.Take());
                 Assert.False(monitor.IsOnline);
+                Assert.Contains($"Adapter: 127.0.0.1:{port}", File.ReadAllText(Directory.GetFiles(logs).Single()));
             }
         }
 

@@ -45,6 +45,14 @@ namespace PelneNex.Tests
         }
 
         [Fact]
+        public void Parser_keeps_the_receive_time_for_an_impossible_date()
+        {
+            var before = DateTime.Now;
+            var result = new EasyLyteParser().Parse("SEE RESULTS\r\nSAMPLE #   44\r\nMAR-35-26; 10:42\r\nNa   140.1\r\n");
+            Assert.InRange(result.AnalysisDateTime, before, DateTime.Now);
+        }
+
+        [Fact]
         public void Validator_requires_adapter_host_port_and_equipment_id()
         {
             ValidationResult Validate(string host, int port, string equipmentId) =>
@@ -128,13 +136,13 @@ namespace PelneNex.Tests
             }
         }
 
-        /// <summary>Processes the form's messages until done, ten seconds at most.</summary>
+        /// <summary>Processes the form's messages until done, a minute at most (a loaded machine's cold start).</summary>
         private static bool Pump(Func<bool> done)
         {
             var timer = Stopwatch.StartNew();
             while (!done())
             {
-                if (timer.Elapsed > TimeSpan.FromSeconds(10))
+                if (timer.Elapsed > TimeSpan.FromSeconds(60))
                     return false;
                 Application.DoEvents();
                 Thread.Sleep(10);

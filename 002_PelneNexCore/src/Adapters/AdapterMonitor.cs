@@ -211,9 +211,7 @@ namespace PelneNex.Core.Adapters
                         ex,
                         null,
                         _config.AdapterHost,
-                        _config.AdapterPort,
-                        null,
-                        null
+                        _config.AdapterPort
                     );
                 }
             }

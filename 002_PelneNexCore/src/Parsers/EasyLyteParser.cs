@@ -40,10 +40,11 @@ namespace PelneNex.Core.Parsers
 
                 if ((match = DatePattern.Match(line)).Success)
                 {
-                    // "MAR-5-26; 10:42": месяц по-английски, год двумя цифрами
-                    int month = DateTime.ParseExact(match.Groups[1].Value, "MMM", CultureInfo.InvariantCulture).Month;
-                    result.AnalysisDateTime = new DateTime(2000 + int.Parse(match.Groups[3].Value), month, int.Parse(match.Groups[2].Value),
-                        int.Parse(match.Groups[4].Value), int.Parse(match.Groups[5].Value), 0);
+                    // "MAR-5-26; 10:42": месяц по-английски, год двумя цифрами; при невозможной дате
+                    // остаётся время приёма
+                    if (DateTime.TryParseExact($"{match.Groups[1].Value}-{match.Groups[2].Value}-20{match.Groups[3].Value} {match.Groups[4].Value}:{match.Groups[5].Value}",
+                            "MMM-d-yyyy H:mm", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime analysisDateTime))
+                        result.AnalysisDateTime = analysisDateTime;
                 }
                 else if ((match = SamplePattern.Match(line)).Success)
                 {

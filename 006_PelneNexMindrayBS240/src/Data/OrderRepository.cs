@@ -42,41 +42,47 @@ namespace PelneNex.MindrayBS240.Data
             using (var connection = _databaseManager.GetConnection())
             using (var transaction = connection.BeginTransaction())
             {
-                var command = new SQLiteCommand($@"
+                using (var command = new SQLiteCommand($@"
                     INSERT INTO {_orders} ({OrderColumns}, added_at)
                     VALUES (@urit_id, @uuid, @version, @request_date, @name_of_animal, @name_of_owner, @birth_date, @gender, @age, @weight, @status, @hl7_message, @now)
                     ON CONFLICT(urit_id) DO UPDATE SET
                         uuid = excluded.uuid, version = excluded.version, request_date = excluded.request_date,
                         name_of_animal = excluded.name_of_animal, name_of_owner = excluded.name_of_owner,
                         birth_date = excluded.birth_date, gender = excluded.gender, age = excluded.age,
-                        weight = excluded.weight, hl7_message = excluded.hl7_message, updated_at = @now;", connection, transaction);
-                command.Parameters.AddWithValue("@urit_id", order.UritId);
-                command.Parameters.AddWithValue("@uuid", order.Uuid ?? "");
-                command.Parameters.AddWithValue("@version", (object)order.Version ?? DBNull.Value);
-                command.Parameters.AddWithValue("@request_date", (object)order.RequestDate ?? DBNull.Value);
-                command.Parameters.AddWithValue("@name_of_animal", (object)order.NameOfAnimal ?? DBNull.Value);
-                command.Parameters.AddWithValue("@name_of_owner", (object)order.NameOfOwner ?? DBNull.Value);
-                command.Parameters.AddWithValue("@birth_date", (object)order.BirthDate ?? DBNull.Value);
-                command.Parameters.AddWithValue("@gender", (object)order.Gender ?? DBNull.Value);
-                command.Parameters.AddWithValue("@age", (object)order.Age ?? DBNull.Value);
-                command.Parameters.AddWithValue("@weight", (object)order.Weight ?? DBNull.Value);
-                command.Parameters.AddWithValue("@status", order.Status ?? "new");
-                command.Parameters.AddWithValue("@hl7_message", (object)order.Hl7Message ?? DBNull.Value);
-                command.Parameters.AddWithValue("@now", DateTime.Now);
-                await Task.Run(() => command.ExecuteNonQuery());
+                        weight = excluded.weight, hl7_message = excluded.hl7_message, updated_at = @now;", connection, transaction))
+                {
+                    command.Parameters.AddWithValue("@urit_id", order.UritId);
+                    command.Parameters.AddWithValue("@uuid", order.Uuid ?? "");
+                    command.Parameters.AddWithValue("@version", (object)order.Version ?? DBNull.Value);
+                    command.Parameters.AddWithValue("@request_date", (object)order.RequestDate ?? DBNull.Value);
+                    command.Parameters.AddWithValue("@name_of_animal", (object)order.NameOfAnimal ?? DBNull.Value);
+                    command.Parameters.AddWithValue("@name_of_owner", (object)order.NameOfOwner ?? DBNull.Value);
+                    command.Parameters.AddWithValue("@birth_date", (object)order.BirthDate ?? DBNull.Value);
+                    command.Parameters.AddWithValue("@gender", (object)order.Gender ?? DBNull.Value);
+                    command.Parameters.AddWithValue("@age", (object)order.Age ?? DBNull.Value);
+                    command.Parameters.AddWithValue("@weight", (object)order.Weight ?? DBNull.Value);
+                    command.Parameters.AddWithValue("@status", order.Status ?? "new");
+                    command.Parameters.AddWithValue("@hl7_message", (object)order.Hl7Message ?? DBNull.Value);
+                    command.Parameters.AddWithValue("@now", DateTime.Now);
+                    await Task.Run(() => command.ExecuteNonQuery());
+                }
 
-                var deleteTests = new SQLiteCommand($"DELETE FROM {_orderTests} WHERE urit_id = @urit_id;", connection, transaction);
-                deleteTests.Parameters.AddWithValue("@urit_id", order.UritId);
-                await Task.Run(() => deleteTests.ExecuteNonQuery());
+                using (var deleteTests = new SQLiteCommand($"DELETE FROM {_orderTests} WHERE urit_id = @urit_id;", connection, transaction))
+                {
+                    deleteTests.Parameters.AddWithValue("@urit_id", order.UritId);
+                    await Task.Run(() => deleteTests.ExecuteNonQuery());
+                }
 
                 int sequence = 1;
                 foreach (var testCode in order.ResearchRequest ?? new List<string>())
                 {
-                    var insertTest = new SQLiteCommand($"INSERT INTO {_orderTests} (urit_id, test_code, sequence_number) VALUES (@urit_id, @test_code, @sequence);", connection, transaction);
-                    insertTest.Parameters.AddWithValue("@urit_id", order.UritId);
-                    insertTest.Parameters.AddWithValue("@test_code", testCode);
-                    insertTest.Parameters.AddWithValue("@sequence", sequence++);
-                    await Task.Run(() => insertTest.ExecuteNonQuery());
+                    using (var insertTest = new SQLiteCommand($"INSERT INTO {_orderTests} (urit_id, test_code, sequence_number) VALUES (@urit_id, @test_code, @sequence);", connection, transaction))
+                    {
+                        insertTest.Parameters.AddWithValue("@urit_id", order.UritId);
+                        insertTest.Parameters.AddWithValue("@test_code", testCode);
+                        insertTest.Parameters.AddWithValue("@sequence", sequence++);
+                        await Task.Run(() => insertTest.ExecuteNonQuery());
+                    }
                 }
 
                 transaction.Commit();
