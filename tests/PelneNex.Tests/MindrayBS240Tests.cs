@@ -198,5 +198,24 @@ namespace PelneNex.Tests
                 }
             }
         }
+
+        [Fact]
+        public void Orr_reads_a_day_first_local_request_date_and_escapes_an_ampersand()
+        {
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("ru-RU");
+            try
+            {
+                var (frames, _) = PelneNex.MindrayBS240.Hl7.MindrayBs240Protocol.BuildOrrResponses(new List<RequestPost> { new RequestPost
+                    { UritId = 1002, RequestDate = "01.02.2026 09:30:00", NameOfAnimal = "Rex", NameOfOwner = "Smith & Sons" } }, "5", 0);
+                string orr = System.Text.Encoding.UTF8.GetString(frames[0]);
+                Assert.Contains("|00001^Automated Count^99MRC||20260201093000|", orr);
+                Assert.Contains("||Rex^Smith \\T\\ Sons||", orr);
+            }
+            finally
+            {
+                System.Globalization.CultureInfo.CurrentCulture = culture;
+            }
+        }
     }
 }

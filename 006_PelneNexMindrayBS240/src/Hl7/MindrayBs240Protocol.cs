@@ -302,9 +302,15 @@ namespace PelneNex.MindrayBS240.Hl7
 
             var t = requestDate.Trim();
             var digitsOnly = new string(t.Where(char.IsDigit).ToArray());
-            // yyyyMMddHHmmss (14) — возвращаем подстроку, без DateTime round-trip
+            // yyyyMMddHHmmss (14) — возвращаем подстроку, без DateTime round-trip, если текст начинается с года;
+            // дата в местном формате (день впереди, например 01.02.2026 09:30:00) читается по текущей культуре
             if (digitsOnly.Length >= 14)
-                return digitsOnly.Substring(0, 14);
+            {
+                if (t.Length >= 4 && t.Take(4).All(char.IsDigit))
+                    return digitsOnly.Substring(0, 14);
+                if (DateTime.TryParse(t, out var dLocal))
+                    return dLocal.ToString("yyyyMMddHHmmss");
+            }
 
             if (DateTime.TryParse(t, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces | DateTimeStyles.AssumeLocal, out var dInv))
             {
@@ -326,12 +332,12 @@ namespace PelneNex.MindrayBS240.Hl7
             return null;
         }
 
-        private static string EscapeHl7(string s)
+        internal static string EscapeHl7(string s)
         {
             if (string.IsNullOrEmpty(s)) return "";
-            // Backslash must be escaped first, or the "\" in "\F\" and "\S\" would be escaped
-            // again. The "~" and "&" separators are left as is.
-            return s.Replace("\\", "\\E\\").Replace("|", "\\F\\").Replace("^", "\\S\\");
+            // Backslash must be escaped first, or the "\" in "\F\", "\S\", "\T\" and "\R\" would be
+            // escaped again.
+            return s.Replace("\\", "\\E\\").Replace("|", "\\F\\").Replace("^", "\\S\\").Replace("&", "\\T\\").Replace("~", "\\R\\");
         }
     }
 }
