@@ -217,5 +217,17 @@ namespace PelneNex.Tests
                 System.Globalization.CultureInfo.CurrentCulture = culture;
             }
         }
+
+        [Fact]
+        public void Oml_builder_escapes_names_leaves_absent_age_and_weight_empty_and_labels_the_container_by_order()
+        {
+            string oml = System.Text.Encoding.UTF8.GetString(PelneNex.MindrayBS240.Hl7.MindrayBS240Hl7MessageBuilder.BuildOmlO33(
+                new RequestPost { UritId = 1002, NameOfAnimal = "Rex|Jr", NameOfOwner = "Smith & Sons" }));
+            Assert.Contains("||Rex\\F\\Jr^^^^^^L||", oml);
+            Assert.Contains("|Smith \\T\\ Sons|", oml);
+            Assert.Contains("SAC|||3EA\r", oml);
+            Assert.Contains("OBX|1|NM|^Age|||Months|", oml);
+            Assert.Contains("OBX|2|NM|^Weight|||kg|", oml);
+        }
     }
 }

@@ -20,15 +20,16 @@ namespace PelneNex.MindrayBS240.Hl7
             // UritId in uppercase hex, for example 6299305 becomes "601EA9"; ORC-2 and OBR-2 use
             // the same value.
             var msh10Control = order.UritId.ToString("X"); // MSH-10: message control ID
-            var name = order.NameOfAnimal ?? "";
-            var owner = order.NameOfOwner ?? "";
+            var name = MindrayBs240Protocol.EscapeHl7(order.NameOfAnimal);
+            var owner = MindrayBs240Protocol.EscapeHl7(order.NameOfOwner);
 
             // MSH|^~\&||LAB|VCHECK C10||20240607091518+0300||OML^O33^OML_O33|00601EA9|P|2.5.1|||NE||AL||UNICODE UTF-8|||LAB-28^IHE
             sb.AppendFormat("MSH|^~\\&||LAB|VCHECK C10||{0}||OML^O33^OML_O33|{1}|P|2.5.1|||NE||AL||UNICODE UTF-8|||LAB-28^IHE",
                 msh6, msh10Control);
             sb.Append(MindrayBs240Protocol.CrChar);
 
-            // PID with id, name, birth date, sex, owner, species and breed
+            // PID with id, name, birth date, sex and owner; the order carries no species or breed, so
+            // these are always sent as Canine|Mixed
             var sexCode = FormatGender(order.Gender);
             // An unparseable birth date leaves PID-7 empty instead of failing the order.
             var birthDateFormatted = FormatBirthDate(order.BirthDate);
@@ -48,8 +49,8 @@ namespace PelneNex.MindrayBS240.Hl7
             // SPM|1|||Serum|||||||P^Patient^HL70369  - Sample type
             sb.Append("SPM|1|||Serum|||||||P^Patient^HL70369\r");
 
-            // SAC|||g55643
-            sb.Append("SAC|||g55643\r");
+            // SAC|||00601EA9 - container identifier: UritId in hex, as in ORC-2 and OBR-2
+            sb.AppendFormat("SAC|||{0}\r", msh10Control);
 
             // ORC|NW|00601EA9|12345^IHE_OM_OP^1.3.6.1.4.1.12559.11.1.2.2.4.4^ISO||IP||||20240607091518+0300
             var orcPlacerId = order.UritId.ToString("X");
@@ -60,9 +61,9 @@ namespace PelneNex.MindrayBS240.Hl7
             var obrId = order.UritId.ToString("X");
             sb.AppendFormat("OBR||{0}||DC001B^Comprehensive 17^VCHECK\r",
                 obrId);
-            // Extended lab data: age and weight as OBX
-            var ageVal = !string.IsNullOrEmpty(order.Age) ? order.Age : "25";
-            var weightVal = !string.IsNullOrEmpty(order.Weight) ? order.Weight : "5.4";
+            // Extended lab data: age and weight as OBX; an absent value leaves OBX-5 empty
+            var ageVal = order.Age ?? "";
+            var weightVal = order.Weight ?? "";
             sb.AppendFormat("OBX|1|NM|^Age||{0}|Months|||||F||||||||||||||||||SCI\r", ageVal);
             sb.AppendFormat("OBX|2|NM|^Weight||{0}|kg|||||F||||||||||||||||||SCI\r", weightVal);
             var payload = sb.ToString();
