@@ -229,5 +229,14 @@ namespace PelneNex.Tests
             Assert.Contains("OBX|1|NM|^Age|||Months|", oml);
             Assert.Contains("OBX|2|NM|^Weight|||kg|", oml);
         }
+
+        [Fact]
+        public void Oml_parser_takes_the_test_code_of_every_obr()
+        {
+            var order = new RequestPost { UritId = 1002, Hl7Message = "MSH|^~\\&||LAB|||20261214101500||OML^O33^OML_O33|1002|P|2.5.1\r" +
+                "OBR|1||1002|ALT^Alanine aminotransferase^LN\rOBR|2||1002|GLU^Glucose^LN\r" };
+            PelneNex.MindrayBS240.Hl7.OmlDsrParser.EnrichFromHl7Message(order);
+            Assert.Equal(new[] { "ALT", "GLU" }, order.ResearchRequest);
+        }
     }
 }

@@ -107,17 +107,18 @@ namespace PelneNex.MindrayBS240.Hl7
                     var f = seg.Split('|');
                     if (f.Length > 4 && !string.IsNullOrEmpty(f[4]))
                     {
-                        // OBR-4 Universal Service ID: "^^^CBC+DIFF" или "CBC+DIFF"
+                        // OBR-4 Universal Service ID: "^^^CBC+DIFF", "CBC+DIFF" или "ALT^Текст^LN" —
+                        // код теста — первый непустой компонент; текст и система кодирования не коды
                         var tests = f[4].Split('^')
                             .Where(c => !string.IsNullOrWhiteSpace(c))
                             .Select(c => c.Trim())
+                            .Take(1)
                             .ToList();
                         if (tests.Count > 0)
                         {
                             order.ResearchRequest = order.ResearchRequest ?? new List<string>();
-                            // Codes from the message replace any list contents rather than adding
-                            // to them.
-                            order.ResearchRequest.Clear();
+                            // One OBR per requested test: the code of each OBR is added to those
+                            // of the OBRs before it.
                             order.ResearchRequest.AddRange(tests);
                         }
                     }
