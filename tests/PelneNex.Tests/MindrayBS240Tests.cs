@@ -69,6 +69,49 @@ namespace PelneNex.Tests
         }
 
         [Fact]
+        public async Task Analyzer_server_answers_each_of_two_messages_sent_in_one_write()
+        {
+            var config = new MindrayBS240Configuration { MindrayBS240ListenPort = HttpPeer.FreePort() };
+            using (var server = new MindrayBS240AnalyzerServer(config, () => Task.FromResult(new List<RequestPost>()), null))
+            {
+                server.Start();
+                using (var analyzer = await Connect(config.MindrayBS240ListenPort))
+                {
+                    analyzer.ReceiveTimeout = 10000;
+                    var stream = analyzer.GetStream();
+                    Mllp.Write(stream, Result + "\x1C\r\x0B" + Result.Replace("|R7|", "|R8|"));
+                    Assert.Contains("MSA|AA|R7", Mllp.Read(stream));
+                    Assert.Contains("MSA|AA|R8", Mllp.Read(stream));
+                }
+            }
+        }
+
+        [Fact]
+        public async Task Analyzer_server_rejects_an_unanswered_dsr_after_the_read_timeout_and_closes_the_session_on_stop()
+        {
+            var config = new MindrayBS240Configuration { MindrayBS240ListenPort = HttpPeer.FreePort(), AnalyzerReadTimeoutMs = 500 };
+            var rejected = new BlockingQueue<long>();
+            using (var server = new MindrayBS240AnalyzerServer(config,
+                () => Task.FromResult(new List<RequestPost> { Order(1001) }), null, null,
+                id => { rejected.Add(id); return Task.CompletedTask; }))
+            {
+                server.Start();
+                using (var analyzer = await Connect(config.MindrayBS240ListenPort))
+                {
+                    analyzer.ReceiveTimeout = 10000;
+                    var stream = analyzer.GetStream();
+                    Mllp.Write(stream, Query);
+                    Assert.Contains("QCK^Q02", Mllp.Read(stream));
+                    Assert.Contains("DSR^Q03", Mllp.Read(stream));
+                    Assert.Equal(1001, rejected.Take());
+
+                    server.Stop();
+                    Assert.Equal(-1, stream.ReadByte());
+                }
+            }
+        }
+
+        [Fact]
         public async Task Workflow_stores_polled_orders_saves_a_result_and_uploads_it()
         {
             var db = new MindrayBS240DatabaseManager(CoreTests.TempPath("bs240.db"));

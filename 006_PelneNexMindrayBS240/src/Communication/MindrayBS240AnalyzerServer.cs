@@ -127,13 +127,15 @@ namespace PelneNex.MindrayBS240.Communication
                         _outboundClient = client;
                     }
 
+                    // Stop может обнулить _outboundClient в любой момент: сессия работает с локальной ссылкой.
+                    TcpClient connected = client;
                     client = null; // передача владения _outboundClient
                     ConnectionAccepted?.Invoke(this, EventArgs.Empty);
 
-                    _outboundClient.ReceiveTimeout = _config.AnalyzerReadTimeoutMs;
-                    _outboundClient.SendTimeout = _config.AnalyzerReadTimeoutMs;
+                    connected.ReceiveTimeout = _config.AnalyzerReadTimeoutMs;
+                    connected.SendTimeout = _config.AnalyzerReadTimeoutMs;
 
-                    await HandleClientAsync(_outboundClient, ct).ConfigureAwait(false);
+                    await HandleClientAsync(connected, ct).ConfigureAwait(false);
                 }
                 catch (OperationCanceledException)
                 {
@@ -227,6 +229,8 @@ namespace PelneNex.MindrayBS240.Communication
                         LogMsg("[MindrayBS240Server] HL7 traffic log: " + _trafficLogger.GetTodayLogFilePath());
                     string pendingMessage = null;
                     byte[] pendingRawFrame = null;
+                    // Байты после кадра ждут здесь следующего чтения той же сессии.
+                    var received = new Hl7ReadBuffer();
                     while (!ct.IsCancellationRequested)
                     {
                         string hl7Message;
@@ -240,7 +244,8 @@ namespace PelneNex.MindrayBS240.Communication
                         }
                         else
                         {
-                            Hl7ReadResult read = await ReadHl7MessageAsync(stream, _config.AnalyzerReadTimeoutMs, chunk =>
+                            // Между сообщениями сессия ждёт без таймаута, до Stop.
+                            Hl7ReadResult read = await ReadHl7MessageAsync(stream, received, Timeout.Infinite, ct, chunk =>
                             {
                                 MessageReceived?.Invoke(this, chunk);
                             }).ConfigureAwait(false);
@@ -257,7 +262,7 @@ namespace PelneNex.MindrayBS240.Communication
                         if (segments.Length == 0)
                             continue;
 
-                        if (ContainsSegment(segments, "MSA") && segments[0].StartsWith("MSA|"))
+                        if (ContainsSegment(segments, "MSA"))
                         {
                             continue;
                         }
@@ -319,7 +324,7 @@ namespace PelneNex.MindrayBS240.Communication
                                 await WriteToAnalyzerAsync(stream, dsrBytes).ConfigureAwait(false);
                                 LogMsg($"[MindrayBS240Server] QRF: отправлен DSR^Q03 uritId={order.UritId}");
 
-                                Hl7ReadResult ackRead = await ReadHl7MessageAsync(stream, _config.AnalyzerReadTimeoutMs, chunk =>
+                                Hl7ReadResult ackRead = await ReadHl7MessageAsync(stream, received, _config.AnalyzerReadTimeoutMs, ct, chunk =>
                                 {
                                     MessageReceived?.Invoke(this, chunk);
                                 }).ConfigureAwait(false);
@@ -327,6 +332,8 @@ namespace PelneNex.MindrayBS240.Communication
                                 _trafficLogger?.LogReceived(ackRead.RawFrame, ackHl7);
                                 LogMsg($"[MindrayBS240Server] QRF: ответ после DSR uritId={order.UritId}, len={ackHl7?.Length ?? 0}");
 
+                                if (ct.IsCancellationRequested)
+                                    break; // Stop: заявку не отклоняем
                                 if (string.IsNullOrEmpty(ackHl7))
                                 {
                                     await NotifyDsrRejectedAsync(order.UritId, "Пустой ответ прибора после DSR").ConfigureAwait(false);
@@ -454,26 +461,18 @@ namespace PelneNex.MindrayBS240.Communication
 
         /// <summary>
         /// Читает одно HL7-сообщение: до конца блока MLLP (0x1C 0x0D) или до конца без MLLP.
-        /// Возвращает полный текст после снятия MLLP.
+        /// Возвращает полный текст после снятия MLLP. Сначала ищет сообщение в буфере сессии и читает,
+        /// только если его там нет; байты после сообщения остаются в буфере для следующего вызова.
+        /// Ждёт не дольше timeoutMs (Timeout.Infinite — без ограничения) и до отмены: тогда возвращает
+        /// пустой результат, а начатое чтение остаётся за буфером и продолжается при следующем вызове.
         /// </summary>
-        private static async Task<Hl7ReadResult> ReadHl7MessageAsync(Stream stream, int timeoutMs, Action<byte[]> onDataReceived = null)
+        private static async Task<Hl7ReadResult> ReadHl7MessageAsync(Stream stream, Hl7ReadBuffer received, int timeoutMs, CancellationToken ct, Action<byte[]> onDataReceived = null)
         {
-            var buffer = new List<byte>();
-            byte[] readBuf = new byte[4096];
+            var buffer = received.Bytes;
+            byte[] readBuf = received.ReadBuf;
 
             while (true)
             {
-                int n = await stream.ReadAsync(readBuf, 0, readBuf.Length);
-                if (n == 0)
-                    break;
-
-                var chunk = new byte[n];
-                Array.Copy(readBuf, 0, chunk, 0, n);
-                onDataReceived?.Invoke(chunk);
-
-                for (int i = 0; i < n; i++)
-                    buffer.Add(readBuf[i]);
-
                 byte[] arr = buffer.ToArray();
 
                 // MLLP: конец блока 0x1C 0x0D
@@ -491,6 +490,7 @@ namespace PelneNex.MindrayBS240.Communication
                     int frameLen = mllpEnd + 2;
                     byte[] rawFrame = new byte[frameLen];
                     Array.Copy(arr, 0, rawFrame, 0, frameLen);
+                    buffer.RemoveRange(0, frameLen);
 
                     int start = (arr.Length > 0 && arr[0] == 0x0B) ? 1 : 0;
                     var msgBytes = new byte[mllpEnd - start];
@@ -509,6 +509,7 @@ namespace PelneNex.MindrayBS240.Communication
                 if (end >= 0)
                 {
                     var frameBytes = Encoding.UTF8.GetBytes(text.Substring(0, end + 4));
+                    buffer.RemoveRange(0, PlainMessageLength(arr, "\r\n\r\n"));
                     byte[] nb = MindrayBS240Hl7Parser.NormalizeHl7PayloadBytes(frameBytes);
                     return new Hl7ReadResult { Message = Encoding.UTF8.GetString(nb), RawFrame = frameBytes };
                 }
@@ -516,14 +517,39 @@ namespace PelneNex.MindrayBS240.Communication
                 if (end >= 0)
                 {
                     var frameBytes = Encoding.UTF8.GetBytes(text.Substring(0, end + 2));
+                    buffer.RemoveRange(0, PlainMessageLength(arr, "\n\n"));
                     byte[] nb = MindrayBS240Hl7Parser.NormalizeHl7PayloadBytes(frameBytes);
                     return new Hl7ReadResult { Message = Encoding.UTF8.GetString(nb), RawFrame = frameBytes };
                 }
+
+                // Асинхронное чтение не соблюдает ReadTimeout и не прерывается токеном: ждём его не дольше timeoutMs и до Stop.
+                Task<int> readTask = received.PendingRead ?? stream.ReadAsync(readBuf, 0, readBuf.Length);
+                received.PendingRead = readTask;
+                using (var wait = CancellationTokenSource.CreateLinkedTokenSource(ct))
+                {
+                    Task finished = await Task.WhenAny(readTask, Task.Delay(timeoutMs, wait.Token)).ConfigureAwait(false);
+                    wait.Cancel();
+                    if (finished != readTask)
+                        return new Hl7ReadResult();
+                }
+                received.PendingRead = null;
+
+                int n = await readTask.ConfigureAwait(false);
+                if (n == 0)
+                    break;
+
+                var chunk = new byte[n];
+                Array.Copy(readBuf, 0, chunk, 0, n);
+                onDataReceived?.Invoke(chunk);
+
+                for (int i = 0; i < n; i++)
+                    buffer.Add(readBuf[i]);
             }
 
             if (buffer.Count > 0)
             {
                 var frameBytes = buffer.ToArray();
+                buffer.Clear();
                 byte[] nb = MindrayBS240Hl7Parser.NormalizeHl7PayloadBytes(frameBytes);
                 return new Hl7ReadResult { Message = Encoding.UTF8.GetString(nb), RawFrame = frameBytes };
             }
@@ -544,6 +570,15 @@ namespace PelneNex.MindrayBS240.Communication
             if (_onDsrRejectedByAnalyzerAsync == null) return;
             try { await _onDsrRejectedByAnalyzerAsync(uritId).ConfigureAwait(false); }
             catch (Exception ex) { ErrorOccurred?.Invoke(this, ex); }
+        }
+
+        /// <summary>
+        /// Длина сообщения без MLLP вместе с разделителем, в байтах буфера: в Latin-1 каждый байт — один символ,
+        /// а ASCII-разделитель стоит на том же месте, что и в тексте UTF-8.
+        /// </summary>
+        private static int PlainMessageLength(byte[] arr, string delimiter)
+        {
+            return Encoding.GetEncoding(28591).GetString(arr).IndexOf(delimiter, StringComparison.Ordinal) + delimiter.Length;
         }
 
         private static bool ContainsSegment(string[] segments, string type)
@@ -580,6 +615,14 @@ namespace PelneNex.MindrayBS240.Communication
         {
             public string Message { get; set; }
             public byte[] RawFrame { get; set; }
+        }
+
+        /// <summary>Буфер сессии: принятые, но ещё не разобранные байты и незавершённое чтение.</summary>
+        private sealed class Hl7ReadBuffer
+        {
+            public List<byte> Bytes { get; } = new List<byte>();
+            public byte[] ReadBuf { get; } = new byte[4096];
+            public Task<int> PendingRead { get; set; }
         }
     }
 }
