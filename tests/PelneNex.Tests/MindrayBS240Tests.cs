@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 using PelneNex.Core.Data;
+using PelneNex.Core.Models;
 using PelneNex.MindrayBS240.Clients;
 using PelneNex.MindrayBS240.Communication;
 using PelneNex.MindrayBS240.Configuration;
@@ -109,6 +110,21 @@ namespace PelneNex.Tests
                     Assert.Equal(-1, stream.ReadByte());
                 }
             }
+        }
+
+        [Fact]
+        public async Task A_parse_error_record_keeps_the_oldest_of_100_analysis_results()
+        {
+            var db = new MindrayBS240DatabaseManager(CoreTests.TempPath("bs240.db"));
+            db.InitializeDatabase();
+            var results = new AnalysisResultRepository(db);
+            for (int i = 1; i <= 100; i++)
+                await results.SaveAnalysisResultAsync(CoreTests.Sample(i.ToString()), new SendResult { Success = true }, "BS240-LAB-01");
+
+            await new MindrayBS240ResultRepository(results, db).SaveRawDataOnParseErrorAsync(
+                System.Text.Encoding.UTF8.GetBytes("MSH|^~\\&|Mindray|BS-240\rOBX|1|NM"), "BS240-LAB-01", new FormatException("OBX"));
+            Assert.Equal("1", (await results.GetAnalysisResultByIdAsync(1))?.SpecimenId);
+            Assert.Equal(101, await results.GetTotalCountAsync());
         }
 
         [Fact]

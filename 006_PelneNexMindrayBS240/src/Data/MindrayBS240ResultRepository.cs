@@ -160,7 +160,8 @@ namespace PelneNex.MindrayBS240.Data
         /// <summary>
         /// Saves raw HL7 message even when parsing fails.
         /// Creates a record with metadata for debugging purposes.
-        /// If there are already 100 or more records, removes the oldest record before adding.
+        /// If there are already 100 or more parse-error records, removes the oldest of them before adding;
+        /// regular analysis results are never removed for it.
         /// </summary>
         public async Task<int> SaveRawDataOnParseErrorAsync(
             byte[] rawHl7Message,
@@ -254,32 +255,36 @@ namespace PelneNex.MindrayBS240.Data
         }
 
         /// <summary>
-        /// Checks if records count is less than 100, and if not, removes the oldest record.
+        /// Checks if the parse-error records (specimen_id PARSE_ERROR_...) are fewer than 100, and if not,
+        /// removes the oldest of them.
         /// </summary>
         private async Task CleanOldRecordsIfNeededAsync(SQLiteConnection connection, SQLiteTransaction transaction)
         {
             try
             {
-                // Check current records count
-                string countSql = "SELECT COUNT(*) FROM analysis_results;";
+                // Check current parse-error records count
+                string countSql = "SELECT COUNT(*) FROM analysis_results WHERE specimen_id LIKE @parse_error;";
                 int count;
                 using (var countCommand = new SQLiteCommand(countSql, connection, transaction))
                 {
+                    countCommand.Parameters.AddWithValue("@parse_error", "PARSE_ERROR_%");
                     count = await Task.Run(() => Convert.ToInt32(countCommand.ExecuteScalar()));
                 }
 
-                // If records count is 100 or more, remove the oldest one
+                // If parse-error records count is 100 or more, remove the oldest one
                 if (count >= 100)
                 {
-                    // Find the oldest record (by received_datetime)
+                    // Find the oldest parse-error record (by received_datetime)
                     string selectOldestSql = @"
                         SELECT id FROM analysis_results 
+                        WHERE specimen_id LIKE @parse_error
                         ORDER BY received_datetime ASC 
                         LIMIT 1;";
 
                     int oldestId;
                     using (var selectCommand = new SQLiteCommand(selectOldestSql, connection, transaction))
                     {
+                        selectCommand.Parameters.AddWithValue("@parse_error", "PARSE_ERROR_%");
                         var result = await Task.Run(() => selectCommand.ExecuteScalar());
                         oldestId = Convert.ToInt32(result);
                     }
@@ -318,7 +323,7 @@ namespace PelneNex.MindrayBS240.Data
             catch (Exception ex)
             {
                 // Handle exceptions from ExecuteScalar or other non-database exceptions
-                string sql = "SELECT COUNT(*) FROM analysis_results; or DELETE FROM analysis_results WHERE id = (SELECT id FROM analysis_results ORDER BY received_datetime ASC LIMIT 1);";
+                string sql = "SELECT COUNT(*) FROM analysis_results WHERE specimen_id LIKE @parse_error; or DELETE FROM analysis_results WHERE id = (SELECT id FROM analysis_results WHERE specimen_id LIKE @parse_error ORDER BY received_datetime ASC LIMIT 1);";
                 string dbPath = _databaseManager.DatabasePath;
                 string errorMsg = $"DB error while cleaning old records";
                 throw new DatabaseException("CRRErr003", errorMsg, sql, "none", dbPath, ex);
