@@ -62,9 +62,12 @@ namespace PelneNex.MindrayBS240.Data
             // CreateMindrayBS240Tables.
             try
             {
-                new SQLiteCommand("ALTER TABLE c10_orders RENAME TO mindraybs240_orders", connection).ExecuteNonQuery();
-                new SQLiteCommand("ALTER TABLE c10_order_tests RENAME TO mindraybs240_order_tests", connection).ExecuteNonQuery();
-                new SQLiteCommand("ALTER TABLE c10_result_metadata RENAME TO mindraybs240_result_metadata", connection).ExecuteNonQuery();
+                using (var command = new SQLiteCommand("ALTER TABLE c10_orders RENAME TO mindraybs240_orders", connection))
+                    command.ExecuteNonQuery();
+                using (var command = new SQLiteCommand("ALTER TABLE c10_order_tests RENAME TO mindraybs240_order_tests", connection))
+                    command.ExecuteNonQuery();
+                using (var command = new SQLiteCommand("ALTER TABLE c10_result_metadata RENAME TO mindraybs240_result_metadata", connection))
+                    command.ExecuteNonQuery();
             }
             catch
             {
