@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 using PelneNex.Core.Data;
+using PelneNex.Core.Models;
 using PelneNex.MindrayBS240.Clients;
 using PelneNex.MindrayBS240.Communication;
 using PelneNex.MindrayBS240.Configuration;
@@ -66,6 +67,64 @@ namespace PelneNex.Tests
                     Assert.Equal(1001, results.Take());
                 }
             }
+        }
+
+        [Fact]
+        public async Task Analyzer_server_answers_each_of_two_messages_sent_in_one_write()
+        {
+            var config = new MindrayBS240Configuration { MindrayBS240ListenPort = HttpPeer.FreePort() };
+            using (var server = new MindrayBS240AnalyzerServer(config, () => Task.FromResult(new List<RequestPost>()), null))
+            {
+                server.Start();
+                using (var analyzer = await Connect(config.MindrayBS240ListenPort))
+                {
+                    analyzer.ReceiveTimeout = 10000;
+                    var stream = analyzer.GetStream();
+                    Mllp.Write(stream, Result + "\x1C\r\x0B" + Result.Replace("|R7|", "|R8|"));
+                    Assert.Contains("MSA|AA|R7", Mllp.Read(stream));
+                    Assert.Contains("MSA|AA|R8", Mllp.Read(stream));
+                }
+            }
+        }
+
+        [Fact]
+        public async Task Analyzer_server_rejects_an_unanswered_dsr_after_the_read_timeout_and_closes_the_session_on_stop()
+        {
+            var config = new MindrayBS240Configuration { MindrayBS240ListenPort = HttpPeer.FreePort(), AnalyzerReadTimeoutMs = 500 };
+            var rejected = new BlockingQueue<long>();
+            using (var server = new MindrayBS240AnalyzerServer(config,
+                () => Task.FromResult(new List<RequestPost> { Order(1001) }), null, null,
+                id => { rejected.Add(id); return Task.CompletedTask; }))
+            {
+                server.Start();
+                using (var analyzer = await Connect(config.MindrayBS240ListenPort))
+                {
+                    analyzer.ReceiveTimeout = 10000;
+                    var stream = analyzer.GetStream();
+                    Mllp.Write(stream, Query);
+                    Assert.Contains("QCK^Q02", Mllp.Read(stream));
+                    Assert.Contains("DSR^Q03", Mllp.Read(stream));
+                    Assert.Equal(1001, rejected.Take());
+
+                    server.Stop();
+                    Assert.Equal(-1, stream.ReadByte());
+                }
+            }
+        }
+
+        [Fact]
+        public async Task A_parse_error_record_keeps_the_oldest_of_100_analysis_results()
+        {
+            var db = new MindrayBS240DatabaseManager(CoreTests.TempPath("bs240.db"));
+            db.InitializeDatabase();
+            var results = new AnalysisResultRepository(db);
+            for (int i = 1; i <= 100; i++)
+                await results.SaveAnalysisResultAsync(CoreTests.Sample(i.ToString()), new SendResult { Success = true }, "BS240-LAB-01");
+
+            await new MindrayBS240ResultRepository(results, db).SaveRawDataOnParseErrorAsync(
+                System.Text.Encoding.UTF8.GetBytes("MSH|^~\\&|Mindray|BS-240\rOBX|1|NM"), "BS240-LAB-01", new FormatException("OBX"));
+            Assert.Equal("1", (await results.GetAnalysisResultByIdAsync(1))?.SpecimenId);
+            Assert.Equal(101, await results.GetTotalCountAsync());
         }
 
         [Fact]
