@@ -63,6 +63,51 @@ namespace PelneNex.Tests
         }
 
         [Fact]
+        public async Task A_reconnecting_analyzer_gets_the_unanswered_dsr_again()
+        {
+            using (var rig = new Rig(1001))
+            using (var replaced = await MindrayBS240Tests.Connect(rig.Config.PointcareListenPort))
+            {
+                Assert.Contains("DSP|1||1001|||", Mllp.Read(replaced.GetStream()));
+                using (var analyzer = await MindrayBS240Tests.Connect(rig.Config.PointcareListenPort))
+                {
+                    analyzer.ReceiveTimeout = 10000;
+                    string dsr = Mllp.Read(analyzer.GetStream());
+                    Assert.Contains("DSP|1||1001|||", dsr);
+                    Mllp.Write(analyzer.GetStream(), $"MSH|^~\\&|PC||||1||ACK^Q03|1|P|2.3.1\rMSA|AA|{CoreTests.Hl7Field(dsr, "MSH", 9)}\r");
+                    Wait.Until(() => rig.Orders.GetOrderByUritIdAsync(1001).Result.Status == "analyzing", "1001 analyzing");
+                }
+            }
+        }
+
+        [Fact]
+        public async Task An_msa_on_a_new_connection_answers_its_own_dsr_not_one_left_on_the_replaced_connection()
+        {
+            var config = new PointcareConfiguration { PointcareListenPort = HttpPeer.FreePort() };
+            var sessions = new BlockingQueue<bool>();
+            var accepted = new BlockingQueue<long>();
+            using (var server = new PointcareAnalyzerServer(config, () => Task.FromResult(new List<RequestPost>())))
+            {
+                server.ConnectionAccepted += (s, e) => sessions.Add(true);
+                server.OrderAcknowledgedByAnalyzer += (s, id) => accepted.Add(id);
+                server.Start();
+                using (var replaced = await MindrayBS240Tests.Connect(config.PointcareListenPort))
+                {
+                    sessions.Take();
+                    Assert.True(await server.SendOrderDsrAsync(new RequestPost { UritId = 1001, Uuid = "u-1001" }));
+                    using (var analyzer = await MindrayBS240Tests.Connect(config.PointcareListenPort))
+                    {
+                        sessions.Take();
+                        Assert.True(await server.SendOrderDsrAsync(new RequestPost { UritId = 1002, Uuid = "u-1002" }));
+                        string dsr = Mllp.Read(analyzer.GetStream());
+                        Mllp.Write(analyzer.GetStream(), $"MSH|^~\\&|PC||||1||ACK^Q03|1|P|2.3.1\rMSA|AA|{CoreTests.Hl7Field(dsr, "MSH", 9)}\r");
+                        Assert.Equal(1002, accepted.Take());
+                    }
+                }
+            }
+        }
+
+        [Fact]
         public void Dsr_and_ack_builders_produce_what_the_analyzer_side_parses()
         {
             var order = new RequestPost { UritId = 1001, Uuid = "u-1", NameOfAnimal = "Барсик", NameOfOwner = "Иван Петров", ResearchRequest = new List<string> { "ALB", "GLU" } };

@@ -214,6 +214,8 @@ namespace PelneNex.PointcareV3.Communication
                     _activeStream = stream;
                     _sessionGeneration++;
                     generation = _sessionGeneration;
+                    // DSRs of the replaced session await no MSA on this one.
+                    _awaitingAckUritIds.Clear();
                 }
 
                 ConnectionAccepted?.Invoke(this, EventArgs.Empty);

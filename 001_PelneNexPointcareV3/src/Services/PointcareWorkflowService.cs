@@ -172,6 +172,11 @@ namespace PelneNex.PointcareV3.Services
         /// </summary>
         private void OnAnalyzerConnectionAccepted(object sender, EventArgs e)
         {
+            // A session this one replaced raises no ConnectionClosed: its unacknowledged DSRs are
+            // sent again here.
+            lock (_dsrAwaitingLock)
+                _dsrAwaitingAck.Clear();
+
             UpdateAnalyzerStatus(AnalyzerConnectionStatus.Online);
             OnStatusChanged("Анализатор подключился (TCP)");
             // Отправляем новые задания на подключившийся прибор
