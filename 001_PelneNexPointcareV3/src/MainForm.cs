@@ -110,15 +110,23 @@ namespace PelneNex.PointcareV3
                 // Предлагаем выполнить начальную настройку
                 if (!ShowInitialSettings())
                 {
-                    // Application.Exit only posts the shutdown. The constructor still returns a
-                    // form object, so this return is what skips component creation.
-                    Application.Exit();
+                    // An Application.Exit made before the message loop would not end that loop: the
+                    // form disposes itself, so Program starts none, and the return skips component
+                    // creation.
+                    Dispose();
                     return;
                 }
             }
 
             // Инициализация компонентов
             InitializeComponents();
+            // The configuration did not load (InitializeComponents showed why): the start ends as
+            // above.
+            if (_config == null)
+            {
+                Dispose();
+                return;
+            }
             InitializeNotifyIcon();
 
             // The lambdas read _errorLogger at call time. Because of that, they keep working after
@@ -158,12 +166,13 @@ namespace PelneNex.PointcareV3
         }
 
         /// <summary>
-        /// Workflow and polling start automatically once the form loads. A startup failure is only
-        /// logged; no dialog is shown.
+        /// Workflow and polling start automatically once the form loads, unless the settings are
+        /// invalid (as the Start button stays disabled then). A startup failure is only logged; no
+        /// dialog is shown.
         /// </summary>
         private void MainForm_Load(object sender, EventArgs e)
         {
-            if (_workflowService != null && !_workflowService.IsRunning)
+            if (_workflowService != null && !_workflowService.IsRunning && new PointcareConfigValidator(_config).Validate().IsValid)
             {
                 try
                 {
@@ -468,7 +477,15 @@ namespace PelneNex.PointcareV3
         private void InitializeComponents()
         {
             // Загружаем конфигурацию
-            _config = PointcareConfigurationManager.LoadConfiguration();
+            try
+            {
+                _config = PointcareConfigurationManager.LoadConfiguration();
+            }
+            catch (Exception)
+            {
+                // A file that cannot be read or parsed has failed to load as well.
+                _config = null;
+            }
 
             if (_config == null)
             {

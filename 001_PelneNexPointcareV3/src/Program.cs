@@ -5,6 +5,8 @@ namespace PelneNex.PointcareV3
 {
     /// <summary>
     /// Application entry point, which runs the main form on the UI thread until that form closes.
+    /// No loop starts when the form disposed itself in its constructor (first-run settings
+    /// cancelled, configuration not loaded): an Application.Exit made before a loop would not end it.
     /// </summary>
     static class Program
     {
@@ -15,7 +17,11 @@ namespace PelneNex.PointcareV3
             // would keep the classic look.
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            Application.Run(new MainForm());
+            using (var form = new MainForm())
+            {
+                if (!form.IsDisposed)
+                    Application.Run(form);
+            }
         }
     }
 }

@@ -86,9 +86,11 @@ namespace PelneNex.MindrayBS240
             {
                 if (!ShowInitialSettings())
                 {
-                    // Application.Exit only queues the shutdown. The return is needed so that the
-                    // rest of the constructor does not build services without a configuration.
-                    Application.Exit();
+                    // An Application.Exit made before the message loop would not end that loop:
+                    // the form disposes itself, so Program starts none. The return is needed so
+                    // that the rest of the constructor does not build services without a
+                    // configuration.
+                    Dispose();
                     return;
                 }
             }
@@ -97,6 +99,13 @@ namespace PelneNex.MindrayBS240
             // receives it. The database manager from this step is required by the notification
             // repository.
             InitializeComponents();
+            // The configuration did not load (InitializeComponents showed why): the start ends as
+            // above.
+            if (_config == null)
+            {
+                Dispose();
+                return;
+            }
             InitializeNotifyIcon();
             _notificationLog = new NotificationsLogging.DelegateClientNotificationLog(
                 m => _errorLogger?.LogWarning(m),
@@ -137,9 +146,10 @@ namespace PelneNex.MindrayBS240
         /// </summary>
         private void MainForm_Load(object? sender, EventArgs e)
         {
-            // The workflow starts automatically on load only if it was created and is not already
-            // running. An autostart failure is logged but does not block the window.
-            if (_workflowService != null && !_workflowService.IsRunning)
+            // The workflow starts automatically on load only if it was created, is not already
+            // running and the settings are valid (invalid ones keep the Start button disabled too).
+            // An autostart failure is logged but does not block the window.
+            if (_workflowService != null && !_workflowService.IsRunning && new MindrayBS240ConfigValidator(_config!).Validate().IsValid)
             {
                 try
                 {
@@ -417,7 +427,15 @@ namespace PelneNex.MindrayBS240
 
         private void InitializeComponents()
         {
-            _config = MindrayBS240ConfigurationManager.LoadConfiguration();
+            try
+            {
+                _config = MindrayBS240ConfigurationManager.LoadConfiguration();
+            }
+            catch (Exception)
+            {
+                // A file that cannot be read or parsed has failed to load as well.
+                _config = null;
+            }
             if (_config == null)
             {
                 // No configuration means there is no equipment id or retention period yet. A

@@ -20,7 +20,14 @@ namespace PelneNex.MindrayBS240
         // This must run before the first window is created; WinForms throws
         // InvalidOperationException if it is called later.
         Application.SetCompatibleTextRenderingDefault(false);
-        Application.Run(new MainForm());
+        // No loop starts when the form disposed itself in its constructor (first-run settings
+        // cancelled, configuration not loaded): an Application.Exit made before a loop would not
+        // end it.
+        using (var form = new MainForm())
+        {
+            if (!form.IsDisposed)
+                Application.Run(form);
+        }
     }
     }
 }

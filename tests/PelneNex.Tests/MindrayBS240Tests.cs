@@ -4,7 +4,9 @@ using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using PelneNex.Core.Data;
+using PelneNex.MindrayBS240;
 using PelneNex.MindrayBS240.Clients;
 using PelneNex.MindrayBS240.Communication;
 using PelneNex.MindrayBS240.Configuration;
@@ -15,6 +17,17 @@ using Xunit;
 
 namespace PelneNex.Tests
 {
+    /// <summary>
+    /// Classes whose tests build the programs' forms: under Mono two threads laying out text at once
+    /// can crash the process (libgdiplus), so these run alone, after the parallel ones.
+    /// </summary>
+    [CollectionDefinition(Name, DisableParallelization = true)]
+    public class FormsCollection
+    {
+        public const string Name = "Windows Forms";
+    }
+
+    [Collection(FormsCollection.Name)]
     public class MindrayBS240Tests
     {
         private const string Query = "MSH|^~\\&|Mindray|BS-240|||20261214101500||QRY^Q02|Q1|P|2.3.1\rQRD|20261214101500|R|D|1\rQRF|BS-240|||||RCT|COR|ALL||\r";
@@ -148,6 +161,41 @@ namespace PelneNex.Tests
             finally
             {
                 MindrayBS240ConfigurationManager.DeleteConfiguration();
+            }
+        }
+
+        [Fact]
+        public void A_settings_file_that_does_not_load_ends_the_start_after_its_error_box()
+        {
+            Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory); // its "logs" folder
+            try
+            {
+                foreach (string content in new[] { "", "{\"EquipmentId\": BS240-LAB-01}" })
+                {
+                    File.WriteAllText(MindrayBS240ConfigurationManager.GetConfigFilePath(), content);
+                    MainForm form = null;
+                    AnsweringMessageBoxes(() => form = new MainForm());
+                    Assert.True(form.IsDisposed); // Program starts no loop for it
+                }
+            }
+            finally
+            {
+                MindrayBS240ConfigurationManager.DeleteConfiguration();
+            }
+        }
+
+        /// <summary>Runs the action and answers each message box it shows (under Mono a form of System.Windows.Forms).</summary>
+        internal static void AnsweringMessageBoxes(Action action)
+        {
+            using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
+            {
+                timer.Tick += (s, e) =>
+                {
+                    foreach (var box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Namespace == "System.Windows.Forms").ToList())
+                        box.Close();
+                };
+                timer.Start();
+                action();
             }
         }
 

@@ -21,6 +21,7 @@ using Xunit;
 
 namespace PelneNex.Tests
 {
+    [Collection(FormsCollection.Name)]
     public class PointcareTests
     {
         [Fact]
