@@ -85,7 +85,7 @@ namespace PelneNex.PointcareV3
         private bool _trayIconRenderedHasUnread;
         /// <summary>
         /// This is set only by the tray menu's "Выход" item. While it is false, FormClosing cancels
-        /// the close and hides the window to the tray instead.
+        /// a close by the user and hides the window to the tray instead.
         /// </summary>
         private bool _isClosing = false;
         /// <summary>
@@ -639,8 +639,7 @@ namespace PelneNex.PointcareV3
             });
             // The "Show" item and a double-click both restore the window from the tray.
             _trayMenu.Items.Add("Уведомления…", null, (s, e) => { _notificationPolling?.ShowHistory(); });
-            // This is the only path that sets _isClosing. Without it, FormClosing would hide the
-            // window again.
+            // This is the only path that sets _isClosing.
             _trayMenu.Items.Add("Выход", null, (s, e) =>
             {
                 _isClosing = true;
@@ -1361,13 +1360,14 @@ namespace PelneNex.PointcareV3
         }
 
         /// <summary>
-        /// Closing the window only hides it to the tray. A real shutdown happens only after "Выход"
-        /// has set _isClosing.
+        /// Closing the window by the user only hides it to the tray. A real shutdown happens after
+        /// "Выход" has set _isClosing, or when Windows shuts down, the user logs off or another
+        /// closer (task manager, Application.Exit) ends the program.
         /// </summary>
         private void MainForm_FormClosing(object sender, FormClosingEventArgs e)
         {
-            // Если закрытие не через "Выход" из трея, сворачиваем в трей
-            if (!_isClosing)
+            // Если окно закрывает пользователь не через "Выход" из трея, сворачиваем в трей
+            if (!_isClosing && e.CloseReason == CloseReason.UserClosing)
             {
                 e.Cancel = true;
                 Hide();

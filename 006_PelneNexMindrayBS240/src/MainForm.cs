@@ -1360,10 +1360,10 @@ namespace PelneNex.MindrayBS240
 
         private void MainForm_FormClosing(object? sender, FormClosingEventArgs e)
         {
-            // Closing the window only hides it, and processing keeps running from the tray. The
-            // flag is set only by the tray "Exit" item, so real shutdown goes only through that
-            // path.
-            if (!_isClosing)
+            // Closing the window by the user only hides it, and processing keeps running from the
+            // tray. The flag is set only by the tray "Exit" item; besides that path, a shutdown of
+            // Windows, a logoff or another closer (task manager, Application.Exit) ends the program.
+            if (!_isClosing && e.CloseReason == CloseReason.UserClosing)
             {
                 e.Cancel = true;
                 Hide();

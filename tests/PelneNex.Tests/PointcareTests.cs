@@ -1,10 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
+using System.Windows.Forms;
 using PelneNex.Core.Adapters;
 using PelneNex.Core.Data;
 using PelneNex.Core.Models;
@@ -12,6 +15,7 @@ using PelneNex.MindrayBS240.Clients;
 using PelneNex.MindrayBS240.Data;
 using PelneNex.MindrayBS240.Hl7;
 using PelneNex.MindrayBS240.Models;
+using PelneNex.PointcareV3;
 using PelneNex.PointcareV3.Communication;
 using PelneNex.PointcareV3.Configuration;
 using PelneNex.PointcareV3.Data;
@@ -126,6 +130,31 @@ namespace PelneNex.Tests
             var ack = RemoteAdapterClient.ParseAckResponse(Encoding.UTF8.GetString(PointcareHl7MessageBuilder.BuildAckR01("ORU5", "AE")));
             Assert.Equal(AckStatus.Error, ack.Status);
             Assert.Equal("ORU5", ack.AckControlId);
+        }
+
+        [Fact]
+        public void Windows_shutdown_closes_the_main_form_instead_of_hiding_it_in_the_tray()
+        {
+            Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory); // its "logs" folder
+            PointcareConfigurationManager.SaveConfiguration(new PointcareConfiguration
+            {
+                ServerBaseUrl = $"http://127.0.0.1:{HttpPeer.FreePort()}", EquipmentId = "POINTCARE-01",
+                PointcareListenPort = HttpPeer.FreePort(), DatabasePath = CoreTests.TempPath("pointcare.db")
+            });
+            try
+            {
+                using (var form = new MainForm())
+                {
+                    var shutdown = new FormClosingEventArgs(CloseReason.WindowsShutDown, false);
+                    typeof(MainForm).GetMethod("MainForm_FormClosing", BindingFlags.Instance | BindingFlags.NonPublic)
+                        .Invoke(form, new object[] { form, shutdown });
+                    Assert.False(shutdown.Cancel);
+                }
+            }
+            finally
+            {
+                PointcareConfigurationManager.DeleteConfiguration();
+            }
         }
 
         /// <summary>
