@@ -312,9 +312,7 @@ namespace PelneNex.PointcareV3
         }
 
         /// <summary>
-        /// Fills the fields from _config, substituting defaults for null or out-of-range values. It
-        /// is also called after a failed validation, which replaces the user's edits with the
-        /// stored values.
+        /// Fills the fields from _config, substituting defaults for null or out-of-range values.
         /// </summary>
         private void LoadSettings()
         {
@@ -325,7 +323,7 @@ namespace PelneNex.PointcareV3
             // A negative interval is shown as 0, which means polling is disabled.
             txtPollingInterval.Text = _config.PollingIntervalSeconds >= 0 ? _config.PollingIntervalSeconds.ToString() : "0";
             txtEquipmentId.Text = _config.EquipmentId ?? "";
-            txtLogRetentionDays.Text = _config.LogRetentionDays > 0 ? _config.LogRetentionDays.ToString() : "90";
+            txtLogRetentionDays.Text = _config.LogRetentionDays >= 0 ? _config.LogRetentionDays.ToString() : "90";
             txtDatabasePath.Text = _config.DatabasePath ?? "data/pointcare_client.db";
             if (chkNotificationsEnabled != null)
                 chkNotificationsEnabled.Checked = _config.NotificationsEnabled;
@@ -371,7 +369,6 @@ namespace PelneNex.PointcareV3
             else if (txtEquipmentId.Text.Length < 5 || txtEquipmentId.Text.Length > 100)
                 errors.Add($"Код оборудования ({5}-{100} символов)");
 
-            // A retention of 0 passes validation, but LoadSettings displays a stored 0 as 90.
             if (!int.TryParse(txtLogRetentionDays.Text, out int retention) || retention < 0 || retention > 365)
                 errors.Add("Срок хранения логов (0-365 дней)");
 
@@ -380,8 +377,6 @@ namespace PelneNex.PointcareV3
                 MessageBox.Show("Необходимо исправить следующие поля:\n- " + string.Join("\n- ", errors), 
                     "Ошибка валидации", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 // Форма остаётся открытой для исправления
-                // Восстановить предыдущие значения из конфигурации
-                LoadSettings();
                 return;
             }
 

@@ -479,7 +479,7 @@ namespace PelneNex.MindrayBS240
             if (chkNormalizeNegative != null)
                 chkNormalizeNegative.Checked = _config.NormalizeNegativeResults;
             txtEquipmentId.Text = _config.EquipmentId ?? "";
-            txtLogRetentionDays.Text = (_config.LogRetentionDays > 0) ? _config.LogRetentionDays.ToString() : "90";
+            txtLogRetentionDays.Text = (_config.LogRetentionDays >= 0) ? _config.LogRetentionDays.ToString() : "90";
             txtDatabasePath.Text = _config.DatabasePath ?? "data/mindraybs240_client.db";
         }
 
@@ -537,7 +537,6 @@ namespace PelneNex.MindrayBS240
             {
                 MessageBox.Show($"Необходимо исправить следующие поля:\n- {string.Join("\n- ", errors)}",
                     "Ошибка валидации", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                LoadSettings();
             }
             else
             {

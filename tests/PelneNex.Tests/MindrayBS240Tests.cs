@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using PelneNex.Core.Data;
@@ -165,6 +166,23 @@ namespace PelneNex.Tests
         }
 
         [Fact]
+        public void Settings_ok_with_an_invalid_field_keeps_every_edit()
+        {
+            var config = new MindrayBS240Configuration { EquipmentId = "BS240-LAB-01" };
+            using (var form = new SettingsForm(config))
+            {
+                Field(form, "txtPollingInterval").Text = "10";
+                Field(form, "txtEquipmentId").Text = "ABC";
+                ClickOk(form);
+
+                Assert.Equal("10", Field(form, "txtPollingInterval").Text);
+                Assert.Equal("ABC", Field(form, "txtEquipmentId").Text);
+                Assert.Equal(DialogResult.None, form.DialogResult);
+                Assert.Equal("BS240-LAB-01", config.EquipmentId);
+            }
+        }
+
+        [Fact]
         public void A_settings_file_that_does_not_load_ends_the_start_after_its_error_box()
         {
             Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory); // its "logs" folder
@@ -198,6 +216,17 @@ namespace PelneNex.Tests
                 action();
             }
         }
+
+        /// <summary>Shows the settings form and presses its OK button, answering the message box it may show.</summary>
+        internal static void ClickOk(Form form)
+        {
+            form.Show();
+            var ok = (Button)form.GetType().GetField("btnOK", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
+            AnsweringMessageBoxes(ok.PerformClick);
+        }
+
+        internal static TextBox Field(Form form, string name) =>
+            (TextBox)form.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
 
         [Fact]
         public async Task Order_repository_saves_lists_new_orders_updates_status_and_counts()

@@ -133,6 +133,23 @@ namespace PelneNex.Tests
         }
 
         [Fact]
+        public void Settings_ok_with_an_invalid_field_keeps_every_edit()
+        {
+            var config = new PointcareConfiguration { EquipmentId = "POINTCARE-01" };
+            using (var form = new SettingsForm(config))
+            {
+                MindrayBS240Tests.Field(form, "txtPollingInterval").Text = "10";
+                MindrayBS240Tests.Field(form, "txtEquipmentId").Text = "ABC";
+                MindrayBS240Tests.ClickOk(form);
+
+                Assert.Equal("10", MindrayBS240Tests.Field(form, "txtPollingInterval").Text);
+                Assert.Equal("ABC", MindrayBS240Tests.Field(form, "txtEquipmentId").Text);
+                Assert.Equal(DialogResult.None, form.DialogResult);
+                Assert.Equal("POINTCARE-01", config.EquipmentId);
+            }
+        }
+
+        [Fact]
         public void Windows_shutdown_closes_the_main_form_instead_of_hiding_it_in_the_tray()
         {
             Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory); // its "logs" folder
