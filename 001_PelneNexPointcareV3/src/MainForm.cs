@@ -85,7 +85,7 @@ namespace PelneNex.PointcareV3
         private bool _trayIconRenderedHasUnread;
         /// <summary>
         /// This is set only by the tray menu's "Выход" item. While it is false, FormClosing cancels
-        /// the close and hides the window to the tray instead.
+        /// a close by the user and hides the window to the tray instead.
         /// </summary>
         private bool _isClosing = false;
         /// <summary>
@@ -110,15 +110,23 @@ namespace PelneNex.PointcareV3
                 // Предлагаем выполнить начальную настройку
                 if (!ShowInitialSettings())
                 {
-                    // Application.Exit only posts the shutdown. The constructor still returns a
-                    // form object, so this return is what skips component creation.
-                    Application.Exit();
+                    // An Application.Exit made before the message loop would not end that loop: the
+                    // form disposes itself, so Program starts none, and the return skips component
+                    // creation.
+                    Dispose();
                     return;
                 }
             }
 
             // Инициализация компонентов
             InitializeComponents();
+            // The configuration did not load (InitializeComponents showed why): the start ends as
+            // above.
+            if (_config == null)
+            {
+                Dispose();
+                return;
+            }
             InitializeNotifyIcon();
 
             // The lambdas read _errorLogger at call time. Because of that, they keep working after
@@ -158,12 +166,13 @@ namespace PelneNex.PointcareV3
         }
 
         /// <summary>
-        /// Workflow and polling start automatically once the form loads. A startup failure is only
-        /// logged; no dialog is shown.
+        /// Workflow and polling start automatically once the form loads, unless the settings are
+        /// invalid (as the Start button stays disabled then). A startup failure is only logged; no
+        /// dialog is shown.
         /// </summary>
         private void MainForm_Load(object sender, EventArgs e)
         {
-            if (_workflowService != null && !_workflowService.IsRunning)
+            if (_workflowService != null && !_workflowService.IsRunning && new PointcareConfigValidator(_config).Validate().IsValid)
             {
                 try
                 {
@@ -468,7 +477,15 @@ namespace PelneNex.PointcareV3
         private void InitializeComponents()
         {
             // Загружаем конфигурацию
-            _config = PointcareConfigurationManager.LoadConfiguration();
+            try
+            {
+                _config = PointcareConfigurationManager.LoadConfiguration();
+            }
+            catch (Exception)
+            {
+                // A file that cannot be read or parsed has failed to load as well.
+                _config = null;
+            }
 
             if (_config == null)
             {
@@ -622,8 +639,7 @@ namespace PelneNex.PointcareV3
             });
             // The "Show" item and a double-click both restore the window from the tray.
             _trayMenu.Items.Add("Уведомления…", null, (s, e) => { _notificationPolling?.ShowHistory(); });
-            // This is the only path that sets _isClosing. Without it, FormClosing would hide the
-            // window again.
+            // This is the only path that sets _isClosing.
             _trayMenu.Items.Add("Выход", null, (s, e) =>
             {
                 _isClosing = true;
@@ -1344,13 +1360,14 @@ namespace PelneNex.PointcareV3
         }
 
         /// <summary>
-        /// Closing the window only hides it to the tray. A real shutdown happens only after "Выход"
-        /// has set _isClosing.
+        /// Closing the window by the user only hides it to the tray. A real shutdown happens after
+        /// "Выход" has set _isClosing, or when Windows shuts down, the user logs off or another
+        /// closer (task manager, Application.Exit) ends the program.
         /// </summary>
         private void MainForm_FormClosing(object sender, FormClosingEventArgs e)
         {
-            // Если закрытие не через "Выход" из трея, сворачиваем в трей
-            if (!_isClosing)
+            // Если окно закрывает пользователь не через "Выход" из трея, сворачиваем в трей
+            if (!_isClosing && e.CloseReason == CloseReason.UserClosing)
             {
                 e.Cancel = true;
                 Hide();

@@ -1,10 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
+using System.Windows.Forms;
 using PelneNex.Core.Adapters;
 using PelneNex.Core.Data;
 using PelneNex.Core.Models;
@@ -12,6 +15,7 @@ using PelneNex.MindrayBS240.Clients;
 using PelneNex.MindrayBS240.Data;
 using PelneNex.MindrayBS240.Hl7;
 using PelneNex.MindrayBS240.Models;
+using PelneNex.PointcareV3;
 using PelneNex.PointcareV3.Communication;
 using PelneNex.PointcareV3.Configuration;
 using PelneNex.PointcareV3.Data;
@@ -21,6 +25,7 @@ using Xunit;
 
 namespace PelneNex.Tests
 {
+    [Collection(FormsCollection.Name)]
     public class PointcareTests
     {
         [Fact]
@@ -63,6 +68,51 @@ namespace PelneNex.Tests
         }
 
         [Fact]
+        public async Task A_reconnecting_analyzer_gets_the_unanswered_dsr_again()
+        {
+            using (var rig = new Rig(1001))
+            using (var replaced = await MindrayBS240Tests.Connect(rig.Config.PointcareListenPort))
+            {
+                Assert.Contains("DSP|1||1001|||", Mllp.Read(replaced.GetStream()));
+                using (var analyzer = await MindrayBS240Tests.Connect(rig.Config.PointcareListenPort))
+                {
+                    analyzer.ReceiveTimeout = 10000;
+                    string dsr = Mllp.Read(analyzer.GetStream());
+                    Assert.Contains("DSP|1||1001|||", dsr);
+                    Mllp.Write(analyzer.GetStream(), $"MSH|^~\\&|PC||||1||ACK^Q03|1|P|2.3.1\rMSA|AA|{CoreTests.Hl7Field(dsr, "MSH", 9)}\r");
+                    Wait.Until(() => rig.Orders.GetOrderByUritIdAsync(1001).Result.Status == "analyzing", "1001 analyzing");
+                }
+            }
+        }
+
+        [Fact]
+        public async Task An_msa_on_a_new_connection_answers_its_own_dsr_not_one_left_on_the_replaced_connection()
+        {
+            var config = new PointcareConfiguration { PointcareListenPort = HttpPeer.FreePort() };
+            var sessions = new BlockingQueue<bool>();
+            var accepted = new BlockingQueue<long>();
+            using (var server = new PointcareAnalyzerServer(config, () => Task.FromResult(new List<RequestPost>())))
+            {
+                server.ConnectionAccepted += (s, e) => sessions.Add(true);
+                server.OrderAcknowledgedByAnalyzer += (s, id) => accepted.Add(id);
+                server.Start();
+                using (var replaced = await MindrayBS240Tests.Connect(config.PointcareListenPort))
+                {
+                    sessions.Take();
+                    Assert.True(await server.SendOrderDsrAsync(new RequestPost { UritId = 1001, Uuid = "u-1001" }));
+                    using (var analyzer = await MindrayBS240Tests.Connect(config.PointcareListenPort))
+                    {
+                        sessions.Take();
+                        Assert.True(await server.SendOrderDsrAsync(new RequestPost { UritId = 1002, Uuid = "u-1002" }));
+                        string dsr = Mllp.Read(analyzer.GetStream());
+                        Mllp.Write(analyzer.GetStream(), $"MSH|^~\\&|PC||||1||ACK^Q03|1|P|2.3.1\rMSA|AA|{CoreTests.Hl7Field(dsr, "MSH", 9)}\r");
+                        Assert.Equal(1002, accepted.Take());
+                    }
+                }
+            }
+        }
+
+        [Fact]
         public void Dsr_and_ack_builders_produce_what_the_analyzer_side_parses()
         {
             var order = new RequestPost { UritId = 1001, Uuid = "u-1", NameOfAnimal = "Барсик", NameOfOwner = "Иван Петров", ResearchRequest = new List<string> { "ALB", "GLU" } };
@@ -80,6 +130,48 @@ namespace PelneNex.Tests
             var ack = RemoteAdapterClient.ParseAckResponse(Encoding.UTF8.GetString(PointcareHl7MessageBuilder.BuildAckR01("ORU5", "AE")));
             Assert.Equal(AckStatus.Error, ack.Status);
             Assert.Equal("ORU5", ack.AckControlId);
+        }
+
+        [Fact]
+        public void Settings_ok_with_an_invalid_field_keeps_every_edit()
+        {
+            var config = new PointcareConfiguration { EquipmentId = "POINTCARE-01" };
+            using (var form = new SettingsForm(config))
+            {
+                MindrayBS240Tests.Field(form, "txtPollingInterval").Text = "10";
+                MindrayBS240Tests.Field(form, "txtEquipmentId").Text = "ABC";
+                MindrayBS240Tests.ClickOk(form);
+
+                Assert.Equal("10", MindrayBS240Tests.Field(form, "txtPollingInterval").Text);
+                Assert.Equal("ABC", MindrayBS240Tests.Field(form, "txtEquipmentId").Text);
+                Assert.Equal(DialogResult.None, form.DialogResult);
+                Assert.Equal("POINTCARE-01", config.EquipmentId);
+            }
+        }
+
+        [Fact]
+        public void Windows_shutdown_closes_the_main_form_instead_of_hiding_it_in_the_tray()
+        {
+            Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory); // its "logs" folder
+            PointcareConfigurationManager.SaveConfiguration(new PointcareConfiguration
+            {
+                ServerBaseUrl = $"http://127.0.0.1:{HttpPeer.FreePort()}", EquipmentId = "POINTCARE-01",
+                PointcareListenPort = HttpPeer.FreePort(), DatabasePath = CoreTests.TempPath("pointcare.db")
+            });
+            try
+            {
+                using (var form = new MainForm())
+                {
+                    var shutdown = new FormClosingEventArgs(CloseReason.WindowsShutDown, false);
+                    typeof(MainForm).GetMethod("MainForm_FormClosing", BindingFlags.Instance | BindingFlags.NonPublic)
+                        .Invoke(form, new object[] { form, shutdown });
+                    Assert.False(shutdown.Cancel);
+                }
+            }
+            finally
+            {
+                PointcareConfigurationManager.DeleteConfiguration();
+            }
         }
 
         /// <summary>
