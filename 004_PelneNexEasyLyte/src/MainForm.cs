@@ -821,15 +821,15 @@ namespace PelneNex.EasyLyte
 
         /// <summary>
         /// async void: callers do not wait for it, and a second call can start while an earlier one
-        /// is still awaiting the send or the database save. The buffer can then be read and changed
-        /// by both in turn.
+        /// is still awaiting the send or the database save. Each call takes its message out of the
+        /// buffer before its first await, so the second one sees only what follows it.
         /// </summary>
         private async void ProcessReceivedData()
         {
             try
             {
-                // The buffer is copied once. Data appended while awaiting below is picked up only
-                // by the recursive call or by the next DataReceived.
+                // The buffer is copied once. Data appended while awaiting below is picked up by
+                // the recursive call or by the next DataReceived.
                 string bufferText = _textBuffer.ToString();
 
                 // Extract only the first complete message if multiple messages are in buffer
@@ -839,10 +839,14 @@ namespace PelneNex.EasyLyte
                     return; // No complete message yet
                 }
 
+                // Taken out of the buffer now, so a call started during the awaits below does not
+                // parse, send and save the same message again.
+                RemoveProcessedMessage(messageToParse);
+
                 var result = _parser.Parse(messageToParse);
 
-                // A parse that yields no analytes is not sent or saved. The message is still
-                // removed from the buffer in the else branch so it is not retried.
+                // A parse that yields no analytes is not sent or saved. The message has already
+                // been removed from the buffer, so it is not retried.
                 if (result != null && result.Results.Count > 0)
                 {
                     // Display parsed result
@@ -893,7 +897,6 @@ namespace PelneNex.EasyLyte
                         
                         // This return skips the recursion below, so other messages already in the
                         // buffer wait for the next chunk of incoming data.
-                        RemoveProcessedMessage(messageToParse);
                         return;
                     }
 
@@ -968,9 +971,6 @@ namespace PelneNex.EasyLyte
                             hl7Message);
                     }
                     
-                    // Remove processed message from buffer
-                    RemoveProcessedMessage(messageToParse);
-                    
                     // Check if there are more messages in buffer - process them
                     if (_textBuffer.Length > 0)
                     {
@@ -979,10 +979,9 @@ namespace PelneNex.EasyLyte
                 }
                 else
                 {
-                    // No results parsed, check if we should remove incomplete message
+                    // No results parsed, go on with the rest of the buffer
                     if (!string.IsNullOrEmpty(messageToParse))
                     {
-                        RemoveProcessedMessage(messageToParse);
                         if (_textBuffer.Length > 0)
                         {
                             ProcessReceivedData();
@@ -1000,7 +999,7 @@ namespace PelneNex.EasyLyte
         /// <summary>
         /// Extract the first complete message from buffer.
         /// A message starts with "SEE RESULTS" or "SAMPLE", must contain a date/time,
-        /// and ends before the next "SEE RESULTS" or at the buffer end.
+        /// and ends before the next "SEE RESULTS" or "SAMPLE", or at the buffer end once complete.
         /// </summary>
         private string ExtractFirstCompleteMessage(string bufferText)
         {
@@ -1039,21 +1038,36 @@ namespace PelneNex.EasyLyte
                 return null;
             }
 
-            // Find where message ends - look for next "SEE RESULTS" after the date or end of buffer
+            // Find where message ends - look for next "SEE RESULTS" or "SAMPLE" after the date or end of buffer
             int searchFrom = messageStart + dateMatch.Index + dateMatch.Length;
             int messageEnd = bufferText.Length;
             int nextSeeResults = bufferText.IndexOf("SEE RESULTS", searchFrom, StringComparison.OrdinalIgnoreCase);
-            // A later "SEE RESULTS" ends the message there, so only the first of several buffered
+            int nextSample = bufferText.IndexOf("SAMPLE", searchFrom, StringComparison.OrdinalIgnoreCase);
+            // The start of a later message ends this one there, so only the first of several buffered
             // messages is returned. Anything before messageStart is left in the buffer.
             if (nextSeeResults > searchFrom)
             {
                 messageEnd = nextSeeResults;
+            }
+            if (nextSample > searchFrom && nextSample < messageEnd)
+            {
+                messageEnd = nextSample;
             }
 
             string message = bufferText.Substring(messageStart, messageEnd - messageStart);
 
             // Validate message has required components
             if (string.IsNullOrEmpty(message) || message.IndexOf("SAMPLE", StringComparison.OrdinalIgnoreCase) < 0)
+            {
+                return null;
+            }
+
+            // Without a later message the buffer end is the message end only once the date line, which
+            // the analyzer prints after the analyte lines, has arrived in full as the last line; until
+            // then more lines of the message may still be on the way.
+            string afterDate = bufferText.Substring(searchFrom);
+            if (messageEnd == bufferText.Length &&
+                (!string.IsNullOrWhiteSpace(afterDate) || afterDate.IndexOfAny(new[] { '\r', '\n' }) < 0 || _parser.Parse(message) == null))
             {
                 return null;
             }

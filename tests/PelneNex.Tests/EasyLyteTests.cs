@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -93,14 +94,35 @@ namespace PelneNex.Tests
             Assert.Contains("OBX|3|NM|Cl||118.1", saved.Hl7Message);
         }
 
+        [Fact]
+        public void Printouts_arriving_in_chunks_are_each_sent_and_saved_once()
+        {
+            // Each answer waits, so the last chunk arrives while a send is awaited
+            using (var adapter = new MllpPeer(received => { Thread.Sleep(300); return $"MSH|^~\\&|Adapter|||||20260101||ACK^R01|1|P|2.5.1\rMSA|AA|{CoreTests.Hl7Field(received, "MSH", 9)}\r"; }))
+            {
+                // Sample 19 with its date line before the analyte lines, a line per chunk; then sample 17
+                var chunks = "SEE RESULTS|SAMPLE #   19|SERUM|MAR-5-26; 10:50|Na   140.1 mmol/L|K      4.10 mmol/L|Cl   101.0 mmol/L"
+                    .Split('|').Select(line => line + "\r\n").Concat(new[] { Printout, "\r\n" }).ToArray();
+
+                var saved = ReceivePrintouts(adapter.Port, online: true, 2, chunks);
+
+                Assert.Equal(new[] { "17", "19" }, saved.Select(r => r.SpecimenId).OrderBy(id => id));
+                Assert.Contains("OBX|3|NM|Cl||101.0", adapter.Received.Single(m => m.Contains("|ORU^R01|19|")));
+            }
+        }
+
+        private static AnalysisResultDto ReceivePrintout(int adapterPort, bool online) =>
+            ReceivePrintouts(adapterPort, online, 1, Printout).Single();
+
         /// <summary>
         /// The real MainForm with the adapter at 127.0.0.1:port and its port manager started as
         /// StartSerialPortAutomatically leaves it (no serial hardware here: the manager is wired to
-        /// the form's handler and its DataReceived raised with the printout from another thread, as
-        /// a serial port does). This thread pumps the form's messages, as the program's loop does.
-        /// Returns the result the form saved.
+        /// the form's handler and its DataReceived raised with each chunk in turn from another thread,
+        /// as a serial port does). This thread pumps the form's messages, as the program's loop does.
+        /// Returns the results the form saved, once it has saved the expected count and a second more
+        /// has shown no other.
         /// </summary>
-        private static AnalysisResultDto ReceivePrintout(int adapterPort, bool online)
+        private static List<AnalysisResultDto> ReceivePrintouts(int adapterPort, bool online, int results, params string[] chunks)
         {
             const BindingFlags instance = BindingFlags.Instance | BindingFlags.NonPublic;
             string dbPath = CoreTests.TempPath("easylyte.db");
@@ -119,15 +141,22 @@ namespace PelneNex.Tests
                         typeof(MainForm).GetMethod("PortManager_DataReceived", instance));
                     bool checkedOnce = false;
                     monitor.StatusChanged += (s, isOnline) => checkedOnce = true;
+                    // The first check runs without this thread's context, as the timer's checks do: Mono
+                    // posts its awaits to the thread of its first control, which may be another test's
+                    var context = SynchronizationContext.Current;
+                    SynchronizationContext.SetSynchronizationContext(null);
                     monitor.Start();
+                    SynchronizationContext.SetSynchronizationContext(context);
                     Assert.True(Pump(() => checkedOnce));
                     Assert.Equal(online, monitor.IsOnline);
 
                     var dataReceived = (EventHandler<byte[]>)typeof(SerialPortManager).GetField("DataReceived", instance).GetValue(port);
-                    var raised = Task.Run(() => dataReceived(port, Encoding.ASCII.GetBytes(Printout)));
+                    var raised = Task.Run(() => { foreach (string chunk in chunks) dataReceived(port, Encoding.ASCII.GetBytes(chunk)); });
                     var repository = new AnalysisResultRepository(new DatabaseManager(dbPath));
-                    Assert.True(Pump(() => raised.IsCompleted && Task.Run(() => repository.GetTotalCountAsync()).Result == 1));
-                    return Task.Run(() => repository.GetAnalysisResultsAsync(1, 10)).Result.Single();
+                    Assert.True(Pump(() => raised.IsCompleted && Task.Run(() => repository.GetTotalCountAsync()).Result == results));
+                    var settled = Stopwatch.StartNew();
+                    Pump(() => settled.Elapsed > TimeSpan.FromSeconds(1));
+                    return Task.Run(() => repository.GetAnalysisResultsAsync(1, 10)).Result;
                 }
             }
             finally
