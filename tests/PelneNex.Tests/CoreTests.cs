@@ -1,13 +1,18 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Ports;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.Remoting.Messaging;
+using System.Runtime.Remoting.Proxies;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using PelneNex.Core.Adapters;
+using PelneNex.Core.Communication;
 using PelneNex.Core.Configuration;
 using PelneNex.Core.Data;
 using PelneNex.Core.Logging;
@@ -144,6 +149,46 @@ namespace PelneNex.Tests
                 Assert.False(statuses.Take());
                 Assert.False(monitor.IsOnline);
                 Assert.Contains($"Adapter: 127.0.0.1:{port}", File.ReadAllText(Directory.GetFiles(logs).Single()));
+            }
+        }
+
+        [Fact]
+        public void Serial_port_manager_passes_on_only_the_bytes_read()
+        {
+            const BindingFlags instance = BindingFlags.Instance | BindingFlags.NonPublic;
+            using (var manager = new SerialPortManager())
+            {
+                // Its port open on a line that reports 8 bytes waiting while one Read returns 5 of them
+                var port = (SerialPort)typeof(SerialPortManager).GetField("_serialPort", instance).GetValue(manager);
+                typeof(SerialPort).GetField("stream", instance).SetValue(port, new ShortReadLine().GetTransparentProxy());
+                typeof(SerialPort).GetField("is_open", instance).SetValue(port, true);
+                typeof(SerialPortManager).GetField("_isRunning", instance).SetValue(manager, true);
+                byte[] received = null;
+                manager.DataReceived += (s, data) => received = data;
+
+                typeof(SerialPortManager).GetMethod("SerialPort_DataReceived", instance).Invoke(manager, new object[] { port, null });
+
+                Assert.Equal("SEE R", Encoding.ASCII.GetString(received));
+            }
+        }
+
+        /// <summary>Mono's stream behind an open SerialPort: 8 bytes waiting, a Read gives "SEE R".</summary>
+        private sealed class ShortReadLine : RealProxy
+        {
+            public ShortReadLine() : base(typeof(SerialPort).Assembly.GetType("System.IO.Ports.ISerialStream")) { }
+
+            public override IMessage Invoke(IMessage message)
+            {
+                var call = (IMethodCallMessage)message;
+                object result = null;
+                if (call.MethodName == "get_BytesToRead")
+                    result = 8;
+                else if (call.MethodName == "Read")
+                {
+                    Encoding.ASCII.GetBytes("SEE R").CopyTo((byte[])call.Args[0], (int)call.Args[1]);
+                    result = 5;
+                }
+                return new ReturnMessage(result, null, 0, call.LogicalCallContext, call);
             }
         }
 

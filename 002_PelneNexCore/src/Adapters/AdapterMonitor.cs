@@ -158,8 +158,12 @@ namespace PelneNex.Core.Adapters
                 if (forceUpdate)
                 {
                     // On the forced first check the event fires even when the stored status is
-                    // already false, so subscribers always get an initial state; _isOnline is left
-                    // unchanged.
+                    // already false, so subscribers always get an initial state; the stored status
+                    // follows it, as on the forced check below.
+                    lock (_lockObject)
+                    {
+                        _isOnline = false;
+                    }
                     OnStatusChanged(false);
                 }
                 else

@@ -49,9 +49,9 @@ namespace PelneNex.Core.Communication
         {
             try
             {
-                // LIKE with both wildcards also matches longer names, so "COM1" matches a device
-                // named "(COM10)"; the first entry with a description wins.
-                string query = $"SELECT Name, Description FROM Win32_PnPEntity WHERE Name LIKE '%{EscapeWql(portName)}%'";
+                // Matched with its brackets, as a port's device is named "... (COM1)", so "COM1" does
+                // not match "(COM10)"; the first entry with a description wins.
+                string query = $"SELECT Name, Description FROM Win32_PnPEntity WHERE Name LIKE '%({EscapeWql(portName)})%'";
                 using (var searcher = new ManagementObjectSearcher(query))
                 {
                     foreach (ManagementObject obj in searcher.Get())
@@ -77,9 +77,8 @@ namespace PelneNex.Core.Communication
         {
             try
             {
-                // Only PNPClass is selected, so Name and Description below read as null and become
-                // empty strings; only the class test can decide.
-                string query = $"SELECT PNPClass FROM Win32_PnPEntity WHERE Name LIKE '%{EscapeWql(portName)}%'";
+                // Name and Description are selected too: the keyword test below reads them.
+                string query = $"SELECT PNPClass, Name, Description FROM Win32_PnPEntity WHERE Name LIKE '%({EscapeWql(portName)})%'";
                 using (var searcher = new ManagementObjectSearcher(query))
                 {
                     foreach (ManagementObject obj in searcher.Get())

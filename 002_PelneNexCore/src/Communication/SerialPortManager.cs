@@ -14,6 +14,7 @@ namespace PelneNex.Core.Communication
         private bool _isRunning;
         private TextWriter _fileWriter;
         private string _logFilePath;
+        private readonly object _logLock = new object();
 
         public event EventHandler<byte[]> DataReceived;
         public event EventHandler<string> ErrorOccurred;
@@ -144,18 +145,29 @@ namespace PelneNex.Core.Communication
 
                 if (_serialPort != null && _serialPort.IsOpen)
                 {
-                    _serialPort.Close();
+                    try
+                    {
+                        _serialPort.Close();
+                    }
+                    catch (Exception ex)
+                    {
+                        // Device unplugged: reported, and the log below is closed all the same
+                        ErrorOccurred?.Invoke(this, $"Error stopping port: {ex.Message}");
+                    }
                 }
 
-                // Close file logging
-                if (_fileWriter != null)
+                // Close file logging; the lock waits for a chunk the event thread is writing
+                lock (_logLock)
                 {
-                    if (!string.IsNullOrEmpty(_logFilePath))
+                    if (_fileWriter != null)
                     {
-                        _fileWriter.WriteLine($"=== Session ended at {DateTime.Now:yyyy-MM-dd HH:mm:ss} ===");
+                        if (!string.IsNullOrEmpty(_logFilePath))
+                        {
+                            _fileWriter.WriteLine($"=== Session ended at {DateTime.Now:yyyy-MM-dd HH:mm:ss} ===");
+                        }
+                        _fileWriter.Dispose();
+                        _fileWriter = null;
                     }
-                    _fileWriter.Dispose();
-                    _fileWriter = null;
                 }
             }
             catch (Exception ex)
@@ -180,8 +192,9 @@ namespace PelneNex.Core.Communication
                 {
                     byte[] data = new byte[bytesToRead];
                     // Read can return fewer bytes than requested, so only bytesRead bytes are
-                    // logged.
+                    // logged and passed on.
                     int bytesRead = _serialPort.Read(data, 0, bytesToRead);
+                    Array.Resize(ref data, bytesRead);
 
                     if (bytesRead > 0)
                     {
@@ -191,15 +204,18 @@ namespace PelneNex.Core.Communication
                         // Convert to hex for hex logging
                         string hexText = BitConverter.ToString(data, 0, bytesRead).Replace("-", " ");
 
-                        // Log to file with timestamp
-                        if (_fileWriter != null)
+                        // Log to file with timestamp; under the lock, so Stop cannot close the writer mid-write
+                        lock (_logLock)
                         {
-                            string timestamp = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff");
-                            _fileWriter.WriteLine($"[{timestamp}] TEXT: {asciiText}");
-                            _fileWriter.WriteLine($"[{timestamp}] HEX:  {hexText}");
-                            // Flushed after every chunk so the log is complete up to the last read
-                            // if the process stops abruptly.
-                            _fileWriter.Flush();
+                            if (_fileWriter != null)
+                            {
+                                string timestamp = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff");
+                                _fileWriter.WriteLine($"[{timestamp}] TEXT: {asciiText}");
+                                _fileWriter.WriteLine($"[{timestamp}] HEX:  {hexText}");
+                                // Flushed after every chunk so the log is complete up to the last read
+                                // if the process stops abruptly.
+                                _fileWriter.Flush();
+                            }
                         }
 
                         // Raise data received event
