@@ -66,14 +66,14 @@ namespace PelneNex.Core.Adapters
             // OBR сегмент (обязательный)
             // Для OBR.2 (Placer Order Number) используем номер заявки:
             // либо явно переданный, либо извлечённый из specimenId (часть после последнего подчеркивания)
-            string orderTypeSpecificId = "";
+            string placerOrderNumber = "";
             
             // Если указан номер заявки явно, используем его
             if (orderUritId.HasValue && orderUritId.Value > 0)
             {
                 // An explicit positive order number wins; zero, negative or null falls through to
                 // parsing the specimen id.
-                orderTypeSpecificId = orderUritId.Value.ToString();
+                placerOrderNumber = orderUritId.Value.ToString();
             }
             else
             {
@@ -91,7 +91,7 @@ namespace PelneNex.Core.Adapters
                     {
                         // Example: "E1_123" yields "123"; "E1_TEST" or "E1_0" leave OBR-2 empty
                         // because only positive longs are accepted.
-                        orderTypeSpecificId = numberPart.Trim();
+                        placerOrderNumber = numberPart.Trim();
                     }
                 }
             }
@@ -103,7 +103,7 @@ namespace PelneNex.Core.Adapters
             // Field values are inserted unescaped, so a '|' or '^' inside an id or result value
             // changes the segment structure.
             sb.AppendFormat("OBR|1|{0}|{1}|||{2}|||||||||||||||F",
-                orderTypeSpecificId,
+                placerOrderNumber,
                 fillerOrderNumber, // Используем специфичный SpecimenId с префиксом анализатора
                 result.AnalysisDateTime.ToString("yyyyMMddHHmmss"));
             sb.Append(SYMBOL_CARRIAGE_RETURN);
@@ -155,7 +155,7 @@ namespace PelneNex.Core.Adapters
                 throw new ArgumentException("EquipmentId is required for test message", nameof(equipmentId));
                 
             // Генерируем SpecimenId в формате equipmentId_TEST_CONNECTION
-            string originalSpecimenId = "TEST_CONNECTION_" + DateTime.Now.ToString("yyyyMMddHHmmss");
+            string messageId = "TEST_CONNECTION_" + DateTime.Now.ToString("yyyyMMddHHmmss");
             // MSH-10 gets a timestamped id while OBR-3 gets a fixed one, so repeated tests share a
             // specimen id but not a control id.
             string specimenId = equipmentId + "_TEST_CONNECTION";
@@ -164,7 +164,7 @@ namespace PelneNex.Core.Adapters
             // MSH сегмент (обязательный)
             var sb = new StringBuilder();
             sb.AppendFormat("MSH|^~\\&|EasyLyte|Gateway|hl7hc|Adapter|{0}||ORU^R01|{1}|P|2.5.1",
-                dateTime, originalSpecimenId);
+                dateTime, messageId);
             sb.Append(SYMBOL_CARRIAGE_RETURN);
 
             // OBR сегмент (обязательный)
