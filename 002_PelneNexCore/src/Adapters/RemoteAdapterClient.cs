@@ -126,9 +126,7 @@ namespace PelneNex.Core.Adapters
                     string ackResponse = Encoding.UTF8.GetString(ackBuffer, 0, bytesRead);
                     
                     // Парсим ACK ответ и возвращаем результат напрямую
-                    var ackResult = ParseAckResponse(ackResponse);
-                    
-                    return ackResult;
+                    return ParseAckResponse(ackResponse);
                 }
                 else
                 {
