@@ -1,5 +1,6 @@
 using PelneNex.ClientNotifications.Configuration;
 using PelneNex.Core.Adapters;
+using PelneNex.MindrayBC60R.Constants;
 
 namespace PelneNex.MindrayBC60R.Configuration
 {
@@ -27,7 +28,7 @@ namespace PelneNex.MindrayBC60R.Configuration
         /// Only applies when AnalyzerConnectionMode = "client"
         /// Default: 5100
         /// </summary>
-        public int AnalyzerPort { get; set; } = 5100;
+        public int AnalyzerPort { get; set; } = MindrayBC60RConstants.DEFAULT_ANALYZER_PORT;
 
         /// <summary>
         /// Reconnection retry interval in seconds
@@ -35,21 +36,21 @@ namespace PelneNex.MindrayBC60R.Configuration
         /// If 0, no reconnection attempts
         /// Default: 5
         /// </summary>
-        public int AnalyzerConnectRetrySeconds { get; set; } = 5;
+        public int AnalyzerConnectRetrySeconds { get; set; } = MindrayBC60RConstants.DEFAULT_ANALYZER_CONNECT_RETRY_SECONDS;
 
         /// <summary>
         /// Local listen port for receiving analyzer connections when in server mode.
         /// Only applies when AnalyzerConnectionMode = "listen"
         /// Default: 1080
         /// </summary>
-        public int MindrayBC60RListenPort { get; set; } = 1080;
+        public int MindrayBC60RListenPort { get; set; } = MindrayBC60RConstants.DEFAULT_MINDRAY_BC60R_LISTEN_PORT;
 
         /// <summary>
         /// Polling interval in seconds for automatic result checking
         /// 0 = polling disabled (use manual request only)
         /// Default: 0
         /// </summary>
-        public int PollingIntervalSeconds { get; set; } = 0;
+        public int PollingIntervalSeconds { get; set; } = MindrayBC60RConstants.DEFAULT_POLLING_INTERVAL_SECONDS;
 
         /// <summary>
         /// Base URL of the LIS server (without trailing /api)
@@ -64,14 +65,14 @@ namespace PelneNex.MindrayBC60R.Configuration
         /// Must match the port registered on the LIS server for this machine.
         /// Default: 5067
         /// </summary>
-        public int ResultServerPort { get; set; } = 5067;
+        public int ResultServerPort { get; set; } = MindrayBC60RConstants.DEFAULT_RESULT_SERVER_PORT;
 
         /// <summary>
         /// Analyzer read timeout in milliseconds for client mode
         /// If no data is received within this timeout, log warning but continue attempting to read
         /// Default: 5000 (5 seconds)
         /// </summary>
-        public int AnalyzerReadTimeoutMs { get; set; } = 5000;
+        public int AnalyzerReadTimeoutMs { get; set; } = MindrayBC60RConstants.DEFAULT_READ_TIMEOUT_MS;
 
         /// <summary>
         /// Poll the server for client notifications.
