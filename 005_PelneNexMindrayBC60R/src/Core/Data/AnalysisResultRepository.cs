@@ -103,11 +103,11 @@ namespace PelneNex.Core.Data
                         // Check and clean old records if needed (max 100 records)
                         await CleanOldRecordsIfNeededAsync(connection, transaction);
 
-                        // ✅ INSERT analysis result
+                        // INSERT analysis result
                         int analysisResultId = await InsertAnalysisResultAsync(connection, transaction, result, 
                             sendResult, equipmentId, rawData, hl7Message, ackResponse);
 
-                        // ✅ INSERT result items
+                        // INSERT result items
                         if (result.Results != null && result.Results.Count > 0)
                         {
                             await InsertAnalysisResultItemsAsync(connection, transaction, analysisResultId, result.Results);
