@@ -348,10 +348,10 @@ namespace PelneNex.PointcareV3
             if (string.IsNullOrWhiteSpace(txtServerBaseUrl.Text))
                 errors.Add("Адрес серверной части");
 
-            if (!int.TryParse(txtResultServerPort.Text, out int port1) || port1 <= 0 || port1 > 65535)
+            if (!int.TryParse(txtResultServerPort.Text, out int resultServerPort) || resultServerPort <= 0 || resultServerPort > 65535)
                 errors.Add("Порт сервера результатов (1-65535)");
 
-            if (!int.TryParse(txtPointcareListenPort.Text, out int port2) || port2 <= 0 || port2 > 65535)
+            if (!int.TryParse(txtPointcareListenPort.Text, out int listenPort) || listenPort <= 0 || listenPort > 65535)
                 errors.Add("Порт для приёма Pointcare (1-65535)");
 
             // The polling interval is capped at 300 s here, although the on-form hint only
