@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Windows.Forms;
 using PelneNex.PointcareV3.Configuration;
+using PelneNex.PointcareV3.Constants;
 
 namespace PelneNex.PointcareV3
 {
@@ -132,7 +133,7 @@ namespace PelneNex.PointcareV3
             // This hint must stay in step with the 1080 fallback used in LoadSettings.
             var lblListenPortDefault = new Label
             {
-                Text = $"(по умолчанию {1080})",
+                Text = $"(по умолчанию {PointcareConstants.DEFAULT_POINTCARE_LISTEN_PORT})",
                 Location = new Point(320, y),
                 Size = new Size(200, 20),
                 ForeColor = Color.Gray,
@@ -179,7 +180,7 @@ namespace PelneNex.PointcareV3
             {
                 Location = new Point(210, y),
                 Size = new Size(textBoxWidth, 20),
-                MaxLength = 100
+                MaxLength = PointcareConstants.MAX_EQUIPMENT_ID_LENGTH
             };
             this.Controls.Add(lblEquipmentId);
             this.Controls.Add(txtEquipmentId);
@@ -245,7 +246,7 @@ namespace PelneNex.PointcareV3
             // BtnOK_Click.
             lblNotificationsPollHint = new Label
             {
-                Text = $"({15}–{3600})",
+                Text = $"({PointcareConstants.MIN_NOTIFICATIONS_POLLING_INTERVAL_SECONDS}–{PointcareConstants.MAX_NOTIFICATIONS_POLLING_INTERVAL_SECONDS})",
                 Location = new Point(320, y),
                 Size = new Size(300, 20),
                 ForeColor = Color.Gray,
@@ -318,8 +319,8 @@ namespace PelneNex.PointcareV3
         {
             txtServerBaseUrl.Text = _config.ServerBaseUrl ?? "http://203.0.113.10:8081";
             // A port of zero or less is treated as unset and shows the default.
-            txtResultServerPort.Text = _config.ResultServerPort > 0 ? _config.ResultServerPort.ToString() : 5067.ToString();
-            txtPointcareListenPort.Text = _config.PointcareListenPort > 0 ? _config.PointcareListenPort.ToString() : 1080.ToString();
+            txtResultServerPort.Text = _config.ResultServerPort > 0 ? _config.ResultServerPort.ToString() : PointcareConstants.DEFAULT_RESULT_SERVER_PORT.ToString();
+            txtPointcareListenPort.Text = _config.PointcareListenPort > 0 ? _config.PointcareListenPort.ToString() : PointcareConstants.DEFAULT_POINTCARE_LISTEN_PORT.ToString();
             // A negative interval is shown as 0, which means polling is disabled.
             txtPollingInterval.Text = _config.PollingIntervalSeconds >= 0 ? _config.PollingIntervalSeconds.ToString() : "0";
             txtEquipmentId.Text = _config.EquipmentId ?? "";
@@ -330,8 +331,8 @@ namespace PelneNex.PointcareV3
             int notificationsInterval = _config.NotificationsPollingIntervalSeconds;
             // An out-of-range notification interval, including an unset 0, falls back to 60 s.
             // This keeps the loaded value inside the range that BtnOK_Click accepts.
-            if (notificationsInterval < 15 || notificationsInterval > 3600)
-                notificationsInterval = 60;
+            if (notificationsInterval < PointcareConstants.MIN_NOTIFICATIONS_POLLING_INTERVAL_SECONDS || notificationsInterval > PointcareConstants.MAX_NOTIFICATIONS_POLLING_INTERVAL_SECONDS)
+                notificationsInterval = PointcareConstants.DEFAULT_NOTIFICATIONS_POLLING_INTERVAL_SECONDS;
             if (txtNotificationsPollingInterval != null)
                 txtNotificationsPollingInterval.Text = notificationsInterval.ToString();
         }
@@ -361,13 +362,13 @@ namespace PelneNex.PointcareV3
 
             // The null-conditional passes null to TryParse, which fails and reports an error
             // instead of throwing.
-            if (!int.TryParse(txtNotificationsPollingInterval?.Text, out int notifInterval) || notifInterval < 15 || notifInterval > 3600)
-                errors.Add($"Интервал опроса уведомлений ({15}–{3600} сек)");
+            if (!int.TryParse(txtNotificationsPollingInterval?.Text, out int notifInterval) || notifInterval < PointcareConstants.MIN_NOTIFICATIONS_POLLING_INTERVAL_SECONDS || notifInterval > PointcareConstants.MAX_NOTIFICATIONS_POLLING_INTERVAL_SECONDS)
+                errors.Add($"Интервал опроса уведомлений ({PointcareConstants.MIN_NOTIFICATIONS_POLLING_INTERVAL_SECONDS}–{PointcareConstants.MAX_NOTIFICATIONS_POLLING_INTERVAL_SECONDS} сек)");
 
             if (string.IsNullOrWhiteSpace(txtEquipmentId.Text))
                 errors.Add("Код оборудования");
-            else if (txtEquipmentId.Text.Length < 5 || txtEquipmentId.Text.Length > 100)
-                errors.Add($"Код оборудования ({5}-{100} символов)");
+            else if (txtEquipmentId.Text.Length < PointcareConstants.MIN_EQUIPMENT_ID_LENGTH || txtEquipmentId.Text.Length > PointcareConstants.MAX_EQUIPMENT_ID_LENGTH)
+                errors.Add($"Код оборудования ({PointcareConstants.MIN_EQUIPMENT_ID_LENGTH}-{PointcareConstants.MAX_EQUIPMENT_ID_LENGTH} символов)");
 
             if (!int.TryParse(txtLogRetentionDays.Text, out int retention) || retention < 0 || retention > 365)
                 errors.Add("Срок хранения логов (0-365 дней)");

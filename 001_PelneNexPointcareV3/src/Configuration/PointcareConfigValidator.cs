@@ -1,4 +1,5 @@
 using PelneNex.Core.Configuration;
+using PelneNex.PointcareV3.Constants;
 using System;
 using System.Collections.Generic;
 
@@ -50,8 +51,8 @@ namespace PelneNex.PointcareV3.Configuration
                 errors.Add("Интервал опроса должен быть от 0 до 300 секунд (0 = отключён)");
 
             // интервал опроса уведомлений
-            if (_config.NotificationsPollingIntervalSeconds < 15 || _config.NotificationsPollingIntervalSeconds > 3600)
-                errors.Add($"Интервал опроса уведомлений должен быть от {15} до {3600} секунд");
+            if (_config.NotificationsPollingIntervalSeconds < PointcareConstants.MIN_NOTIFICATIONS_POLLING_INTERVAL_SECONDS || _config.NotificationsPollingIntervalSeconds > PointcareConstants.MAX_NOTIFICATIONS_POLLING_INTERVAL_SECONDS)
+                errors.Add($"Интервал опроса уведомлений должен быть от {PointcareConstants.MIN_NOTIFICATIONS_POLLING_INTERVAL_SECONDS} до {PointcareConstants.MAX_NOTIFICATIONS_POLLING_INTERVAL_SECONDS} секунд");
 
             // код оборудования
             if (string.IsNullOrWhiteSpace(_config.EquipmentId))
@@ -60,9 +61,9 @@ namespace PelneNex.PointcareV3.Configuration
             }
             else
             {
-                if (_config.EquipmentId.Length < 5 || _config.EquipmentId.Length > 100)
+                if (_config.EquipmentId.Length < PointcareConstants.MIN_EQUIPMENT_ID_LENGTH || _config.EquipmentId.Length > PointcareConstants.MAX_EQUIPMENT_ID_LENGTH)
                 {
-                    errors.Add($"Код оборудования должен быть от {5} до {100} символов");
+                    errors.Add($"Код оборудования должен быть от {PointcareConstants.MIN_EQUIPMENT_ID_LENGTH} до {PointcareConstants.MAX_EQUIPMENT_ID_LENGTH} символов");
                 }
                 else if (!IsValidEquipmentId(_config.EquipmentId))
                 {
