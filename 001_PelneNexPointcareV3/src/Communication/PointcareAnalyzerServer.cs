@@ -1,4 +1,5 @@
 using PelneNex.PointcareV3.Configuration;
+using PelneNex.PointcareV3.Constants;
 using PelneNex.MindrayBS240.Hl7;
 using PelneNex.PointcareV3.Hl7;
 using PelneNex.MindrayBS240.Models;
@@ -486,13 +487,13 @@ namespace PelneNex.PointcareV3.Communication
                     int mllpEnd = -1;
                     for (int i = 0; i < arr.Length - 1; i++)
                     {
-                        if (arr[i] == 0x1C && arr[i + 1] == 0x0D)
+                        if (arr[i] == PointcareConstants.MLLP_END && arr[i + 1] == PointcareConstants.MLLP_CR)
                         { mllpEnd = i; break; }
                     }
 
                     if (mllpEnd >= 0)
                     {
-                        int start = (arr.Length > 0 && arr[0] == 0x0B) ? 1 : 0;
+                        int start = (arr.Length > 0 && arr[0] == PointcareConstants.MLLP_START) ? 1 : 0;
                         byte[] msgBytes = new byte[mllpEnd - start];
                         Array.Copy(arr, start, msgBytes, 0, msgBytes.Length);
                         buffer.RemoveRange(0, mllpEnd + 2);
