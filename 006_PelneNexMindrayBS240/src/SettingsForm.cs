@@ -467,14 +467,14 @@ namespace PelneNex.MindrayBS240
             if (chkNotificationsEnabled != null)
                 chkNotificationsEnabled.Checked = _config.NotificationsEnabled;
             // This is a local copy, so clamping it does not change the stored config.
-            var nSec = _config.NotificationsPollingIntervalSeconds;
+            var notificationsInterval = _config.NotificationsPollingIntervalSeconds;
             // A stored value outside 15–3600 is shown as 60, so the field always opens with a
             // value that passes validation.
-            if (nSec < 15 ||
-                nSec > 3600)
-                nSec = 60;
+            if (notificationsInterval < 15 ||
+                notificationsInterval > 3600)
+                notificationsInterval = 60;
             if (txtNotificationsPollingInterval != null)
-                txtNotificationsPollingInterval.Text = nSec.ToString();
+                txtNotificationsPollingInterval.Text = notificationsInterval.ToString();
 
             if (chkNormalizeNegative != null)
                 chkNormalizeNegative.Checked = _config.NormalizeNegativeResults;
@@ -515,9 +515,9 @@ namespace PelneNex.MindrayBS240
                 errors.Add("Интервал опроса (0-300 секунд)");
             // The null-conditional operator lets a missing text box fail TryParse instead of
             // throwing.
-            if (!int.TryParse(txtNotificationsPollingInterval?.Text, out int notPoll) ||
-                notPoll < 15 ||
-                notPoll > 3600)
+            if (!int.TryParse(txtNotificationsPollingInterval?.Text, out int notificationsInterval) ||
+                notificationsInterval < 15 ||
+                notificationsInterval > 3600)
                 errors.Add($"Интервал опроса уведомлений ({15}–{3600} сек)");
 
             // The length is checked on the untrimmed text, so surrounding spaces count toward the

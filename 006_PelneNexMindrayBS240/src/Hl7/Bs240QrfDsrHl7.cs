@@ -21,7 +21,7 @@ namespace PelneNex.MindrayBS240.Hl7
         /// Reads MSH-7 rather than MSH-10, because the query timestamp serves as the message id
         /// throughout this flow.
         /// </summary>
-        public static string ExtractMessageIdFromIncomingMsH(string hl7Message)
+        public static string ExtractMessageIdFromIncomingMsh(string hl7Message)
         {
             return ExtractQrfMsh7Timestamp(hl7Message);
         }
@@ -36,11 +36,11 @@ namespace PelneNex.MindrayBS240.Hl7
             {
                 if (!line.StartsWith("MSH|", StringComparison.Ordinal))
                     continue;
-                var childFields = line.Split('|');
+                var mshFields = line.Split('|');
                 // A Split result holds field n at index n, since index 0 is the segment name and
                 // MSH-1 is the separator itself, so index 6 is MSH-7.
-                if (childFields.Length > 6)
-                    return childFields[6] ?? "";
+                if (mshFields.Length > 6)
+                    return mshFields[6] ?? "";
             }
 
             // Returns an empty string, not null, when there is no MSH or it is too short; callers

@@ -14,9 +14,9 @@ namespace PelneNex.MindrayBS240.Hl7
 
             var sb = new StringBuilder();
             var now = DateTime.Now;
-            var msh6_7 = now.ToString("yyyyMMddHHmmss");
+            var timestamp = now.ToString("yyyyMMddHHmmss");
             // The offset is fixed at +0300 whatever the local time zone of the machine.
-            var msh6 = msh6_7 + "+0300";        // MSH-7: HL7 dateTime with timezone (sample: 20240607091518+0300)
+            var msh7 = timestamp + "+0300";        // MSH-7: HL7 dateTime with timezone (sample: 20240607091518+0300)
             // UritId in uppercase hex, for example 6299305 becomes "601EA9"; ORC-2 and OBR-2 use
             // the same value.
             var msh10Control = order.UritId.ToString("X"); // MSH-10: message control ID
@@ -25,7 +25,7 @@ namespace PelneNex.MindrayBS240.Hl7
 
             // MSH|^~\&||LAB|VCHECK C10||20240607091518+0300||OML^O33^OML_O33|00601EA9|P|2.5.1|||NE||AL||UNICODE UTF-8|||LAB-28^IHE
             sb.AppendFormat("MSH|^~\\&||LAB|VCHECK C10||{0}||OML^O33^OML_O33|{1}|P|2.5.1|||NE||AL||UNICODE UTF-8|||LAB-28^IHE",
-                msh6, msh10Control);
+                msh7, msh10Control);
             sb.Append(MindrayBs240Protocol.CrChar);
 
             // PID with id, name, birth date, sex and owner; the order carries no species or breed, so
@@ -55,7 +55,7 @@ namespace PelneNex.MindrayBS240.Hl7
             // ORC|NW|00601EA9|12345^IHE_OM_OP^1.3.6.1.4.1.12559.11.1.2.2.4.4^ISO||IP||||20240607091518+0300
             var orcPlacerId = order.UritId.ToString("X");
             sb.AppendFormat("ORC|NW|{0}|12345^IHE_OM_OP^1.3.6.1.4.1.12559.11.1.2.2.4.4^ISO||IP||||{1}\r",
-                orcPlacerId, msh6);
+                orcPlacerId, msh7);
 
             // OBR||00601EA9 (UritId in hex)
             var obrId = order.UritId.ToString("X");

@@ -57,22 +57,21 @@ namespace PelneNex.MindrayBS240.Hl7
             if (contentLen < 4)
                 return raw;
 
-            int mshRel = IndexOfMshSegmentStart(raw, start, contentLen);
-            if (mshRel < 0)
+            int mshStart = IndexOfMshSegmentStart(raw, start, contentLen);
+            if (mshStart < 0)
                 return raw;
 
-            // Although named as relative, mshRel is absolute, so the length runs from MSH to the
-            // content end.
-            int newLen = end - mshRel;
+            // mshStart is an index into raw, so the length runs from MSH to the content end.
+            int newLen = end - mshStart;
             if (newLen <= 0)
                 return raw;
             // Returns the same array instance when nothing needs stripping, so callers must not
             // assume they got a copy.
-            if (mshRel == 0 && start == 0 && end == raw.Length)
+            if (mshStart == 0 && start == 0 && end == raw.Length)
                 return raw;
 
             var normalized = new byte[newLen];
-            Array.Copy(raw, mshRel, normalized, 0, newLen);
+            Array.Copy(raw, mshStart, normalized, 0, newLen);
             return normalized;
         }
 
@@ -121,8 +120,8 @@ namespace PelneNex.MindrayBS240.Hl7
 
                     if (okey.Contains("^"))
                     {
-                        var seg = okey.Split('^');
-                        okey = seg.Length > 1 ? seg[1] : okey;
+                        var components = okey.Split('^');
+                        okey = components.Length > 1 ? components[1] : okey;
                     }
                     if (!string.IsNullOrEmpty(okey) && !string.IsNullOrEmpty(ovalue))
                         result.Results[okey] = ovalue;
@@ -202,9 +201,9 @@ namespace PelneNex.MindrayBS240.Hl7
                         {
                             response.UritId = uritId;
                         }
-                        else if (long.TryParse(fields[2], out long uritId2))
+                        else if (long.TryParse(fields[2], out long decimalUritId))
                         {
-                            response.UritId = uritId2;
+                            response.UritId = decimalUritId;
                         }
                     }
                 }
@@ -271,8 +270,8 @@ namespace PelneNex.MindrayBS240.Hl7
                         if (!string.IsNullOrEmpty(pid3))
                         {
                             // Split by ^ and take first part
-                            var parts = pid3.IndexOf('^');
-                            var uuidCandidate = parts > 0 ? pid3.Substring(0, parts) : pid3;
+                            var caret = pid3.IndexOf('^');
+                            var uuidCandidate = caret > 0 ? pid3.Substring(0, caret) : pid3;
                             if (uuidCandidate.Contains("-") && uuidCandidate.Length > 20)
                             {
                                 result.Uuid = uuidCandidate;
