@@ -13,6 +13,7 @@ using PelneNex.Core.Logging;
 using PelneNex.MindrayBS240.Data;
 using PelneNex.PointcareV3.Data;
 using PelneNex.MindrayBS240.Services;
+using PelneNex.MindrayBC60R.Constants;
 using System.Text;
 using System.Threading.Tasks;
 using System.IO;
@@ -1178,7 +1179,7 @@ namespace PelneNex.MindrayBS240
                     // A non-positive port in the settings is logged as 5100 in connect mode and as
                     // 1080 in listen mode. The log always gets a number, even from incomplete
                     // settings.
-                    analyzerPort = _config.AnalyzerPort > 0 ? _config.AnalyzerPort : 5100;
+                    analyzerPort = _config.AnalyzerPort > 0 ? _config.AnalyzerPort : MindrayBC60RConstants.DEFAULT_ANALYZER_PORT;
                 }
                 else
                 {

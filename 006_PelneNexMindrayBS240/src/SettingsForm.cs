@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using PelneNex.MindrayBS240.Configuration;
 using PelneNex.MindrayBS240.Clients;
+using PelneNex.MindrayBC60R.Constants;
 
 namespace PelneNex.MindrayBS240
 {
@@ -154,7 +155,7 @@ namespace PelneNex.MindrayBS240
         };
             lblAnalyzerPortHint = new Label
             {
-                Text = $"(часто {5100})",
+                Text = $"(часто {MindrayBC60RConstants.DEFAULT_ANALYZER_PORT})",
             Location = new Point(320, y),
             Size = new Size(200, 20),
                 ForeColor = Color.Gray,
@@ -269,7 +270,7 @@ namespace PelneNex.MindrayBS240
         {
             Location = new Point(210, y),
                 Size = new Size(txtWidth, 20),
-                MaxLength = 100
+                MaxLength = MindrayBC60RConstants.MAX_EQUIPMENT_ID_LENGTH
         };
             Controls.Add(lblEquipmentId);
             Controls.Add(txtEquipmentId);
@@ -437,7 +438,7 @@ namespace PelneNex.MindrayBS240
             // Инициализация значений по умолчанию, если они пустые
             txtServerBaseUrl.Text = _config.ServerBaseUrl ?? "http://203.0.113.10:8081";
             // A stored port of 0 or less counts as unset and shows the default 5067.
-            txtResultServerPort.Text = (_config.ResultServerPort > 0) ? _config.ResultServerPort.ToString() : 5067.ToString();
+            txtResultServerPort.Text = (_config.ResultServerPort > 0) ? _config.ResultServerPort.ToString() : MindrayBC60RConstants.DEFAULT_RESULT_SERVER_PORT.ToString();
             txtMindrayBS240ListenPort.Text = (_config.MindrayBS240ListenPort > 0) ? _config.MindrayBS240ListenPort.ToString() : 1080.ToString();
 
             // Null, empty, or unknown mode strings all select listen mode, and the comparison
@@ -451,10 +452,10 @@ namespace PelneNex.MindrayBS240
             txtAnalyzerHost.Text = _config.AnalyzerHost ?? "";
             // A port of 0 or less is shown as the usual 5100, and a retry of 0 or less is shown as
             // 5 seconds.
-            txtAnalyzerPort.Text = _config.AnalyzerPort > 0 ? _config.AnalyzerPort.ToString() : 5100.ToString();
+            txtAnalyzerPort.Text = _config.AnalyzerPort > 0 ? _config.AnalyzerPort.ToString() : MindrayBC60RConstants.DEFAULT_ANALYZER_PORT.ToString();
             txtAnalyzerConnectRetry.Text = _config.AnalyzerConnectRetrySeconds > 0
                 ? _config.AnalyzerConnectRetrySeconds.ToString()
-                : 5.ToString();
+                : MindrayBC60RConstants.DEFAULT_ANALYZER_CONNECT_RETRY_SECONDS.ToString();
             // Visibility is refreshed explicitly after loading, because setting the radios may not
             // raise CheckedChanged when the state is unchanged.
             UpdateConnectionModeUi();
@@ -524,8 +525,8 @@ namespace PelneNex.MindrayBS240
             // 5–100 limit.
             if (string.IsNullOrWhiteSpace(txtEquipmentId.Text))
                 errors.Add("Код оборудования");
-            else if (txtEquipmentId.Text.Length < 5 || txtEquipmentId.Text.Length > 100)
-                errors.Add($"Код оборудования ({5}-{100} символов)");
+            else if (txtEquipmentId.Text.Length < MindrayBC60RConstants.MIN_EQUIPMENT_ID_LENGTH || txtEquipmentId.Text.Length > MindrayBC60RConstants.MAX_EQUIPMENT_ID_LENGTH)
+                errors.Add($"Код оборудования ({MindrayBC60RConstants.MIN_EQUIPMENT_ID_LENGTH}-{MindrayBC60RConstants.MAX_EQUIPMENT_ID_LENGTH} символов)");
             // Retention must be 0–365 days. The three-character MaxLength on the box already caps
             // input at 999.
             if (!int.TryParse(txtLogRetentionDays.Text, out int logRetentionDays) || logRetentionDays < 0 || logRetentionDays > 365)
@@ -548,8 +549,8 @@ namespace PelneNex.MindrayBS240
                 _config.AnalyzerHost = txtAnalyzerHost != null ? txtAnalyzerHost.Text.Trim() : "";
                 // The analyzer fields are checked only in connect mode, so in listen mode they may
                 // hold any text and fall back to 5100 and 5 here instead of throwing.
-                _config.AnalyzerPort = int.TryParse(txtAnalyzerPort?.Text, out int ap) ? ap : 5100;
-                _config.AnalyzerConnectRetrySeconds = int.TryParse(txtAnalyzerConnectRetry?.Text, out int ar) ? ar : 5;
+                _config.AnalyzerPort = int.TryParse(txtAnalyzerPort?.Text, out int ap) ? ap : MindrayBC60RConstants.DEFAULT_ANALYZER_PORT;
+                _config.AnalyzerConnectRetrySeconds = int.TryParse(txtAnalyzerConnectRetry?.Text, out int ar) ? ar : MindrayBC60RConstants.DEFAULT_ANALYZER_CONNECT_RETRY_SECONDS;
                 _config.MindrayBS240ListenPort = int.Parse(txtMindrayBS240ListenPort.Text.Trim());
                 _config.PollingIntervalSeconds = int.Parse(txtPollingInterval.Text.Trim());
                 _config.NotificationsEnabled = chkNotificationsEnabled != null && chkNotificationsEnabled.Checked;

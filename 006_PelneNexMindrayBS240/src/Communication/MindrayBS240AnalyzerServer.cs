@@ -1,4 +1,5 @@
 using PelneNex.MindrayBS240.Configuration;
+using PelneNex.MindrayBC60R.Constants;
 using PelneNex.MindrayBS240.Core.Logging;
 using PelneNex.MindrayBS240.Hl7;
 using PelneNex.MindrayBS240.Models;
@@ -99,8 +100,8 @@ namespace PelneNex.MindrayBS240.Communication
         private async Task ConnectLoopAsync(CancellationToken ct)
         {
             string host = (_config.AnalyzerHost ?? "").Trim();
-            int port = _config.AnalyzerPort > 0 ? _config.AnalyzerPort : 5100;
-            int retrySec = _config.AnalyzerConnectRetrySeconds > 0 ? _config.AnalyzerConnectRetrySeconds : 5;
+            int port = _config.AnalyzerPort > 0 ? _config.AnalyzerPort : MindrayBC60RConstants.DEFAULT_ANALYZER_PORT;
+            int retrySec = _config.AnalyzerConnectRetrySeconds > 0 ? _config.AnalyzerConnectRetrySeconds : MindrayBC60RConstants.DEFAULT_ANALYZER_CONNECT_RETRY_SECONDS;
 
             while (!ct.IsCancellationRequested && _isRunning)
             {

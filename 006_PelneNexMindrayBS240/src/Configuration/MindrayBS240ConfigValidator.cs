@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using PelneNex.Core.Configuration;
+using PelneNex.MindrayBC60R.Constants;
 
 namespace PelneNex.MindrayBS240.Configuration
 {
@@ -99,9 +100,9 @@ namespace PelneNex.MindrayBS240.Configuration
             {
                 // The length check comes first, so an id of the wrong length reports only that
                 // error and is not checked for characters.
-                if (_config.EquipmentId.Length < 5 || _config.EquipmentId.Length > 100)
+                if (_config.EquipmentId.Length < MindrayBC60RConstants.MIN_EQUIPMENT_ID_LENGTH || _config.EquipmentId.Length > MindrayBC60RConstants.MAX_EQUIPMENT_ID_LENGTH)
                 {
-                    errors.Add($"Код оборудования должен быть от {5} до {100} символов");
+                    errors.Add($"Код оборудования должен быть от {MindrayBC60RConstants.MIN_EQUIPMENT_ID_LENGTH} до {MindrayBC60RConstants.MAX_EQUIPMENT_ID_LENGTH} символов");
                 }
                 else if (!IsValidEquipmentId(_config.EquipmentId))
                 {

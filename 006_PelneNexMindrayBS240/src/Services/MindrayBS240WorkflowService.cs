@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using PelneNex.MindrayBS240.Clients;
+using PelneNex.MindrayBC60R.Constants;
 using PelneNex.MindrayBS240.Communication;
 using PelneNex.MindrayBS240.Configuration;
 using PelneNex.MindrayBS240.Data;
@@ -128,7 +129,7 @@ namespace PelneNex.MindrayBS240.Services
                 var host = (_config.AnalyzerHost ?? "").Trim();
                 // A non-positive port shows 5100 in the status text; this value is used only for
                 // the message here.
-                var port = _config.AnalyzerPort > 0 ? _config.AnalyzerPort : 5100;
+                var port = _config.AnalyzerPort > 0 ? _config.AnalyzerPort : MindrayBC60RConstants.DEFAULT_ANALYZER_PORT;
                 OnStatusChanged($"Подключение к анализатору {host}:{port} (TCP client)…");
             }
             else
