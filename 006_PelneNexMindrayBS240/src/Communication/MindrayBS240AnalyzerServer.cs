@@ -480,7 +480,7 @@ namespace PelneNex.MindrayBS240.Communication
                 int mllpEnd = -1;
                 for (int i = 0; i < arr.Length - 1; i++)
                 {
-                    if (arr[i] == 0x1C && arr[i + 1] == 0x0D)
+                    if (arr[i] == MindrayBC60RConstants.MLLP_END && arr[i + 1] == MindrayBC60RConstants.MLLP_CR)
                     {
                         mllpEnd = i;
                         break;
@@ -493,7 +493,7 @@ namespace PelneNex.MindrayBS240.Communication
                     Array.Copy(arr, 0, rawFrame, 0, frameLen);
                     buffer.RemoveRange(0, frameLen);
 
-                    int start = (arr.Length > 0 && arr[0] == 0x0B) ? 1 : 0;
+                    int start = (arr.Length > 0 && arr[0] == MindrayBC60RConstants.MLLP_START) ? 1 : 0;
                     var msgBytes = new byte[mllpEnd - start];
                     Array.Copy(arr, start, msgBytes, 0, msgBytes.Length);
                     msgBytes = MindrayBS240Hl7Parser.NormalizeHl7PayloadBytes(msgBytes);

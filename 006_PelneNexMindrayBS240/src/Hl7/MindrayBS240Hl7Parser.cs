@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using PelneNex.MindrayBC60R.Constants;
 using PelneNex.MindrayBS240.Models;
 
 namespace PelneNex.MindrayBS240.Hl7
@@ -45,11 +46,11 @@ namespace PelneNex.MindrayBS240.Hl7
 
             int start = 0;
             int end = raw.Length;
-            if (start < end && raw[start] == 0x0B)
+            if (start < end && raw[start] == MindrayBC60RConstants.MLLP_START)
                 start++;
             // The trailer is removed only when FS and CR are the final two bytes; a trailing LF
             // leaves it in place.
-            if (end - start >= 2 && raw[end - 2] == 0x1C && raw[end - 1] == 0x0D)
+            if (end - start >= 2 && raw[end - 2] == MindrayBC60RConstants.MLLP_END && raw[end - 1] == MindrayBC60RConstants.MLLP_CR)
                 end -= 2;
 
             int contentLen = end - start;
@@ -536,7 +537,7 @@ namespace PelneNex.MindrayBS240.Hl7
                 throw new ArgumentException("Message too short", nameof(message));
 
             int startIdx = 0;
-            if (message[0] == 0x0B)
+            if (message[0] == MindrayBC60RConstants.MLLP_START)
             {
                 startIdx = 1;
             }
@@ -544,7 +545,7 @@ namespace PelneNex.MindrayBS240.Hl7
             int endIdx = message.Length;
             // The trailer is removed only when FS and CR are the last two bytes; the start byte
             // and the trailer are checked independently.
-            if (message.Length >= 2 && message[message.Length - 2] == 0x1C && message[message.Length - 1] == 0x0D)
+            if (message.Length >= 2 && message[message.Length - 2] == MindrayBC60RConstants.MLLP_END && message[message.Length - 1] == MindrayBC60RConstants.MLLP_CR)
             {
                 endIdx = message.Length - 2;
             }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text;
+using PelneNex.MindrayBC60R.Constants;
 using PelneNex.MindrayBS240.Models;
 
 namespace PelneNex.MindrayBS240.Hl7
@@ -36,10 +37,10 @@ namespace PelneNex.MindrayBS240.Hl7
             // a six-byte frame.
             var bytes = Encoding.UTF8.GetBytes(body);
             var buf = new byte[1 + bytes.Length + 2];
-            buf[0] = 0x0B;
+            buf[0] = MindrayBC60RConstants.MLLP_START;
             Buffer.BlockCopy(bytes, 0, buf, 1, bytes.Length);
-            buf[buf.Length - 2] = 0x1C;
-            buf[buf.Length - 1] = 0x0D;
+            buf[buf.Length - 2] = MindrayBC60RConstants.MLLP_END;
+            buf[buf.Length - 1] = MindrayBC60RConstants.MLLP_CR;
             return buf;
         }
 

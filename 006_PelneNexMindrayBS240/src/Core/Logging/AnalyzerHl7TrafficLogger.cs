@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Text;
+using PelneNex.MindrayBC60R.Constants;
 
 namespace PelneNex.MindrayBS240.Core.Logging
 {
@@ -130,9 +131,9 @@ namespace PelneNex.MindrayBS240.Core.Logging
             int end = rawFrame.Length;
             // Removes a leading 0x0B and a trailing 0x1C 0x0D pair only when each is present. For
             // example, 0B 'M' 'S' 'H' 1C 0D yields "MSH".
-            if (rawFrame[0] == 0x0B)
+            if (rawFrame[0] == MindrayBC60RConstants.MLLP_START)
                 start = 1;
-            if (end - start >= 2 && rawFrame[end - 2] == 0x1C && rawFrame[end - 1] == 0x0D)
+            if (end - start >= 2 && rawFrame[end - 2] == MindrayBC60RConstants.MLLP_END && rawFrame[end - 1] == MindrayBC60RConstants.MLLP_CR)
                 end -= 2;
             // A frame that is only the wrapper bytes returns null, so no segments section is
             // written.
