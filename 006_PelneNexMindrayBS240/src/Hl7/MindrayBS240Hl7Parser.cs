@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using PelneNex.MindrayBC60R.Constants;
 using PelneNex.MindrayBS240.Models;
 
 namespace PelneNex.MindrayBS240.Hl7
@@ -45,11 +46,11 @@ namespace PelneNex.MindrayBS240.Hl7
 
             int start = 0;
             int end = raw.Length;
-            if (start < end && raw[start] == 0x0B)
+            if (start < end && raw[start] == MindrayBC60RConstants.MLLP_START)
                 start++;
             // The trailer is removed only when FS and CR are the final two bytes; a trailing LF
             // leaves it in place.
-            if (end - start >= 2 && raw[end - 2] == 0x1C && raw[end - 1] == 0x0D)
+            if (end - start >= 2 && raw[end - 2] == MindrayBC60RConstants.MLLP_END && raw[end - 1] == MindrayBC60RConstants.MLLP_CR)
                 end -= 2;
 
             int contentLen = end - start;
@@ -57,22 +58,21 @@ namespace PelneNex.MindrayBS240.Hl7
             if (contentLen < 4)
                 return raw;
 
-            int mshRel = IndexOfMshSegmentStart(raw, start, contentLen);
-            if (mshRel < 0)
+            int mshStart = IndexOfMshSegmentStart(raw, start, contentLen);
+            if (mshStart < 0)
                 return raw;
 
-            // Although named as relative, mshRel is absolute, so the length runs from MSH to the
-            // content end.
-            int newLen = end - mshRel;
+            // mshStart is an index into raw, so the length runs from MSH to the content end.
+            int newLen = end - mshStart;
             if (newLen <= 0)
                 return raw;
             // Returns the same array instance when nothing needs stripping, so callers must not
             // assume they got a copy.
-            if (mshRel == 0 && start == 0 && end == raw.Length)
+            if (mshStart == 0 && start == 0 && end == raw.Length)
                 return raw;
 
             var normalized = new byte[newLen];
-            Array.Copy(raw, mshRel, normalized, 0, newLen);
+            Array.Copy(raw, mshStart, normalized, 0, newLen);
             return normalized;
         }
 
@@ -121,8 +121,8 @@ namespace PelneNex.MindrayBS240.Hl7
 
                     if (okey.Contains("^"))
                     {
-                        var seg = okey.Split('^');
-                        okey = seg.Length > 1 ? seg[1] : okey;
+                        var components = okey.Split('^');
+                        okey = components.Length > 1 ? components[1] : okey;
                     }
                     if (!string.IsNullOrEmpty(okey) && !string.IsNullOrEmpty(ovalue))
                         result.Results[okey] = ovalue;
@@ -202,9 +202,9 @@ namespace PelneNex.MindrayBS240.Hl7
                         {
                             response.UritId = uritId;
                         }
-                        else if (long.TryParse(fields[2], out long uritId2))
+                        else if (long.TryParse(fields[2], out long decimalUritId))
                         {
-                            response.UritId = uritId2;
+                            response.UritId = decimalUritId;
                         }
                     }
                 }
@@ -271,8 +271,8 @@ namespace PelneNex.MindrayBS240.Hl7
                         if (!string.IsNullOrEmpty(pid3))
                         {
                             // Split by ^ and take first part
-                            var parts = pid3.IndexOf('^');
-                            var uuidCandidate = parts > 0 ? pid3.Substring(0, parts) : pid3;
+                            var caret = pid3.IndexOf('^');
+                            var uuidCandidate = caret > 0 ? pid3.Substring(0, caret) : pid3;
                             if (uuidCandidate.Contains("-") && uuidCandidate.Length > 20)
                             {
                                 result.Uuid = uuidCandidate;
@@ -537,7 +537,7 @@ namespace PelneNex.MindrayBS240.Hl7
                 throw new ArgumentException("Message too short", nameof(message));
 
             int startIdx = 0;
-            if (message[0] == 0x0B)
+            if (message[0] == MindrayBC60RConstants.MLLP_START)
             {
                 startIdx = 1;
             }
@@ -545,7 +545,7 @@ namespace PelneNex.MindrayBS240.Hl7
             int endIdx = message.Length;
             // The trailer is removed only when FS and CR are the last two bytes; the start byte
             // and the trailer are checked independently.
-            if (message.Length >= 2 && message[message.Length - 2] == 0x1C && message[message.Length - 1] == 0x0D)
+            if (message.Length >= 2 && message[message.Length - 2] == MindrayBC60RConstants.MLLP_END && message[message.Length - 1] == MindrayBC60RConstants.MLLP_CR)
             {
                 endIdx = message.Length - 2;
             }
