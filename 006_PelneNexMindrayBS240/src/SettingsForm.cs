@@ -516,9 +516,9 @@ namespace PelneNex.MindrayBS240
                 errors.Add("Интервал опроса (0-300 секунд)");
             // The null-conditional operator lets a missing text box fail TryParse instead of
             // throwing.
-            if (!int.TryParse(txtNotificationsPollingInterval?.Text, out int notificationsInterval) ||
-                notificationsInterval < 15 ||
-                notificationsInterval > 3600)
+            if (!int.TryParse(txtNotificationsPollingInterval?.Text, out int notifInterval) ||
+                notifInterval < 15 ||
+                notifInterval > 3600)
                 errors.Add($"Интервал опроса уведомлений ({15}–{3600} сек)");
 
             // The length is checked on the untrimmed text, so surrounding spaces count toward the

@@ -320,8 +320,8 @@ namespace PelneNex.MindrayBS240.Communication
 
                             foreach (var entry in dsrBatch)
                             {
-                                RequestPost order = entry.Item1;
-                                byte[] dsrBytes = entry.Item2;
+                                RequestPost order = entry.Order;
+                                byte[] dsrBytes = entry.MllpPayload;
                                 await WriteToAnalyzerAsync(stream, dsrBytes).ConfigureAwait(false);
                                 LogMsg($"[MindrayBS240Server] QRF: отправлен DSR^Q03 uritId={order.UritId}");
 
